@@ -1,0 +1,18 @@
+using SyroRia.Host.Management;
+using Spectre.Console.Cli;
+
+namespace SyroRia.Host.Commands;
+
+/// <summary>
+/// Unregisters the application for a worker process, with an optional pool recycle; elevation is
+/// required.
+/// </summary>
+public sealed class AppUnregisterCommand(IAgentLocalApiClient client, IAdministrativePrivilege privilege) : AsyncCommand<AppProfilingCommandSettings>
+{
+    public override async Task<int> ExecuteAsync(CommandContext context, AppProfilingCommandSettings settings)
+    {
+        if (!privilege.IsElevated) return ApplicationManagementCommandOutput.WriteAccessDenied(settings.Json);
+        try { return ApplicationManagementCommandOutput.Write(await client.UnregisterAppAsync(settings.ProcessId, settings.Recycle, CancellationToken.None), settings.Json); }
+        catch (AgentUnavailableException) { return ApplicationManagementCommandOutput.WriteUnavailable(settings.Json); }
+    }
+}

@@ -1,0 +1,14 @@
+namespace Mindscape.SyroRia.Transformers.AspNetCore.HttpDetails
+{
+  using APM.Messages.Binary;
+  using APM.Messages.Binary.Tuples;
+
+  public interface IHttpDetailsTransformer
+  {
+    /// <summary>
+    /// Selection is by ProfiledMethodInfo, but UpdateDetails receives the whole MethodPair.
+    /// </summary>
+    bool Handles( ProfiledMethodInfo methodInfo );
+    void UpdateDetails( HttpTraceDetails details, MethodPair method );
+  }
+}

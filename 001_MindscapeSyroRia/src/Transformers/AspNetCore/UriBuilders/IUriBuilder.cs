@@ -1,0 +1,12 @@
+namespace Mindscape.SyroRia.Transformers.AspNetCore.UriBuilders
+{
+  using APM.Messages.Binary;
+
+  public interface IUriBuilder
+  {
+    /// <summary>
+    /// Try pattern: the bool result reports whether the trace details' URL was updated.
+    /// </summary>
+    bool TryUpdateUrl(HttpTraceDetails traceDetails);
+  }
+}

@@ -1,0 +1,23 @@
+using Mindscape.SyroRia.Extensions;
+using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
+
+namespace Mindscape.SyroRia.Transformers.Cleaners
+{
+    /// <summary>
+    /// Removes every frame of the paged buffered text writer used while ASP.NET Core views render.
+    /// </summary>
+    public class CleanAspNetCoreViewRenderingCalls : ITraceTransformer
+    {
+        const string BUFFER_READ_CLASS_NAME = "Microsoft.AspNetCore.Mvc.ViewFeatures.Buffers.PagedBufferedTextWriter";
+
+        public bool Handles(MethodPair method)
+        {
+            return method.MethodInfo.ClassName == BUFFER_READ_CLASS_NAME;
+        }
+
+        public void Transform(MethodPair method, TransformerContext context)
+        {
+            context.Trace.Remove(method.Call);
+        }
+    }
+}

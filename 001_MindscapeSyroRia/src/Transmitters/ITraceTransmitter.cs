@@ -1,0 +1,12 @@
+namespace Mindscape.SyroRia.Transmitters
+{
+  using APM.Messages;
+
+  public interface ITraceTransmitter
+  {
+    /// <summary>
+    /// Sends a TraceBundle, not the DetailsBundle used by batch transmitters.
+    /// </summary>
+    bool Send( TraceBundle bundle );
+  }
+}

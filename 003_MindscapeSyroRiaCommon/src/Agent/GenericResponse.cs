@@ -1,0 +1,12 @@
+namespace Mindscape.SyroRia.Common.Agent
+{
+    /// <summary>
+    /// The reply to ReloadApiSettings, also built locally when the socket fails.
+    /// </summary>
+    public class GenericResponse
+    {
+        public bool Success { get; set; }
+
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Mindscape.SyroRia.Common.Model
+{
+    /// <summary>
+    /// How traces are sampled. None turns sampling off.
+    /// </summary>
+    public enum DataSamplingMethod
+    {
+        None,
+        Simple, 
+        Thumbprint
+    }
+}

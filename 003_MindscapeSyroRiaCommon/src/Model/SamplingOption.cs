@@ -1,0 +1,13 @@
+namespace Mindscape.SyroRia.Common.Model
+{
+    /// <summary>
+    /// The unit used for a sampling interval.
+    /// </summary>
+    public enum SamplingOption
+    {
+        Traces,
+        Seconds,
+        Minutes,
+        Hours
+    }
+}

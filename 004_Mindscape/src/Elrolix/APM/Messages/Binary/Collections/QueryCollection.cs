@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
+
+namespace Mindscape.Elrolix.APM.Messages.Binary.Collections
+{
+  /// <summary>
+  /// Named list of query pairs, with no members of its own.
+  /// </summary>
+  public class QueryCollection : List<QueryPair>
+  {
+  }
+}

@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+
+namespace Mindscape.SyroRia.Model.WireProtocol.Commands
+{
+    /// <summary>
+    /// CT_PROCESS_END command
+    /// </summary>
+    /// <remarks>
+    /// <!-- BEGIN COMMAND DOCS -->
+    /// ProcessId should match the PID of the running process. ThreadId should
+    /// be a unique locally unique identifier for the thread currently running.
+    /// UniqueProcessKey is a key that uniquely identifies the traced process
+    /// over time taking into account that PIDs are time boumnd is a GraphID
+    /// that is persisted with meta information about the graph. UniqueTraceKey
+    /// is a key used to identify the trace as a whole and is the key that will
+    /// be persisted along with the persisted trace.Timestamp is the timestamp
+    /// of the event, if 0or not set the current UTC time should be applied.
+    /// Type indicates the type of the command and should match the type sent
+    /// in the constructor.
+    /// <!-- END COMMAND DOCS -->
+    /// </remarks>
+    public class ProcessEndedCommand : CommandBase
+    {
+        /// <summary>
+        /// Create an instance of this command based on raw data
+        /// </summary>
+        /// <param name="payload">The raw data to interpret</param>
+        /// <returns>The command</returns>
+        public override ICommand Parse(byte[] payload)
+        {
+            // Only the header is read and no length check is made, because this command carries no
+            // fields beyond the header.
+            using (var stream = new MemoryStream(payload))
+            {
+                ParseHeader(stream);
+            }
+
+            // The instance is returned after its header fields are set.
+            return this;
+        }
+
+        /// <summary>
+        /// Creates a user readable representation of the command
+        /// </summary>
+        /// <returns>Debug info</returns>
+        public override string ToString()
+        {
+            // The debug text has no payload values beyond the base header text.
+            return string.Format("{0} Process ended", base.ToString());
+        }
+    }
+}
