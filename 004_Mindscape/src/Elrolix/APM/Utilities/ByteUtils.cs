@@ -84,7 +84,7 @@ namespace Mindscape.Elrolix.APM.Utilities
         /// Reads a one-byte length, then that many ASCII bytes. A zero length reads nothing more
         /// and returns an empty string.
         /// </summary>
-        public static String ReadShortAsciiString(Stream stream)
+        public static String ReadShortAsciiString(this Stream stream)
         {
             byte length = ReadByte(stream);
             String str = String.Empty;
@@ -101,7 +101,7 @@ namespace Mindscape.Elrolix.APM.Utilities
         /// Like the short form but with a two-byte length. A negative length, as written for a null
         /// string, is treated like zero and yields an empty string, not null.
         /// </summary>
-        public static String ReadAsciiString(Stream stream)
+        public static String ReadAsciiString(this Stream stream)
         {
             short length = ReadShort(stream);
             string str = string.Empty;

@@ -10,7 +10,7 @@ namespace Mindscape.SyroRia.Model.Conversion
     /// </summary>
     public static class VariableInfoConverter
     {
-        public static BinaryVariableInfo ConvertToBinary(WireVariableInfo source)
+        public static BinaryVariableInfo ConvertToBinary(this WireVariableInfo source)
         {
             // A null source gives null, so an absent return value stays absent.
             if (source == null)

@@ -33,7 +33,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
             offset += USHORT_BYTE_LENGTH;
             if (traceTagCount > 0)
             {
-                trace.Tags = new Agent.Model.Binary.TagCollection();
+                trace.Tags = new Mindscape.SyroRia.Model.Binary.TagCollection();
             }
 
             for (var tagsRead = 0; tagsRead < traceTagCount; tagsRead++)
