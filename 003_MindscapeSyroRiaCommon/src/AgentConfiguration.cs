@@ -43,6 +43,15 @@ namespace Mindscape.SyroRia.Common
         bool LiveBlacklistingEnabled { get; }
         int QuickMethodDurationMicroseconds { get; }
         int QuickMethodCounter { get; }
+        /// <summary>
+        /// The S3 service URL diagnostics sessions are uploaded to.
+        /// </summary>
+        string DiagnosticsUploadEndpoint { get; }
+
+        /// <summary>
+        /// True when the merged settings hold a value under the key, also for keys no member reads.
+        /// </summary>
+        bool HasCustomSetting(string key);
 
         /// <summary>
         /// Raised when SetLogLevel or SetTraceFolder changes the value while the agent is running.

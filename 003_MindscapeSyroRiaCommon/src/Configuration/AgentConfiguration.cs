@@ -2,38 +2,62 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
-using Mindscape.SyroRia.Common;
 using Mindscape.SyroRia.Common.Logging;
+using Mindscape.SyroRia.Common.Model;
 
-namespace Mindscape.SyroRia.Configuration
+namespace Mindscape.SyroRia.Common
 {
     /// <summary>
-    /// Settings read from app settings, with a fixed default for any key that is missing or fails
-    /// to parse; the three working folders always sit under the machine-wide application data
-    /// folder.
+    /// Settings read from the merged settings, with a fixed default for any key that is missing or
+    /// fails to parse; the working folders default to the machine-wide application data folder.
     /// </summary>
     public class AgentConfiguration : IAgentConfiguration, IAgentPathConfiguration
     {
+        private const string DefaultElrolixClientApiKey = "YOUR_API_KEY";
+
+        private readonly NameValueCollection _settings;
+
         /// <summary>
-        /// Fixed value, not read from app settings or the environment.
+        /// The key given to the constructor; "YOUR_API_KEY" when none is given.
         /// </summary>
-        public string ElrolixClientApiKey { get { return "YOUR_API_KEY"; } }
+        public string ElrolixClientApiKey { get; }
         /// <summary>
         /// An interactive session means the process was started by a user rather than the service
         /// host.
         /// </summary>
         public virtual bool RunAsService { get { return !Environment.UserInteractive; } }
         public string ApiEndpoint { get; protected set; }
+        public string DebugEndpoint { get; protected set; }
+        public int TraceTcpListeningPort { get; protected set; }
         public int TraceUdpListeningPort { get; protected set; }
         public IPAddress TraceUdpMulticastAddress { get; protected set; }
         public int AgentManagementUdpListeningPort { get; protected set; }
+        /// <summary>
+        /// The same value as AgentManagementUdpListeningPort, the name the setting is stored under.
+        /// </summary>
+        public int AgentManagementListeningPort => AgentManagementUdpListeningPort;
         public TimeSpan PollForMessagesInterval { get; protected set; }
         public int PostProcessingThreads { get; protected set; }
+        public int ThreadProcessingThreads { get; protected set; }
+        public int MaximumActiveTraceBuilders { get; protected set; }
         public int MicrosecondThreshold { get; protected set; }
         public int MaxArchivedLogFiles { get; protected set; }
         public LogLevel LogLevel { get; protected set; }
         public string TraceFolder { get; protected set; }
         public string LocalInboundTraceFolder { get; protected set; }
+        public string ProfilerCommandStreamFilePath { get; protected set; }
+        public string TraceListenPipeName { get; protected set; }
+        public int MaximumTracesPerApiBatch { get; protected set; }
+        public int MaximumInternalQueueLength { get; protected set; }
+        public string AWSMetadataHost { get; protected set; }
+        public string AzureMetadataHost { get; protected set; }
+        public bool WriteSourceFiles { get; protected set; }
+        public bool DiscardTerminatedTraces { get; protected set; }
+        public NetworkTransmissionMode NetworkTransmissionMode { get; protected set; }
+        public bool LiveBlacklistingEnabled { get; protected set; }
+        public int QuickMethodDurationMicroseconds { get; protected set; }
+        public int QuickMethodCounter { get; protected set; }
+        public string DiagnosticsUploadEndpoint { get; protected set; }
         /// <summary>
         /// Internal setter: only code in this assembly can change these limits after construction.
         /// </summary>
@@ -48,20 +72,30 @@ namespace Mindscape.SyroRia.Configuration
         public event EventHandler LogLevelChanged;
         public event EventHandler TraceFolderChanged;
 
-        public AgentConfiguration(NameValueCollection appSettings)
+        public AgentConfiguration(NameValueCollection appSettings, string elrolixClientApiKey = null)
         {
+            _settings = new NameValueCollection(appSettings);
+            ElrolixClientApiKey = elrolixClientApiKey ?? DefaultElrolixClientApiKey;
             // Only a missing key falls back here; an empty value is kept as the endpoint.
             ApiEndpoint = appSettings["ApiEndpoint"] ?? "https://api.example";
             // Left null when the key is missing; there is no default folder.
             TraceFolder = appSettings["TraceFolder"];
             LocalInboundTraceFolder = appSettings["LocalInboundTraceFolder"];
+            // Left null when the key is missing, which leaves the debug service off.
+            DebugEndpoint = appSettings["DebugEndpoint"];
             TraceUdpListeningPort = ParseInt(appSettings["TraceUdpListeningPort"], defaultValue: 2799);
+            TraceTcpListeningPort = ParseInt(appSettings["TraceTcpListeningPort"], defaultValue: 2798);
             TraceUdpMulticastAddress = ParseIPAddress(appSettings["TraceUdpMulticastAddress"], defaultValue: IPAddress.Parse("239.100.15.215"));
             AgentManagementUdpListeningPort = ParseInt(appSettings["AgentManagementUdpListeningPort"], defaultValue: 2790);
             // TimeSpan.TryParse reads "hh:mm:ss", so "00:10:00" equals the default of ten minutes,
             // while a bare "10" means ten days.
             PollForMessagesInterval = ParseTimeSpan(appSettings["PollForMessagesInterval"], defaultValue: TimeSpan.FromMinutes(10));
             PostProcessingThreads = ParseInt(appSettings["PostProcessingThreads"], defaultValue: 4);
+            ThreadProcessingThreads = ParseInt(appSettings["ThreadProcessingThreads"], defaultValue: 4);
+            // int.MaxValue is read by the trace manager as no limit.
+            MaximumActiveTraceBuilders = ParseInt(appSettings["MaximumActiveTraceBuilders"], defaultValue: int.MaxValue);
+            MaximumTracesPerApiBatch = ParseInt(appSettings["MaximumTracesPerApiBatch"], defaultValue: 100);
+            MaximumInternalQueueLength = ParseInt(appSettings["MaximumInternalQueueLength"], defaultValue: 10000);
             MicrosecondThreshold = ParseInt(appSettings["MicrosecondThreshold"], defaultValue: 2500);
             MaxArchivedLogFiles = ParseInt(appSettings["MaxArchivedLogFiles"], defaultValue: 10);
             MaximumTraceCallCount = ParseInt(appSettings["MaximumTraceCallCount"], defaultValue: 10000);
@@ -71,12 +105,34 @@ namespace Mindscape.SyroRia.Configuration
             // Enum.TryParse is case-sensitive here and also accepts numeric strings, so "2" parses
             // even if no level has that value.
             LogLevel = ParseEnum<LogLevel>(appSettings["LogLevel"], LogLevel.Info);
-            LogDirectoryPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            // Flag names combine with commas, e.g. "Udp, File".
+            NetworkTransmissionMode = ParseEnum(appSettings["NetworkTransmissionMode"], NetworkTransmissionMode.Udp);
+            AWSMetadataHost = appSettings["AWSMetadataHost"] ?? "169.254.169.254";
+            AzureMetadataHost = appSettings["AzureMetadataHost"] ?? "169.254.169.254";
+            DiagnosticsUploadEndpoint = appSettings["DiagnosticsUploadEndpoint"] ?? "https://s3.amazonaws.com";
+            TraceListenPipeName = appSettings["TraceListenPipeName"] ?? "SyroRiaTraces";
+            WriteSourceFiles = ParseBoolean(appSettings["WriteSourceFiles"], defaultValue: false);
+            DiscardTerminatedTraces = ParseBoolean(appSettings["DiscardTerminatedTraces"], defaultValue: false);
+            LiveBlacklistingEnabled = ParseBoolean(appSettings["LiveBlacklistingEnabled"], defaultValue: true);
+            QuickMethodDurationMicroseconds = ParseInt(appSettings["QuickMethodDurationMicroseconds"], defaultValue: 10);
+            QuickMethodCounter = ParseInt(appSettings["QuickMethodCounter"], defaultValue: 50);
+            LogDirectoryPath = appSettings["LogDirectoryPath"] ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Elrolix", "AgentLogs");
-            BlacklistDirectoryPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            BlacklistDirectoryPath = appSettings["BlacklistDirectoryPath"] ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Elrolix", "Blacklist");
-            SettingsDirectoryPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            SettingsDirectoryPath = appSettings["SettingsDirectoryPath"] ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Elrolix", "AgentSettings");
+            ProfilerCommandStreamFilePath = appSettings["ProfilerCommandStreamFilePath"] ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                "Elrolix", "CommandStream");
+        }
+
+        /// <summary>
+        /// True when the merged settings hold a non-empty value under the key, including keys that
+        /// no property reads.
+        /// </summary>
+        public bool HasCustomSetting(string key)
+        {
+            return !string.IsNullOrEmpty(_settings[key]);
         }
 
         /// <summary>
@@ -161,7 +217,7 @@ namespace Mindscape.SyroRia.Configuration
         /// Writes every effective setting at debug level, after any overrides applied by a
         /// subclass.
         /// </summary>
-        public void LogConfiguration(ILogger logger)
+        public virtual void LogConfiguration(ILogger logger)
         {
             logger.LogDebug("Configured application settings:");
             logger.LogDebug(string.Format("{0}: {1}", "ApiEndpoint", ApiEndpoint));
@@ -182,6 +238,18 @@ namespace Mindscape.SyroRia.Configuration
             logger.LogDebug(string.Format("{0}: {1}", "LogDirectoryPath", LogDirectoryPath));
             logger.LogDebug(string.Format("{0}: {1}", "SettingsDirectoryPath", SettingsDirectoryPath));
             logger.LogDebug(string.Format("{0}: {1}", "BlacklistDirectoryPath", BlacklistDirectoryPath));
+            logger.LogDebug(string.Format("{0}: {1}", "ProfilerCommandStreamFilePath", ProfilerCommandStreamFilePath));
+            logger.LogDebug(string.Format("{0}: {1}", "DebugEndpoint", DebugEndpoint));
+            logger.LogDebug(string.Format("{0}: {1}", "TraceTcpListeningPort", TraceTcpListeningPort));
+            logger.LogDebug(string.Format("{0}: {1}", "TraceListenPipeName", TraceListenPipeName));
+            logger.LogDebug(string.Format("{0}: {1}", "NetworkTransmissionMode", NetworkTransmissionMode));
+            logger.LogDebug(string.Format("{0}: {1}", "ThreadProcessingThreads", ThreadProcessingThreads));
+            logger.LogDebug(string.Format("{0}: {1}", "MaximumActiveTraceBuilders", MaximumActiveTraceBuilders));
+            logger.LogDebug(string.Format("{0}: {1}", "MaximumTracesPerApiBatch", MaximumTracesPerApiBatch));
+            logger.LogDebug(string.Format("{0}: {1}", "MaximumInternalQueueLength", MaximumInternalQueueLength));
+            logger.LogDebug(string.Format("{0}: {1}", "AWSMetadataHost", AWSMetadataHost));
+            logger.LogDebug(string.Format("{0}: {1}", "AzureMetadataHost", AzureMetadataHost));
+            logger.LogDebug(string.Format("{0}: {1}", "LiveBlacklistingEnabled", LiveBlacklistingEnabled));
         }
     }
 }
