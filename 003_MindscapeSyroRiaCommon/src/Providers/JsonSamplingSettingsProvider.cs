@@ -65,13 +65,18 @@ namespace Mindscape.SyroRia.Common.Providers
           return default(T?);
         }
 
-        // Value<T> can also throw exceptions other than FormatException, such as for out-of-range
-        // numbers, and those are not caught here.
-        return data.Value<T>();
+        // Value<T> cannot convert to an enum, so enums (numeric or text in the JSON) go through
+        // ToObject. Value<T> can also throw exceptions other than FormatException, such as for
+        // out-of-range numbers, and those are not caught here.
+        return typeof(T).IsEnum ? data.ToObject<T>() : data.Value<T>();
       }
       catch (FormatException)
       {
         // The JToken conversion will throw if the value in the JSON isn't in a valid format
+      }
+      catch (JsonException)
+      {
+        // ToObject throws this for an enum name or number it does not know
       }
 
       return default(T?);
