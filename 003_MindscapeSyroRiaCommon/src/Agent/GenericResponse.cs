@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+
 namespace Mindscape.SyroRia.Common.Agent
 {
     /// <summary>
@@ -7,6 +9,10 @@ namespace Mindscape.SyroRia.Common.Agent
     {
         public bool Success { get; set; }
 
+        /// <summary>
+        /// The agent sends this as ResultMessage.
+        /// </summary>
+        [JsonProperty("ResultMessage")]
         public string Message { get; set; }
     }
 }

@@ -125,7 +125,7 @@ public sealed class LocalManagementAuthorization : ILocalManagementAuthorization
         {
             expectedBytes = ReadCredentialBytes();
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException or InvalidDataException)
         {
             CryptographicOperations.ZeroMemory(suppliedBytes);
             return false;
