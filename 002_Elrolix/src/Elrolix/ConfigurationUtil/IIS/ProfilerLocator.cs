@@ -1,17 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
-namespace Elrolix.ConfigurationUtil.IIS;
+namespace Mindscape.SyroRia.Common.ProfilerConfiguration;
 
 public class ProfilerLocator
 {
     private readonly string[] _defaultProfilerSearchRoots;
+    private readonly Version? _agentVersion;
 
     private const string ProfilerName = "ElrolixProfiler.dll";
     private const string DebugProfilerName = "ElrolixProfilerd.dll";
     private const string LatestSymlinkFolderName = "latest";
     private const string StartupHookName = "Elrolix.Apm.StartupHook.dll";
+    private const string LowOverheadFolderName = "LowOverhead";
 
     public ProfilerLocator()
     {
@@ -28,21 +31,39 @@ public class ProfilerLocator
     }
 
     /// <summary>
+    /// Without a "latest" folder, the newest version folder not above the agent's version is
+    /// used. In Azure the profiler sits in the agent's site extension under the home directory.
+    /// </summary>
+    public ProfilerLocator(Version agentVersion, bool inAzure = false) : this()
+    {
+        _agentVersion = agentVersion;
+        if (inAzure)
+        {
+            _defaultProfilerSearchRoots = [Path.Combine(AzureConfigurationHelper.GetHomeDirectory(), "SiteExtensions", "Elrolix.AzureAppService.Extension")];
+        }
+    }
+
+    /// <summary>
     /// Lets tests point the search at custom roots.
     /// </summary>
-    internal ProfilerLocator(string[] profilerSearchRoots)
+    internal ProfilerLocator(string[] profilerSearchRoots, Version? agentVersion = null)
     {
         _defaultProfilerSearchRoots = profilerSearchRoots;
+        _agentVersion = agentVersion;
     }
 
-    public string? DiscoverLatestProfilerX64DllPath(bool debug = false)
+    /// <summary>
+    /// lowOverhead picks the low-overhead build, kept in a LowOverhead folder beside the bitness
+    /// folders.
+    /// </summary>
+    public string? DiscoverLatestProfilerX64DllPath(bool debug = false, bool lowOverhead = false)
     {
-        return DiscoverLatestProfilerDllPath(_defaultProfilerSearchRoots, true, debug);
+        return DiscoverLatestProfilerDllPath(_defaultProfilerSearchRoots, true, debug, lowOverhead);
     }
 
-    public string? DiscoverLatestProfilerX86DllPath(bool debug = false)
+    public string? DiscoverLatestProfilerX86DllPath(bool debug = false, bool lowOverhead = false)
     {
-        return DiscoverLatestProfilerDllPath(_defaultProfilerSearchRoots, false, debug);
+        return DiscoverLatestProfilerDllPath(_defaultProfilerSearchRoots, false, debug, lowOverhead);
     }
 
     public string? DiscoverStartupHookPath()
@@ -61,9 +82,14 @@ public class ProfilerLocator
         return null;
     }
 
-    private string? DiscoverLatestProfilerDllPath(IEnumerable<string> searchRoots, bool x64, bool debug)
+    private string? DiscoverLatestProfilerDllPath(IEnumerable<string> searchRoots, bool x64, bool debug, bool lowOverhead)
     {
         var bitness = x64 ? "x64" : "x86";
+        if (lowOverhead)
+        {
+            bitness = Path.Combine(LowOverheadFolderName, bitness);
+        }
+
         foreach (var profilerSearchRoot in searchRoots)
         {
             var path = DiscoverProfiler(profilerSearchRoot, bitness, debug);
@@ -74,8 +100,8 @@ public class ProfilerLocator
     }
     
     /// <summary>
-    /// Expects root\Elrolix\ElrolixProfiler\latest\&lt;bitness&gt;\&lt;dll&gt;. Only the "latest"
-    /// folder is checked, and versioned folders are not scanned.
+    /// Expects root\Elrolix\ElrolixProfiler\latest\&lt;bitness&gt;\&lt;dll&gt;, or else
+    /// root\Elrolix\ElrolixProfiler\&lt;version&gt;\&lt;bitness&gt;\&lt;dll&gt;.
     /// </summary>
     internal string? DiscoverProfiler(string root, string bitness, bool debug)
     {
@@ -103,6 +129,14 @@ public class ProfilerLocator
         {
             return dllFileInfo.FullName;
         }
-        return null;
+
+        // Version folders are compared as versions, so 10.0 is newer than 9.0.
+        var newest = new DirectoryInfo(profilerRootDirectoryPath).GetDirectories()
+            .Select(d => (Directory: d, Version: Version.TryParse(d.Name, out var version) ? version : null))
+            .Where(v => v.Version != null && (_agentVersion == null || v.Version <= _agentVersion))
+            .OrderByDescending(v => v.Version)
+            .Select(v => BuildProfilerDllFileInfo(v.Directory.FullName, bitness, debug))
+            .FirstOrDefault(f => f.Exists);
+        return newest?.FullName;
     }
 }
