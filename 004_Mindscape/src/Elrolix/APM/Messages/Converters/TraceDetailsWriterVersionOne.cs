@@ -213,9 +213,9 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
       if(details.ExternalCalls == null || details.ExternalCalls.Count == 0)
         return EmptyHeader;
 
-      // 6 is the 4-byte CallId plus the Url's 2-byte length prefix. The Url text is added only
+      // 4 is the CallId, 2 the Url's length prefix. The Url text is added only
       // when it is non-empty.
-      var length = 2 + details.ExternalCalls.Sum(c => 6 +
+      var length = 2 + details.ExternalCalls.Sum(c => 4 +
                                       2 + (string.IsNullOrEmpty(c.Url) ? 0 : c.Url.Length));
 
       var array = new byte[length];
@@ -275,9 +275,9 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
       if(details.Exceptions == null || details.Exceptions.Count == 0)
         return EmptyHeader;
 
-      // 6 is the 4-byte ExceptionId plus the 2-byte ClassName prefix. An exception with no class
+      // 4 is the ExceptionId, 2 the ClassName prefix. An exception with no class
       // name adds nothing more.
-      var length = 2 + details.Exceptions.Sum(c => 6 +
+      var length = 2 + details.Exceptions.Sum(c => 4 +
                                                    2 + (string.IsNullOrEmpty(c.ClassName) ? 0 : c.ClassName.Length));
 
       var array = new byte[length];
