@@ -1,6 +1,7 @@
 // Stand-in for the product's cloud API (the Elrolix API): the data file it answers from.
 using System.Collections.Generic;
 using System.IO;
+using Mindscape.Elrolix.APM.Messages.Binary;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -71,7 +72,7 @@ namespace Stubs.ElrolixApi
     {
         public string ApiKey { get; set; }
         public string AgentId { get; set; }
-        public Mindscape.Elrolix.APM.Messages.Binary.DetailsBundle Bundle { get; set; }
+        public DetailsBundle Bundle { get; set; }
         public string File { get; set; }
     }
 
