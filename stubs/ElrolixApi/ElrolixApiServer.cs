@@ -11,6 +11,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Mindscape.Elrolix.APM.Messages.Binary;
+using Mindscape.Elrolix.APM.Messages.Compressed;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -331,11 +332,17 @@ namespace Stubs.ElrolixApi
             List<DetailsBundle> bundles;
             try
             {
-                bundles = DecodePackage(ReadBytes(request));
+                bundles = CompressedTracePackage.Decompress(ReadBytes(request));
             }
             catch (Exception ex)
             {
                 Text(response, 400, "The trace package could not be read: " + ex.Message);
+                return;
+            }
+
+            if (bundles.Contains(null))
+            {
+                Text(response, 400, "A bundle of the trace package could not be read.");
                 return;
             }
 
@@ -355,11 +362,6 @@ namespace Stubs.ElrolixApi
 
             response.StatusCode = 202;
             response.ContentLength64 = 0;
-        }
-
-        private static List<DetailsBundle> DecodePackage(byte[] package)
-        {
-            throw new NotSupportedException("CompressedTracePackage.Decompress is not in 004 yet.");
         }
 
         /// <summary>
