@@ -26,7 +26,7 @@ namespace Mindscape.SyroRia.Common
       return Process.GetProcessById(id);
     }
 
-    public static int GetProcessId(string serviceName)
+    public static int GetProcessId(this string serviceName)
     {
       try
       {
