@@ -29,9 +29,9 @@ namespace Mindscape.SyroRia.Sampling
       _dataSamplerConstructors =
         new Dictionary<DataSamplingMethod, Func<IDateProvider, ISamplingSettingsProvider, IDataSampler>>()
         {
-          {DataSamplingMethod.Off, (dateProvider, samplingSettingsProvider) => new AcceptAllSampler()},
+          {DataSamplingMethod.None, (dateProvider, samplingSettingsProvider) => new AcceptAllSampler()},
           {DataSamplingMethod.Simple, (dateProvider, samplingSettingsProvider) => SimpleRateSampler.Create(samplingSettingsProvider)},
-          {DataSamplingMethod.TraceThumbprint, (dateProvider, samplingSettingsProvider) => PerTraceThumbprintRateSampler.Create(dateProvider, samplingSettingsProvider)}
+          {DataSamplingMethod.Thumbprint, (dateProvider, samplingSettingsProvider) => PerTraceThumbprintRateSampler.Create(dateProvider, samplingSettingsProvider)}
         };
 
     public PerProcessDataSamplerFactory(IProcessConfiguration processConfiguration, IDateProvider dateProvider)
@@ -79,7 +79,7 @@ namespace Mindscape.SyroRia.Sampling
     private IDataSampler CreateDataSamplerForOverride(ISamplingSettingsProvider samplingSettingsProvider)
     {
       // A null provider or null method falls back to TraceThumbprint.
-      var samplingMethod = samplingSettingsProvider?.SamplingMethod ?? DataSamplingMethod.TraceThumbprint;
+      var samplingMethod = samplingSettingsProvider?.SamplingMethod ?? DataSamplingMethod.Thumbprint;
 
       return _dataSamplerConstructors[samplingMethod](_dateProvider, samplingSettingsProvider);
     }

@@ -81,9 +81,9 @@ namespace Mindscape.SyroRia.Trace
                 // Set the current into the map
                 _currentTraces[freeSet] = current;
 
-                // The fresh trace continues the parked one's sequence number, and current still
-                // refers to the old trace, so the call below is recorded there.
-                _currentTraces[command.ThreadId] = CreateDetailInstance(command.ThreadId, current.SequenceNo + 1); 
+                // The fresh trace continues the parked one's sequence number and becomes current,
+                // so the call below is recorded there.
+                current = _currentTraces[command.ThreadId] = CreateDetailInstance(command.ThreadId, current.SequenceNo + 1);
             }
 
             var profiledMethodCall = command.GetProfiledMethodCall();

@@ -37,8 +37,8 @@ namespace Mindscape.SyroRia.Trace
         {
             get
             {
-                // The cast requires the trace to derive from TraceDetails.
-                return new List<TraceDetails> { (TraceDetails)_currentTrace };
+                // A ghost trace is not a TraceDetails and is listed as null, which callers skip.
+                return new List<TraceDetails> { _currentTrace as TraceDetails };
             }
         }
 

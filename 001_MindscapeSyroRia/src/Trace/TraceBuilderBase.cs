@@ -8,6 +8,7 @@ using Mindscape.SyroRia.Model.WireProtocol.Commands;
 using Mindscape.SyroRia.Model.WireProtocol;
 using Mindscape.SyroRia.Model.Binary;
 using Mindscape.SyroRia.Trace.Cache;
+using VariableInfo = Mindscape.Elrolix.APM.Messages.Binary.VariableInfo;
 
 namespace Mindscape.SyroRia.Trace
 {
@@ -41,6 +42,7 @@ namespace Mindscape.SyroRia.Trace
         {
             _configurationProvider = configurationProvider;
             UniqueKey = uniqueKey;
+            UniqueKeyAsText = uniqueKey.ToString();
             ProcessId = processId;
         }
 
@@ -69,6 +71,7 @@ namespace Mindscape.SyroRia.Trace
         public bool Finalized { get; protected set; }
 
         public abstract ITraceDetails[] CurrentTraces { get; }
+        public abstract List<TraceDetails> Threads { get; }
         public event EventHandler<ITraceDetails> TraceStarted;
 
         #endregion
@@ -338,6 +341,18 @@ namespace Mindscape.SyroRia.Trace
             }
 
             return completedBundles;
+        }
+
+        /// <summary>
+        /// Creates the trace of one thread of this process, carrying the process's API key, and
+        /// announces it.
+        /// </summary>
+        protected T CreateDetailInstance(int threadId, int sequenceNo)
+        {
+            var apiKey = _configurationProvider.GetConfigurationForProcess(ProcessId)?.ApiKey;
+            var instance = (T)Activator.CreateInstance(typeof(T), ProcessId, threadId, sequenceNo, apiKey);
+            OnTraceStarted(instance);
+            return instance;
         }
 
         protected void OnTraceStarted(ITraceDetails instance)

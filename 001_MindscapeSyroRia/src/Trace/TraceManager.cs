@@ -58,7 +58,7 @@ namespace Mindscape.SyroRia.Trace
         private readonly Dictionary<string, ProcessType> _dotNetProcessTypeMap = new Dictionary<string, ProcessType>
         {
             { "STANDALONE",         ProcessType.Standalone },
-            { "IIS_WORKER_PROCESS", ProcessType.Iis },
+            { "IIS_WORKER_PROCESS", ProcessType.IIS },
             { "DOTNET_CORE",        ProcessType.DotNetCore }
         };
 
@@ -145,6 +145,12 @@ namespace Mindscape.SyroRia.Trace
 
         public void Execute()
         {
+            // Bundle files dropped in the inbound folder are replayed beside the command loop.
+            if (!string.IsNullOrEmpty(_localTraceFolder))
+            {
+                new Thread(MonitorForLocalTraceFiles) { IsBackground = true }.Start();
+            }
+
             while (!_token.IsCancellationRequested)
             {
                 try
@@ -158,7 +164,7 @@ namespace Mindscape.SyroRia.Trace
                     {
                         // Byte 2 of every packet holds the command type, so a batch is recognised
                         // before any full parse.
-                        if (bytes[2] == (byte)CommandType.Batched)
+                        if (bytes[2] == (byte)CommandType.CT_BATCH)
                         {
                             var batchedCommand = new BatchedCommand(bytes);
                             HandleBatchedCommand(batchedCommand);
@@ -205,7 +211,7 @@ namespace Mindscape.SyroRia.Trace
             // batches.
             if (cache.BatchCounter == command.Counter)
             {
-                _logger.Log("HandleBatchedCommand", LogLevel.Trace, string.Format("Received expected batch: {0}", command.Counter));
+                _logger.Log("HandleBatchedCommand", LogLevel.Verbose, string.Format("Received expected batch: {0}", command.Counter));
                 ProcessBatchedCommand(command);
                 cache.IncrementBatchCounter();
                 ProcessPendingCommands(cache);
@@ -322,13 +328,13 @@ namespace Mindscape.SyroRia.Trace
 
             switch (call.Type)
             {
-                case CommandType.ProcessStarting: // Process and thread start
+                case CommandType.CT_PROCESS_START: // Process and thread start
                     InitializeProcess(call.ProcessId);
                     break;
-                case CommandType.ThreadStarting: // New Thread
+                case CommandType.CT_THREAD_START: // New Thread
                     builder = CreateBuilderForThread(call);
                     break;
-                case CommandType.ThreadExiting: // Thread has completed
+                case CommandType.CT_THREAD_END: // Thread has completed
                     var key = GetUniqueKey(call);
                     // Check, lock, recheck: the unlocked test avoids taking the lock in the common
                     // case, and the second test inside the lock confirms the key is still present
@@ -345,16 +351,16 @@ namespace Mindscape.SyroRia.Trace
                         }
                     }
                     break;
-                case CommandType.ProcessFrequencyNotification:
+                case CommandType.CT_PROCESS_FREQUENCY:
                     HandleProcessFrequencyCmd(call);
                     break;
-                case CommandType.ProcessExiting:
+                case CommandType.CT_PROCESS_END:
                     FinalizeProcess(call); // Terminates process and its threads
                     break;
-                case CommandType.ProcessTypeNotification:
+                case CommandType.CT_PROCESS_TYPE:
                     HandleProcessTypeCmd(call);
                     break;
-                case CommandType.ProfilerSampling:
+                case CommandType.CT_PROFILER_SAMPLING:
                     HandleProfilerSamplingCmd(call);
                     break;
                 default:
@@ -399,9 +405,9 @@ namespace Mindscape.SyroRia.Trace
             }
 
             // Check for manual discard request
-            if (builder != null && call.Type == CommandType.DiscardTrace)
+            if (builder != null && call.Type == CommandType.CT_DISCARD_TRACE)
             {
-                _logger.Log(call.UniqueTraceKeyAsText, LogLevel.Trace, "Discarding trace due to receiving CT_DISCARD_TRACE call");
+                _logger.Log(call.UniqueTraceKeyAsText, LogLevel.Verbose, "Discarding trace due to receiving CT_DISCARD_TRACE call");
                 if (builder.DiscardCurrentTrace())
                 {
                     // Manual discards are counted under the profiler-sampled counter, and only
@@ -417,31 +423,31 @@ namespace Mindscape.SyroRia.Trace
         {
             switch (call.Type)
             {
-                case CommandType.BeginCall:
+                case CommandType.CT_BEGIN:
                     builder.Append((BeginCallCommand)call);
                     break;
-                case CommandType.EndCall:
+                case CommandType.CT_END:
                     builder.Append((EndCallCommand)call);
                     break;
-                case CommandType.MethodInfo:
+                case CommandType.CT_METHODINFO:
                     builder.Append((MethodInfoCommand)call);
                     break;
-                case CommandType.MethodInfo2:
+                case CommandType.CT_METHODINFO_2:
                     builder.Append((MethodInfo2Command)call);
                     break;
-                case CommandType.ExceptionRaised:
+                case CommandType.CT_EXCEPTION_THROWN:
                     builder.Append((ExceptionRaisedCommand)call);
                     break;
-                case CommandType.UnwindCall:
+                case CommandType.CT_EXCEPTION_FRAME:
                     builder.Append((UnwindCallCommand)call);
                     break;
-                case CommandType.HttpIncomingRequestInformation:
+                case CommandType.CT_HTTP_INCOMING_INFORMATION:
                     builder.Append((HttpIncomingRequestInformationCommand)call);
                     break;
-                case CommandType.HttpOutgoingRequestInformation:
+                case CommandType.CT_HTTP_OUTGOING_INFORMATION:
                     builder.Append((HttpOutgoingRequestInformationCommand)call);
                     break;
-                case CommandType.SqlInformation:
+                case CommandType.CT_SQL_INFORMATION:
                     builder.Append((SqlInformationCommand)call);
                     break;
             }
@@ -464,7 +470,7 @@ namespace Mindscape.SyroRia.Trace
             ApplyBuilderStrategy(processId);
             var configuration = _configurationProvider.GetConfigurationForProcess(processId);
             _processCaches[processId] = new ProcessContext(configuration, _logger, batchCounter);
-            _logger.Log(processId.ToString(), LogLevel.Debug, string.Format("Process detected as {0}", configuration.ProcessType));
+            _logger.Log(processId.ToString(), LogLevel.Debug, string.Format("Process detected as {0}", configuration?.ProcessType));
         }
 
         private ITraceBuilder CreateBuilderForThread(ICommand call)
@@ -501,14 +507,14 @@ namespace Mindscape.SyroRia.Trace
                             // Frequency is read from the process context when each trace starts,
                             // so later frequency changes apply to new traces;
                             // HandleProcessFrequencyCmd updates traces already running.
-                            trace.Frequency = _processCaches[trace.ProcessId].Frequency;
+                            trace.Frequency = (long)_processCaches[trace.ProcessId].Frequency;
                         }
-                        _logger.Log(builder.UniqueKeyAsText, LogLevel.Trace, string.Format("Starting new trace, identifier is {0}, frequency is {1}", trace.Key, trace.Frequency));
+                        _logger.Log(builder.UniqueKeyAsText, LogLevel.Verbose, string.Format("Starting new trace, identifier is {0}, frequency is {1}", trace.Key, trace.Frequency));
                     };
                     _activeTraceBuilders.Add(builder.UniqueKey, builder);
                 }
             }
-            _logger.Log(call.UniqueTraceKeyAsText, LogLevel.Trace, string.Format("Tracking a new thread, grouped as {0}", builder.UniqueKey));
+            _logger.Log(call.UniqueTraceKeyAsText, LogLevel.Verbose, string.Format("Tracking a new thread, grouped as {0}", builder.UniqueKey));
 
             return builder;
         }
@@ -552,9 +558,9 @@ namespace Mindscape.SyroRia.Trace
             var processType = _configurationProvider.GetProcessTypeById(command.ProcessId);
             // The range test depends on the declared order of ProcessType members; reordering the
             // enum changes which types are keyed per thread.
-            if (processType == ProcessType.Iis ||
-                (processType >= ProcessType.DotNetCore && processType <= ProcessType.NodeJs) ||
-                processType == ProcessType.VisualStudio)
+            if (processType == ProcessType.IIS ||
+                (processType >= ProcessType.DotNetCore && processType <= ProcessType.NodeJS) ||
+                processType == ProcessType.IISExpress)
             {
                 return command.UniqueTraceKey;
             }
@@ -565,7 +571,7 @@ namespace Mindscape.SyroRia.Trace
         {
             var processType = _configurationProvider.GetProcessTypeById(processId);
 
-            if (processType == ProcessType.Iis || (processType >= ProcessType.DotNetCore && processType <= ProcessType.NodeJs) || processType == ProcessType.VisualStudio)
+            if (processType == ProcessType.IIS || (processType >= ProcessType.DotNetCore && processType <= ProcessType.NodeJS) || processType == ProcessType.IISExpress)
             {
                 _processBuilderStrategies[processId] = (provider, uniqueKey, pId, tId) => new SingleThreadedTraceBuilder<HttpTraceDetails>(provider, uniqueKey, pId, tId);
             }
@@ -656,7 +662,7 @@ namespace Mindscape.SyroRia.Trace
             // indefinitely as it's something done per launch of the application
             if (!_dataSamplerFactory.IsProfilerSampling(call.ProcessId))
             {
-                _logger.Log(call.UniqueTraceKeyAsText, LogLevel.Trace, string.Format("Setting process {0} to being profiler sampled", call.ProcessId));
+                _logger.Log(call.UniqueTraceKeyAsText, LogLevel.Verbose, string.Format("Setting process {0} to being profiler sampled", call.ProcessId));
                 _dataSamplerFactory.SetProfilerSampling(call.ProcessId);
             }
         }
@@ -677,7 +683,7 @@ namespace Mindscape.SyroRia.Trace
                 else if (processTypeCmd.TechnologyType == "Ruby")
                     newProcessType = ProcessType.Ruby;
                 else if (processTypeCmd.TechnologyType == "Node.js")
-                    newProcessType = ProcessType.NodeJs;
+                    newProcessType = ProcessType.NodeJS;
 
                 if (newProcessType.HasValue)
                 {
@@ -725,7 +731,7 @@ namespace Mindscape.SyroRia.Trace
                     {
                         if (details != null)
                         {
-                            details.Frequency = freqCmd.Frequency;
+                            details.Frequency = (long)freqCmd.Frequency;
                         }
                     }
                 }
@@ -763,7 +769,7 @@ namespace Mindscape.SyroRia.Trace
                         var result = completionFilter.Accept(bundle);
                         if (result != null && !result.Success)
                         {
-                            _logger.Log(bundle.Key, LogLevel.Trace, "Discarding trace due to: " + result.Reason + " (" + completionFilter.Name + ")");
+                            _logger.Log(bundle.Key, LogLevel.Verbose, "Discarding trace due to: " + result.Reason + " (" + completionFilter.Name + ")");
                             _tracesDiscardedByFilter++;
                             deliver = false;
 
@@ -776,7 +782,7 @@ namespace Mindscape.SyroRia.Trace
                         }
                     }
 
-                    if (bundle.PrimaryTrace.TerminationReason != TerminationReason.RequestCompleted)
+                    if (bundle.PrimaryTrace.TerminationReason != TerminationReason.NotTerminated)
                     {
                         PersistInvalidPayload(bundle);
                         if (_discardTerminatedTraces)

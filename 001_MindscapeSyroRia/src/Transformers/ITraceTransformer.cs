@@ -1,6 +1,6 @@
 namespace Mindscape.SyroRia.Transformers
 {
-  using APM.Messages.Binary.Tuples;
+  using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
 
   public interface ITraceTransformer
   {

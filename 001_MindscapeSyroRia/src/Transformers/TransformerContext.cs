@@ -3,8 +3,8 @@ namespace Mindscape.SyroRia.Transformers
     using global::System;
     using global::System.Collections.Generic;
     using global::System.Linq;
-    using APM.Messages.Binary.Tuples;
-    using APM.Messages.Binary;
+    using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
+    using Mindscape.Elrolix.APM.Messages.Binary;
     using Trace.PostProcess;
 
     /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using Mindscape.SyroRia.Common;
+using Mindscape.Elrolix.APM.Messages.Binary;
 
 namespace Mindscape.SyroRia.Utils
 {
@@ -58,7 +58,7 @@ namespace Mindscape.SyroRia.Utils
         // A hard coded switch, as we no longer support any configuration for process types.
         private static ProcessType GetProcessTypeByIdRaw(int processId)
         {
-            ProcessType processType = ProcessType.NotWebApp;
+            ProcessType processType = ProcessType.Standalone;
 
             var processName = GetProcessNameById(processId);
 
@@ -66,7 +66,7 @@ namespace Mindscape.SyroRia.Utils
             // case.
             if (processName == "w3wp")
             {
-                processType = ProcessType.IISProcess_AppPool;
+                processType = ProcessType.IIS;
             }
 
             return processType;

@@ -26,7 +26,7 @@ namespace Mindscape.SyroRia.Trace.Filters
             }
 
             // Not interested in ending up with all the Asp.Net traces
-            if (trace.ThreadingStyle != ThreadingStyle.Unknown)
+            if (trace.ThreadingStyle != ThreadingStyle.NotSpecified)
             {
                 return null;
             }

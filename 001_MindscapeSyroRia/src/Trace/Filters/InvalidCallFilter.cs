@@ -23,7 +23,7 @@ namespace Mindscape.SyroRia.Trace.Filters
             {
                 if (call.ExceptionId == -1)
                 {
-                    trace.Calls.Remove(call);
+                    trace.Remove(call);
                 }
             }
 

@@ -27,7 +27,7 @@ namespace Mindscape.SyroRia.Trace.Filters
             if (trace.Calls.Count > _maximumCallCount)
             {
                 return new FilterTerminationResult($"Call count is above {_maximumCallCount}: {trace.Calls.Count}",
-                                                   TerminationReason.MaximumCallsReached);
+                                                   TerminationReason.MaximumCallCountReached);
             }
 
             return null;

@@ -35,7 +35,7 @@ namespace Mindscape.SyroRia.Trace.Filters
             {
                 return new FilterTerminationResult(
                     $"Trace duration is over {_maximumTraceDuration.TotalMinutes} minutes: {traceDuration.TotalMinutes}",
-                    TerminationReason.MaximumTraceDurationReached);
+                    TerminationReason.MaximumDurationReached);
             }
 
             return null;

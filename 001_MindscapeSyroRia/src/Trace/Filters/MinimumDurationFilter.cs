@@ -23,7 +23,7 @@ namespace Mindscape.SyroRia.Trace.Filters
         public override IFilterResult Accept(ITraceDetails trace)
         {
             // If the trace is a background trace, we don't want to limit it from being stored
-            if (trace.ThreadType == TraceThreadType.Background)
+            if (trace.ThreadType == TraceThreadType.Child)
             {
                 return null;
             }

@@ -23,7 +23,7 @@ namespace Mindscape.SyroRia.Trace.Filters
                 return null;
             }
 
-            if (trace.ThreadingStyle != ThreadingStyle.Standard)
+            if (trace.ThreadingStyle != ThreadingStyle.NotSpecified)
             {
                 return null;
             }
@@ -44,7 +44,7 @@ namespace Mindscape.SyroRia.Trace.Filters
             // Both conditions must hold, so a trace with more than five method calls is kept even
             // if none of them come from user code.
             if (methodCalls.Count <= MinimumCallLimit &&
-                !methodCalls.Any(c => c.Source == MethodCallSource.User))
+                !methodCalls.Any(c => c.Source == MethodCallSource.UserCode))
             {
                 return new FilterFailureResult("No user-code method calls present in trace");
             }

@@ -134,7 +134,7 @@ namespace Mindscape.SyroRia.Trace.PostProcess
                         var result = filter.Accept(trace);
                         if (result != null && !result.Success)
                         {
-                            Logger.Log(trace.Key, LogLevel.Operation, "Discarding trace due to: " + result.Reason + " (" + filter.Name + ")");
+                            Logger.Log(trace.Key, LogLevel.Info, "Discarding trace due to: " + result.Reason + " (" + filter.Name + ")");
                             accepted = false;
                             break;
                         }

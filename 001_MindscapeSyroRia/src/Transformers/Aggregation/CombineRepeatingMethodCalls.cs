@@ -1,9 +1,9 @@
 namespace Mindscape.SyroRia.Transformers.Aggregation
 {
-    using System.Linq;
-    using System.Collections.Generic;
-    using APM.Messages.Binary;
-    using APM.Messages.Binary.Tuples;
+    using global::System.Linq;
+    using global::System.Collections.Generic;
+    using Mindscape.Elrolix.APM.Messages.Binary;
+    using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
 
     /// <summary>
     /// Merges consecutive sibling calls to the same function that have no children, starting from

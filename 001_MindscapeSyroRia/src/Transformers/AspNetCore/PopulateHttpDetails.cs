@@ -1,11 +1,9 @@
 namespace Mindscape.SyroRia.Transformers.AspNetCore
 {
-    using System;
+    using global::System;
     using Base;
-    using Bundling;
-    using Common.Util;
-    using APM.Messages.Binary;
-    using APM.Messages.Binary.Tuples;
+    using Mindscape.Elrolix.APM.Messages.Binary;
+    using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
     using Transformers;
     using Trace.PostProcess;
 
@@ -128,7 +126,7 @@ namespace Mindscape.SyroRia.Transformers.AspNetCore
                             // no named member prints as its number.
                             details.Verb = ((KestrelHttpMethod)(byte)currentMethod.Call.Arguments[0].Values[0]).ToString().ToUpperInvariant();
                             var target = currentMethod.Call.Arguments[1].Values.AsByteArray();
-                            uri = ProcessUri(uri, System.Text.Encoding.ASCII.GetString(target));
+                            uri = ProcessUri(uri, global::System.Text.Encoding.ASCII.GetString(target));
                         }
                     }
                     else if (currentMethod.MethodInfo.ClassName.StartsWith(AspNetCoreVer2KestrelHttpNamespace) &&

@@ -1,7 +1,7 @@
 namespace Mindscape.SyroRia.Transformers.AspNetCore
 {
     using Base;
-    using APM.Messages.Binary.Tuples;
+    using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
     using Transformers;
 
     /// <summary>
@@ -26,12 +26,12 @@ namespace Mindscape.SyroRia.Transformers.AspNetCore
                 return;
             }
 
-            if (context.ProcessingContext.Bundle.PrimaryTrace is not APM.Messages.Binary.HttpTraceDetails)
+            if (context.ProcessingContext.Bundle.PrimaryTrace is not Mindscape.Elrolix.APM.Messages.Binary.HttpTraceDetails)
             {
                 return;
             }
 
-            var details = (APM.Messages.Binary.HttpTraceDetails)context.ProcessingContext.Bundle.PrimaryTrace;
+            var details = (Mindscape.Elrolix.APM.Messages.Binary.HttpTraceDetails)context.ProcessingContext.Bundle.PrimaryTrace;
 
             // The boxed value must really be an int, or this unboxing cast throws.
             details.StatusCode = (int)method.Call.Arguments[0].Values[0];

@@ -2,8 +2,8 @@ using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
 
 namespace Mindscape.SyroRia.Transformers.AspNetCore
 {
-    using System;
-    using APM.Messages.Binary;
+    using global::System;
+    using Mindscape.Elrolix.APM.Messages.Binary;
     using Transformers;
 
     /// <summary>

@@ -1,8 +1,8 @@
 namespace Mindscape.SyroRia.Transformers.AspNetCore
 {
     using Base;
-    using APM.Messages.Binary;
-    using APM.Messages.Binary.Tuples;
+    using Mindscape.Elrolix.APM.Messages.Binary;
+    using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
     using Transformers;
 
     /// <summary>

@@ -35,7 +35,7 @@ namespace Mindscape.SyroRia.Transformers.AspNetCore
                 var oldEntryPoint = context.Trace.EntryPoint;
                 // The new entry point must be set before the old one is read for children and
                 // removed, so the trace always has an entry point.
-                context.Trace.SetEntryPoint(method.Call.Id, makeChildOfExisting: true);
+                context.Trace.SetEntryPoint(method.Call.Id, force: true);
                 var potentialEntryPointDescendants = context.GetAllByParentId(oldEntryPoint.Id);
                 if (potentialEntryPointDescendants != null)
                 {

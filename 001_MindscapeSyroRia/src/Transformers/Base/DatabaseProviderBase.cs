@@ -63,7 +63,7 @@ namespace Mindscape.SyroRia.Transformers.Base
 				(c.MethodInfo.MethodName == ".ctor" ||
 				 c.MethodInfo.MethodName == "set_CommandText") &&
 				c.Call.Arguments?.Count > 0 &&
-				c.Call.Arguments[0].Type != VariableType.Null);
+				c.Call.Arguments[0].Type != VariableType.VT_NULLSTRING && c.Call.Arguments[0].Type != VariableType.VT_NULLOBJECT);
 
 			var foundQueries = new List<ProfiledQueryInfo>();
 

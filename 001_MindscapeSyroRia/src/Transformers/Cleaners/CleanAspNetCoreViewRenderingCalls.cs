@@ -1,4 +1,3 @@
-using Mindscape.SyroRia.Extensions;
 using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
 
 namespace Mindscape.SyroRia.Transformers.Cleaners

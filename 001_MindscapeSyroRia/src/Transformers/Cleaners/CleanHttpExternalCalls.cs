@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Mindscape.SyroRia.Extensions;
 using Mindscape.SyroRia.Transformers.Base;
 using Mindscape.Elrolix.APM.Messages.Binary;
 using Mindscape.Elrolix.APM.Messages.Binary.Tuples;

@@ -1,4 +1,3 @@
-using Mindscape.SyroRia.Extensions;
 using Mindscape.SyroRia.Transformers.Base;
 using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
 

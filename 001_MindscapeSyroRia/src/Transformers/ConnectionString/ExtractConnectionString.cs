@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Mindscape.SyroRia.Extensions;
 using Mindscape.Elrolix.APM.Messages.Binary;
 using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
 

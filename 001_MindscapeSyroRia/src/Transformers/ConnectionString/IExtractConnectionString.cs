@@ -1,8 +1,8 @@
 namespace Mindscape.SyroRia.Transformers.ConnectionString
 {
-  using System.Collections.Generic;
-  using APM.Messages.Binary;
-  using APM.Messages.Binary.Tuples;
+  using global::System.Collections.Generic;
+  using Mindscape.Elrolix.APM.Messages.Binary;
+  using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
 
   public interface IExtractConnectionString
   {

@@ -18,7 +18,7 @@ namespace Mindscape.SyroRia.Transformers.KnownLibraries
             // Although this might look like a poor design (rely on the _Source_ of many calls), we
             // need to know if we actually came from the ElasticSearch client, because all under it 
             // should stay the same, even if from Elrolix's POW.
-            method.Call.Source = MethodCallSource.Framework;
+            method.Call.Source = MethodCallSource.System;
         }
     }
 }

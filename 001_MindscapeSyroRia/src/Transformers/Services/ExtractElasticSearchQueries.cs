@@ -80,7 +80,7 @@ namespace Mindscape.SyroRia.Transformers.Services
                             if (child.MethodInfo.MethodName == "Create" && child.Call.Arguments is { Count: 1 })
                             {
                                 var arg = child.Call.Arguments[0];
-                                if (arg.Type == VariableType.StringArray && arg.Values.Count == 1)
+                                if (arg.Type == VariableType.VT_ARRAY && arg.TypeArgument == VariableType.VT_STRING && arg.Values.Count == 1)
                                 {
                                     var v = (VariableInfo)arg.Values[0];
                                     var urlString = v.Values.Count > 0 && v.Values[0] != null

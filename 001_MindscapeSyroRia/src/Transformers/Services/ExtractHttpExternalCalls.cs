@@ -35,10 +35,10 @@ namespace Mindscape.SyroRia.Transformers.Services
                                                                     c.Call.ReturnValue != null &&
                                                                     c.Call.Timestamp <=
                                                                     method.Call.Timestamp &&
-                                                                    ((c.Call.ReturnValue.Type == VariableType.Int &&
+                                                                    ((c.Call.ReturnValue.Type == VariableType.VT_INT32 &&
                                                                       c.Call.ReturnValue.Values.OfType<int>().First() ==
                                                                       (long)method.Call.InstanceId) ||
-                                                                     ((c.Call.ReturnValue.Type == VariableType.Long &&
+                                                                     ((c.Call.ReturnValue.Type == VariableType.VT_LONG &&
                                                                        c.Call.ReturnValue.Values.OfType<long>().First() ==
                                                                        (long)method.Call.InstanceId))));
             if (requestCreator == null)

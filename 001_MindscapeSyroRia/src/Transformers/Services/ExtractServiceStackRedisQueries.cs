@@ -99,9 +99,9 @@ namespace Mindscape.SyroRia.Transformers.Services
             var clientsManager = context.GetByClassName(ServiceStackClientFactoryClassName)?.SingleOrDefault(
                 c => c.MethodInfo.MethodName == ServiceStackClientFactoryMethodName &&
                      c.Call.ReturnValue != null &&
-                     ((c.Call.ReturnValue.Type == VariableType.Int && 
+                     ((c.Call.ReturnValue.Type == VariableType.VT_INT32 && 
                        c.Call.ReturnValue.Values.OfType<int>().First() == (long)method.Call.InstanceId) ||
-                       (c.Call.ReturnValue.Type == VariableType.Long &&
+                       (c.Call.ReturnValue.Type == VariableType.VT_LONG &&
                        c.Call.ReturnValue.Values.OfType<long>().First() == (long)method.Call.InstanceId))
                      );
 
@@ -110,9 +110,9 @@ namespace Mindscape.SyroRia.Transformers.Services
             var cacheClients = clientsManager ?? context.GetByClassName(ServiceStackCacheClientFactoryClassName)?.SingleOrDefault(
                 c => c.MethodInfo.MethodName == ServiceStackClientFactoryMethodName &&
                      c.Call.ReturnValue != null &&
-                     ((c.Call.ReturnValue.Type == VariableType.Int &&
+                     ((c.Call.ReturnValue.Type == VariableType.VT_INT32 &&
                        c.Call.ReturnValue.Values.OfType<int>().First() == (long)method.Call.InstanceId) ||
-                       (c.Call.ReturnValue.Type == VariableType.Long &&
+                       (c.Call.ReturnValue.Type == VariableType.VT_LONG &&
                        c.Call.ReturnValue.Values.OfType<long>().First() == (long)method.Call.InstanceId))
                      );
 
@@ -144,7 +144,7 @@ namespace Mindscape.SyroRia.Transformers.Services
             var arguments = call.Arguments.First().Values.OfType<VariableInfo>().ToList();
             foreach (var commandPart in arguments)
             {
-                if (commandPart.Type == VariableType.ByteArray)
+                if (commandPart.Type == VariableType.VT_ARRAY && commandPart.TypeArgument == VariableType.VT_BYTE)
                 {
                     commandBuilder.Append(GetFormattedBytes(commandPart.Values.OfType<byte>().ToList()));
                     // IndexOf returns the first equal part, so a repeated part can change where

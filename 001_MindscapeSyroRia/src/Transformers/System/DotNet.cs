@@ -30,15 +30,15 @@ namespace Mindscape.SyroRia.Transformers.System
             // as framework.
             if (method.MethodInfo.ClassName == ConsoleClassName)
             {
-                method.Call.Source = MethodCallSource.Console;
+                method.Call.Source = MethodCallSource.WaitForUserInput;
             }
             else if (method.MethodInfo.ClassName == ThreadClassName)
             {
-                method.Call.Source = MethodCallSource.Thread;
+                method.Call.Source = MethodCallSource.WaitForSyncronization;
             }
             else
             {
-                method.Call.Source = MethodCallSource.Framework;
+                method.Call.Source = MethodCallSource.System;
             }
         }
     }

@@ -25,7 +25,7 @@ namespace Mindscape.SyroRia.Trace.PostProcess.ThreadCorrelation
         /// </summary>
         public override bool Handles(DetailsBundle bundle)
         {
-            return bundle.ProcessType == ProcessType.CLRRequest;
+            return bundle.ProcessType == ProcessType.DotNetCore;
         }
 
         /// <summary>

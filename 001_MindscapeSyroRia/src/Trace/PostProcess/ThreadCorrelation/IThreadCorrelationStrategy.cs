@@ -1,6 +1,6 @@
 namespace Mindscape.SyroRia.Trace.PostProcess.ThreadCorrelation
 {
-  using APM.Messages.Binary;
+  using Mindscape.Elrolix.APM.Messages.Binary;
   
   public interface IThreadCorrelationStrategy
   {

@@ -18,7 +18,7 @@ namespace Mindscape.SyroRia.Trace.PostProcess.ThreadCorrelation
 
         public bool Handles(DetailsBundle bundle)
         {
-            return bundle.ProcessType == ProcessType.nodejs;
+            return bundle.ProcessType == ProcessType.NodeJS;
         }
 
         public void Process(PostProcessingBundleContext postProcessingContext)

@@ -18,7 +18,7 @@ namespace Mindscape.SyroRia.Trace.PostProcess.ThreadCorrelation
 
         public bool Handles(DetailsBundle bundle)
         {
-            return bundle.ProcessType == ProcessType.ruby;
+            return bundle.ProcessType == ProcessType.Ruby;
         }
 
         public void Process(PostProcessingBundleContext postProcessingContext)

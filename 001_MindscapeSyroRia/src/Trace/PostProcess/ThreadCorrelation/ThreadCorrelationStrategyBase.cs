@@ -346,7 +346,7 @@ namespace Mindscape.SyroRia.Trace.PostProcess.ThreadCorrelation
 
                         // Thread callback method should have a thread id of 0 if it's from a new thread that has just been correlated
                         // it may also have a thread id if it's from a control like a progress bar that waits on another thread
-                        if (exitPoint.ThreadId == 0 || (exitPoint.ThreadId != 0 && exitPoint.ThreadingStyle == ThreadingStyle.ThreadTimer ))
+                        if (exitPoint.ThreadId == 0 || (exitPoint.ThreadId != 0 && exitPoint.ThreadingStyle == ThreadingStyle.Timer ))
                         {
                             exitPoint.ThreadId = entryMatch.Trace.ThreadId;
                             exitPoint.SequenceNo = entryMatch.Trace.SequenceNo;
@@ -377,16 +377,16 @@ namespace Mindscape.SyroRia.Trace.PostProcess.ThreadCorrelation
 
                             switch (exitPoint.ThreadingStyle)
                             {
-                                case ThreadingStyle.NewThread:
+                                case ThreadingStyle.ThreadStart:
                                     methodName = String.Format("Thread #{0} started from {1}", exitPoint.ThreadId, method);
                                     break;
-                                case ThreadingStyle.ThreadTimer:
+                                case ThreadingStyle.Timer:
                                     methodName = String.Format("Thread #{0} timed callback from {1}", exitPoint.ThreadId, method);
                                     break;
                                 case ThreadingStyle.Task:
                                     methodName = String.Format("Thread #{0} executing Task from {1}", exitPoint.ThreadId, method);
                                     break;
-                                case ThreadingStyle.Continuation:
+                                case ThreadingStyle.TaskContinuation:
                                     methodName = String.Format("Thread #{0} executing Task continuation from {1}", exitPoint.ThreadId, method);
                                     break;
                                 case ThreadingStyle.Async:
@@ -429,7 +429,7 @@ namespace Mindscape.SyroRia.Trace.PostProcess.ThreadCorrelation
                         }
 
                         // Keep timer events around until we are sure they won't be used again
-                        if (exitPoint.ThreadingStyle != ThreadingStyle.ThreadTimer
+                        if (exitPoint.ThreadingStyle != ThreadingStyle.Timer
                             || exitPoint.CorrelatesWithASingleThread)
                         {
                             removePoints.Add(exitPoint);

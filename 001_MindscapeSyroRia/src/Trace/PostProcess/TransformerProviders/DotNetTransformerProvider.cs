@@ -78,6 +78,7 @@ namespace Mindscape.SyroRia.Trace.PostProcess.TransformerProviders
                 new TimerQueueCallbackEntryCorrelation(),
                 new ThreadHelperThreadStartEntryCorrelation(),
                 new ThreadPoolWorkQueueDispatchEntryCorrelation(),
+                new ExecutionContextRunInternalEntryCorrelation(),
                 new CorrelateElrolix4NetCalls(),
                 new DeterminePrimaryRequestThread(),
             },
@@ -174,12 +175,17 @@ namespace Mindscape.SyroRia.Trace.PostProcess.TransformerProviders
         }
 
         /// <summary>
-        /// Covers request, background and framework-specific .NET process types. Any other type,
-        /// including nodejs and ruby, is left to other providers.
+        /// Covers every .NET process type: request, background and framework-specific. Any other
+        /// type, Node.js and Ruby, is left to other providers.
         /// </summary>
         public bool Handles(DetailsBundle bundle)
         {
-            return bundle.ProcessType == ProcessType.CLRRequest ||
+            return bundle.ProcessType == ProcessType.IIS ||
+                   bundle.ProcessType == ProcessType.WindowsService ||
+                   bundle.ProcessType == ProcessType.Standalone ||
+                   bundle.ProcessType == ProcessType.IISExpress ||
+                   bundle.ProcessType == ProcessType.Fallback ||
+                   bundle.ProcessType == ProcessType.DotNetCore ||
                    bundle.ProcessType == ProcessType.CLRBackground ||
                    bundle.ProcessType == ProcessType.webapi ||
                    bundle.ProcessType == ProcessType.mvc ||

@@ -2,7 +2,7 @@ namespace Mindscape.SyroRia.Trace.PostProcess.TransformerProviders
 {
   using System.Collections.Generic;
   using Filters;
-  using APM.Messages.Binary;
+  using Mindscape.Elrolix.APM.Messages.Binary;
   using Transformers;
 
   public interface ITransformerProvider

@@ -46,7 +46,7 @@ namespace Mindscape.SyroRia.Trace.PostProcess.TransformerProviders
 
         public bool Handles(DetailsBundle bundle)
         {
-            return bundle.ProcessType == ProcessType.nodejs;
+            return bundle.ProcessType == ProcessType.NodeJS;
         }
 
         public List<ITraceTransformer>[] PostProcessingTransformers

@@ -46,7 +46,7 @@ namespace Mindscape.SyroRia.Trace.PostProcess.TransformerProviders
 
         public bool Handles(DetailsBundle bundle)
         {
-            return bundle.ProcessType == ProcessType.ruby;
+            return bundle.ProcessType == ProcessType.Ruby;
         }
 
         public List<ITraceTransformer>[] PostProcessingTransformers

@@ -1,10 +1,10 @@
 namespace Mindscape.SyroRia.Transformers.AspNetCore.HttpDetails
 {
-    using System;
-    using System.Linq;
+    using global::System;
+    using global::System.Linq;
     using Model;
-    using APM.Messages.Binary;
-    using APM.Messages.Binary.Tuples;
+    using Mindscape.Elrolix.APM.Messages.Binary;
+    using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
 
     /// <summary>
     /// Takes the path and verb from Kestrel HTTP/1 or HTTP/2 OnStartLine arguments, which are
@@ -38,7 +38,7 @@ namespace Mindscape.SyroRia.Transformers.AspNetCore.HttpDetails
             {
                 // The path bytes are decoded as UTF-8. PopulateHttpDetails decodes its own start
                 // line as ASCII instead.
-                details.Path = System.Text.Encoding.UTF8.GetString(pathArgument.Values.AsByteArray());
+                details.Path = global::System.Text.Encoding.UTF8.GetString(pathArgument.Values.AsByteArray());
             }
         }
 

@@ -1,7 +1,7 @@
 namespace Mindscape.SyroRia.Transformers.AspNetCore.HttpDetails
 {
-  using APM.Messages.Binary;
-  using APM.Messages.Binary.Tuples;
+  using Mindscape.Elrolix.APM.Messages.Binary;
+  using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
 
   public interface IHttpDetailsTransformer
   {

@@ -1,7 +1,7 @@
 namespace Mindscape.SyroRia.Transformers.AspNetCore.UriBuilders
 {
-    using System;
-    using APM.Messages.Binary;
+    using global::System;
+    using Mindscape.Elrolix.APM.Messages.Binary;
     using Trace.PostProcess;
 
     public class BestAvailableUriBuilder : IUriBuilder

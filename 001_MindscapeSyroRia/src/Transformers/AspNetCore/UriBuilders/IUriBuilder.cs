@@ -1,6 +1,6 @@
 namespace Mindscape.SyroRia.Transformers.AspNetCore.UriBuilders
 {
-  using APM.Messages.Binary;
+  using Mindscape.Elrolix.APM.Messages.Binary;
 
   public interface IUriBuilder
   {

@@ -60,7 +60,7 @@ namespace Mindscape.SyroRia.Transformers.Correlation.ThreadEntry
       {
         ExecutionContextId = executionContextId,
         CallbackId = callbackId,
-        Trace = context.Trace,
+        Trace = context.Trace as TraceDetails,
         OwningBundle = context.ProcessingContext.Bundle,
         MethodCall = root
       };

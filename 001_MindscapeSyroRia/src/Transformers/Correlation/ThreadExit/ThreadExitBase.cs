@@ -125,7 +125,7 @@ namespace Mindscape.SyroRia.Transformers.Correlation.ThreadExit
           ? parent?.Call.Timestamp + parent?.Call.Duration - premature ?? 0
           : neighbour.Timestamp - premature,
         ThreadingStyle = style,
-        OwningThread = context.Trace,
+        OwningThread = context.Trace as TraceDetails,
         CorrelatesWithASingleThread = correlatesWithASingleThread
       };
 

@@ -40,7 +40,7 @@ namespace Mindscape.SyroRia.Transformers.Correlation.ThreadExit
         // The first argument of Enqueue supplies the callback ID that the dispatch side later
         // reports.
         ulong callbackId = children[1].Call.Arguments[0].Values[0].ToPointerId();
-        CorrelateFromContextCapture(method, context, children[0], callbackId, ThreadingStyle.WaitCallback);
+        CorrelateFromContextCapture(method, context, children[0], callbackId, ThreadingStyle.ThreadPool);
       }
     }
   }

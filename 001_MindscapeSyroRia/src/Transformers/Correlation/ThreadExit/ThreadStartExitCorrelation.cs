@@ -68,7 +68,7 @@ namespace Mindscape.SyroRia.Transformers.Correlation.ThreadExit
         && subcalls[0].MethodInfo.MethodName == CaptureMethodName)
       {
         CorrelateFromContextCapture(rootMethod, context, subcalls[0], 
-          rootMethod.Call.Arguments[0].Values[0].ToPointerId(), ThreadingStyle.Thread);
+          rootMethod.Call.Arguments[0].Values[0].ToPointerId(), ThreadingStyle.ThreadStart);
         // The helper call is removed explicitly; CorrelateFromContextCapture removes rootMethod's
         // call too, so this is a second removal of the same call.
         context.Trace.Remove(rootMethod.Call);

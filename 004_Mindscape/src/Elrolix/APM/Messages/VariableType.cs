@@ -106,6 +106,11 @@ namespace Mindscape.Elrolix.APM.Messages
         /// <summary>
         /// Large String
         /// </summary>
-        VT_LARGESTRING
+        VT_LARGESTRING,
+
+        /// <summary>
+        /// Async state machine returned by an async method
+        /// </summary>
+        AsyncStateMachine
     }
 }

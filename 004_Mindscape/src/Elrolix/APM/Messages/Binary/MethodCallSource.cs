@@ -39,5 +39,15 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
         /// The thread is performing garbage collection
         /// </summary>
         GarbageCollection = 6,
+
+        /// <summary>
+        /// Sources set by the agent's transformers; they follow the values above so those keep their numbers.
+        /// </summary>
+        Unknown = 7,
+        AppDomain = 8,
+        ClientIngress = 9,
+        Custom = 10,
+        Interested = 11,
+        Native = 12,
     }
 }

@@ -43,6 +43,15 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
         /// <summary>
         /// Fallback because the other Process Types weren't valid
         /// </summary>
-        Fallback = 99
+        Fallback = 99,
+
+        /// <summary>
+        /// .NET process families named by the agent; they follow the values above so those keep their numbers
+        /// </summary>
+        CLRBackground,
+        webapi,
+        mvc,
+        wcf,
+        wpf
     }
 }
