@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Mindscape.SyroRia.Common.Model;
+using Mindscape.SyroRia.Common.SamplingModes;
 using Mindscape.SyroRia.Services.Messaging;
 
 namespace Mindscape.SyroRia.Model

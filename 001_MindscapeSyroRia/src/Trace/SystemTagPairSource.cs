@@ -28,7 +28,7 @@ namespace Mindscape.SyroRia.Trace
             result["ProcessName"] = _processConfigProvider.GetProcessNameById(processId);
             // Only IIS processes carry an application pool, so other process types get no
             // ApplicationPoolName entry.
-            if (config.ProcessType == Mindscape.Elrolix.APM.Messages.Binary.ProcessType.IIS)
+            if (config?.ProcessType == Mindscape.Elrolix.APM.Messages.Binary.ProcessType.IIS)
             {
                 result["ApplicationPoolName"] = config.Identifier;
             }
