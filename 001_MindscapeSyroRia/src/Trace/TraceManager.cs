@@ -548,7 +548,7 @@ namespace Mindscape.SyroRia.Trace
         }
 
         /// <summary>
-        /// IIS, .NET Core through Node.js, and Visual Studio processes key traces per thread
+        /// IIS, .NET Core through Node.js, and IIS Express processes key traces per thread
         /// (UniqueTraceKey); all other types group every thread of a process under
         /// UniqueProcessKey. This must match ApplyBuilderStrategy, which uses the same type test.
         /// </summary>
