@@ -23,6 +23,7 @@ using Mindscape.SyroRia.Trace.PostProcess;
 using Mindscape.SyroRia.Transmitters;
 using Mindscape.SyroRia.Utils;
 using Mindscape.Elrolix.Common.Interfaces.Utilities;
+using Microsoft.Extensions.Hosting;
 
 namespace Mindscape.SyroRia
 {
@@ -31,7 +32,7 @@ namespace Mindscape.SyroRia
     /// and tears it down on deregistration or a trace folder change. Start, stop and restart of the
     /// pipeline are serialised by _startLock.
     /// </summary>
-    public class WorkerHost
+    public class WorkerHost : IHostedService
     {
         private readonly CancellationTokenSource _stopTokenSource;
         private readonly AgentStatistics _agentStatistics;
@@ -51,6 +52,7 @@ namespace Mindscape.SyroRia
         private HttpClient _httpClient;
         private ApiBinaryTransmitter _apiTransmitter;
         private LiveBlacklistWorker _liveBlacklistWorker;
+        private DebugService _debugService;
 
         /// <summary>
         /// These lists are only appended to when the pipeline starts and are emptied when it stops,
@@ -91,6 +93,23 @@ namespace Mindscape.SyroRia
         }
 
         /// <summary>
+        /// The statistics this host fills, for workers that refresh them beside it.
+        /// </summary>
+        public AgentStatistics Statistics => _agentStatistics;
+
+        Task IHostedService.StartAsync(CancellationToken cancellationToken)
+        {
+            Start();
+            return Task.CompletedTask;
+        }
+
+        Task IHostedService.StopAsync(CancellationToken cancellationToken)
+        {
+            Stop();
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
         /// Only wires services and events and begins registration; the processing pipeline is not
         /// built here but in the Registered handler.
         /// </summary>
@@ -101,7 +120,7 @@ namespace Mindscape.SyroRia
             var version = Assembly.GetExecutingAssembly().GetName().Version;
             Logger.Log(string.Format("Starting Agent (Version: {0})", version));
 
-            Logger.Log(string.Format("Timing frequency is {0}", APM.Utilities.TimeUtils.GetFrequency()));
+            Logger.Log(string.Format("Timing frequency is {0}", Mindscape.Elrolix.APM.Utilities.TimeUtils.GetFrequency()));
 
             Configuration.LogConfiguration(Logger);
 
@@ -169,7 +188,7 @@ namespace Mindscape.SyroRia
             Logger.Log("Waiting for the Agent to register with Elrolix (" + Configuration.ApiEndpoint + ")");
             // Runs in the background so Start returns at once; the pipeline starts later, from the
             // Registered event.
-            _ = Task.Run(() => _agentManagementService.TryRegisterAndWaitForRegisteredState(), _stopTokenSource.Token);
+            StartLongRunning(() => _agentManagementService.TryRegisterAndWaitForRegisteredState(), _stopTokenSource.Token);
         }
 
         /// <summary>
@@ -242,19 +261,25 @@ namespace Mindscape.SyroRia
 
             var receivers = new List<ITraceReceiver>();
 
-            if (Configuration.NetworkTransmissionMode.HasFlag(NetworkTransmissionMode.UDP))
+            if (Configuration.NetworkTransmissionMode.HasFlag(NetworkTransmissionMode.Udp))
             {
                 Logger.Log("Listening for network activity using UDP");
                 receivers.Add(new UdpTraceReceiver(Logger, Configuration, _traceManagerInputQueue, cancellationToken));
             }
 
-            if (Configuration.NetworkTransmissionMode.HasFlag(NetworkTransmissionMode.NamedPipes))
+            if (Configuration.NetworkTransmissionMode.HasFlag(NetworkTransmissionMode.Tcp))
+            {
+                Logger.Log("Listening for network activity using TCP");
+                receivers.Add(new TcpTraceReceiver(Logger, Configuration, _traceManagerInputQueue, cancellationToken));
+            }
+
+            if (Configuration.NetworkTransmissionMode.HasFlag(NetworkTransmissionMode.NamedPipe))
             {
                 Logger.Log("Listening for network activity using NamedPipes");
                 receivers.Add(new PipeTraceReceiver(Logger, Configuration, _traceManagerInputQueue, cancellationToken));
             }
 
-            if (Configuration.NetworkTransmissionMode.HasFlag(NetworkTransmissionMode.IPC))
+            if (Configuration.NetworkTransmissionMode.HasFlag(NetworkTransmissionMode.File))
             {
                 Logger.Log("Listening for network activity using File IPC");
                 receivers.Add(new FileTraceReceiver(Logger, Configuration, _traceManagerInputQueue, cancellationToken));
@@ -292,16 +317,10 @@ namespace Mindscape.SyroRia
             // Stages are started from the end of the pipeline back towards the receiver, so each
             // consumer is running before data can reach its queue.
             Logger.Log("Starting Live Blacklisting Worker thread");
-            _ = Task.Run(() =>
-            {
-                _liveBlacklistWorker.Execute();
-            }, cancellationToken);
+            StartLongRunning(() => _liveBlacklistWorker.Execute(), cancellationToken);
 
             Logger.Log("Starting Sampling Worker thread");
-            _ = Task.Run(() =>
-            {
-                _samplingWorker.Execute();
-            }, cancellationToken);
+            StartLongRunning(() => _samplingWorker.Execute(), cancellationToken);
 
             Logger.Log(string.Format("Starting {0} Post Processing Worker(s)", Configuration.PostProcessingThreads));
             // Every post-processing worker shares one input and one output queue. Zero configured
@@ -313,10 +332,7 @@ namespace Mindscape.SyroRia
                 
                 // worker is declared inside the loop body, so each lambda captures its own
                 // instance.
-                _ = Task.Run(() => 
-                { 
-                    worker.Execute(); 
-                }, cancellationToken );
+                StartLongRunning(() => worker.Execute(), cancellationToken);
             }
 
             Logger.Log(string.Format("Starting {0} Thread Detection Worker(s)", Configuration.ThreadProcessingThreads));
@@ -325,39 +341,24 @@ namespace Mindscape.SyroRia
                 var worker = new ThreadDetectionWorker(_threadDetectionInputQueue, _threadCorrelationInputQueue, Logger, Configuration, cancellationToken);
                 _threadDetectionWorkers.Add(worker);
                 
-                _ = Task.Run(() => 
-                { 
-                    worker.Execute(); 
-                }, cancellationToken );
+                StartLongRunning(() => worker.Execute(), cancellationToken);
             }
 
             Logger.Log("Starting Thread Correlation Worker thread");
-            _ = Task.Run(() =>
-            {
-                _threadCorrelationWorker.Execute();
-            }, cancellationToken);
+            StartLongRunning(() => _threadCorrelationWorker.Execute(), cancellationToken);
 
             Logger.Log("Starting Trace Manager thread");
-            _ = Task.Run(() =>
-            {
-                _traceManager.Execute();
-            }, cancellationToken);
+            StartLongRunning(() => _traceManager.Execute(), cancellationToken);
 
             Logger.Log("Starting Transmission Manager threads");
             _transmissionManager.Start();
 
             // The receiver starts last, after every downstream stage is running.
             Logger.Log("Starting Trace Receiver thread");
-            _ = Task.Run(() =>
-            {
-                _receiver.Execute();
-            }, cancellationToken);
+            StartLongRunning(() => _receiver.Execute(), cancellationToken);
 
             Logger.Log("Starting API Message processor");
-            _ = Task.Run(() =>
-            {
-                apiMessageProcessor.Execute();
-            }, cancellationToken);
+            StartLongRunning(() => apiMessageProcessor.Execute(), cancellationToken);
 
             StartDebugService();
 
@@ -366,14 +367,32 @@ namespace Mindscape.SyroRia
             _started = true;
         }
 
+        /// <summary>
+        /// Endless loops get their own thread, so they don't hold thread-pool threads that later
+        /// stages and HTTP calls wait for.
+        /// </summary>
+        protected static void StartLongRunning(Action loop, CancellationToken cancellationToken)
+        {
+            Task.Factory.StartNew(loop, cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+        }
+
         protected virtual void StartDebugService()
         {
-            // Do nothing
+            // The debug service runs only when an endpoint is configured.
+            if (string.IsNullOrEmpty(Configuration.DebugEndpoint))
+            {
+                return;
+            }
+
+            Logger.Log("Starting Debug Service on " + Configuration.DebugEndpoint);
+            _debugService = new DebugService(Configuration.DebugEndpoint);
+            _debugService.Start(new DebugContext { TraceManager = _traceManager });
         }
 
         protected virtual void StopDebugService()
         {
-            // Do nothing
+            _debugService?.Stop();
+            _debugService = null;
         }
 
         protected virtual TraceTagger GetTraceTagger(IDateProvider dateProvider, IProcessConfigurationProvider processConfigurationProvider)
@@ -458,10 +477,7 @@ namespace Mindscape.SyroRia
             Logger.Log("Starting Process Monitor thread");
             // The monitor runs for as long as the pipeline token stays uncancelled, and it is
             // recreated on every pipeline start.
-            _ = Task.Run(() =>
-            {
-                processMonitor.Execute();
-            }, cancellationToken);
+            StartLongRunning(() => processMonitor.Execute(), cancellationToken);
             return processMonitor;
         }
 
@@ -494,14 +510,13 @@ namespace Mindscape.SyroRia
 
             // Uptime is counted from the last Start call, not from pipeline start.
             agentStatistics.TraceStatistics.UpTime = (DateTime.UtcNow - _agentStartTime).TotalMilliseconds;
-            // _traceManager and _receiver are dereferenced without a null check, so a refresh
-            // before the first pipeline start throws; the other fields fall back to 0.
-            agentStatistics.TraceStatistics.TotalProcessed = _traceManager.TracesProcessed;
+            // Before the first pipeline start every field falls back to 0.
+            agentStatistics.TraceStatistics.TotalProcessed = _traceManager?.TracesProcessed ?? 0;
             agentStatistics.TraceStatistics.PostProcessed = _postProcessingWorkers.Sum(w => w.PostProcessed);
             agentStatistics.TraceStatistics.DiscardedBySampling = _samplingWorker?.DroppedFromSampling ?? 0;
-            agentStatistics.TraceStatistics.DiscardedByProfilerSampling = _traceManager.TracesDiscardedAsProfilerSampled;
-            agentStatistics.TraceStatistics.DiscardedByFilter = _traceManager.TracesDiscardedByFilter;
-            agentStatistics.TraceStatistics.DiscardedAsTerminated = _traceManager.TracesDiscardedAsTerminated;
+            agentStatistics.TraceStatistics.DiscardedByProfilerSampling = _traceManager?.TracesDiscardedAsProfilerSampled ?? 0;
+            agentStatistics.TraceStatistics.DiscardedByFilter = _traceManager?.TracesDiscardedByFilter ?? 0;
+            agentStatistics.TraceStatistics.DiscardedAsTerminated = _traceManager?.TracesDiscardedAsTerminated ?? 0;
             agentStatistics.TraceStatistics.QueuedForDelivery = _transmissionManager?.Processed ?? 0;
             agentStatistics.TraceStatistics.DeliveryFailedTotal = _transmissionManager?.Failed ?? 0;
             agentStatistics.TraceStatistics.DeliveryFailedInvalidApiKey = _transmissionManager?.InvalidApiKey ?? 0;
@@ -510,12 +525,12 @@ namespace Mindscape.SyroRia
             agentStatistics.TraceStatistics.TotalPostProcessingTimeInMillis = _postProcessingWorkers.Sum(w => w.TotalProcessingTimeInMillis);
             agentStatistics.TraceStatistics.TotalThreadDetectionProcessingTimeInMillis = _threadDetectionWorkers.Sum( w => w.TotalProcessingTimeInMillis );
 
-            agentStatistics.ReceiverStatistics.BytesReceived = _receiver.BytesReceived;
-            agentStatistics.ReceiverStatistics.PacketsReceived = _receiver.PacketsReceived;
+            agentStatistics.ReceiverStatistics.BytesReceived = _receiver?.BytesReceived ?? 0;
+            agentStatistics.ReceiverStatistics.PacketsReceived = _receiver?.PacketsReceived ?? 0;
 
-            agentStatistics.CommandStatistics.CommandsParsed = _traceManager.CommandsParsed;
-            agentStatistics.CommandStatistics.CommandsApplied = _traceManager.CommandsApplied;
-            agentStatistics.CommandStatistics.CommandsRejectedTraceBuilderLimit = _traceManager.CommandsRejectedTraceBuilderLimit;
+            agentStatistics.CommandStatistics.CommandsParsed = _traceManager?.CommandsParsed ?? 0;
+            agentStatistics.CommandStatistics.CommandsApplied = _traceManager?.CommandsApplied ?? 0;
+            agentStatistics.CommandStatistics.CommandsRejectedTraceBuilderLimit = _traceManager?.CommandsRejectedTraceBuilderLimit ?? 0;
 
             agentStatistics.QueueStatistics.ProcessingQueueLength = _traceManagerInputQueue?.Count ?? 0;
             agentStatistics.QueueStatistics.ThreadDetectionQueueLength = _threadDetectionInputQueue?.Count ?? 0;

@@ -40,7 +40,7 @@ namespace Mindscape.SyroRia.Logging
         public void Log(string message)
         {
             // Log prints at every level except None.
-            if (LogLevel > LogLevel.None)
+            if (LogLevel > LogLevel.Nothing)
                 WriteInternal(2, message);
         }
 

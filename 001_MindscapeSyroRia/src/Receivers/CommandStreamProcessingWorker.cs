@@ -229,17 +229,25 @@ namespace Mindscape.SyroRia.Receivers
       _currentWorkingMap = null;
       try
       {
-        _currentWorkingMap = MemoryMappedFile.OpenExisting(mapName, MemoryMappedFileRights.ReadWrite);
-        _logger.Log(LogKey, LogLevel.Trace, "Opening active memory map " + mapName);
+        // Named maps exist only on Windows; elsewhere the file itself is always mapped.
+        if (OperatingSystem.IsWindows())
+        {
+          _currentWorkingMap = MemoryMappedFile.OpenExisting(mapName, MemoryMappedFileRights.ReadWrite);
+          _logger.Log(LogKey, LogLevel.Verbose, "Opening active memory map " + mapName);
+        }
       }
       catch (FileNotFoundException)
+      {
+      }
+
+      if (_currentWorkingMap == null)
       {
         // If no map with that name exists, the file is mapped directly. The stream is opened with
         // ReadWrite sharing so others can still open it.
         var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
         _currentWorkingMap = MemoryMappedFile.CreateFromFile(
-          fileStream, mapName, (long)FileSize, MemoryMappedFileAccess.ReadWrite, null, HandleInheritability.None, false);
-        _logger.Log(LogKey, LogLevel.Trace, "Opening inactive memory map " + mapName);
+          fileStream, OperatingSystem.IsWindows() ? mapName : null, (long)FileSize, MemoryMappedFileAccess.ReadWrite, HandleInheritability.None, false);
+        _logger.Log(LogKey, LogLevel.Verbose, "Opening inactive memory map " + mapName);
       }
 
       if (_currentWorkingMap != null)

@@ -1,6 +1,5 @@
 using Mindscape.SyroRia.Common;
 using Mindscape.SyroRia.Common.Logging;
-using Mindscape.SyroRia.AgentEvents;
 using Mindscape.SyroRia.Logging;
 using Mindscape.SyroRia.Queue;
 using System.Collections.Generic;
@@ -14,7 +13,7 @@ namespace Mindscape.SyroRia.Receivers
   /// Watches a folder with one numbered subfolder per process id. It runs one command stream worker
   /// thread per subfolder.
   /// </summary>
-  public class FileTraceReceiver : TraceReceiverBase
+  public class FileTraceReceiver : TraceReceiverBase, ITraceReceiver
   {
     private const string LogKey = "File IPC Receiver";
 
@@ -63,7 +62,7 @@ namespace Mindscape.SyroRia.Receivers
           int.TryParse(Path.GetFileNameWithoutExtension(directory), out pid);
           if (pid > 0 && !_workers.ContainsKey(pid))
           {
-            _logger.Log(LogKey, LogLevel.Trace, "Receiver is now monitoring " + directory);
+            _logger.Log(LogKey, LogLevel.Verbose, "Receiver is now monitoring " + directory);
             var worker = new CommandStreamProcessingWorker(pid, directory, _queue, _token, _logger);
             worker.DataReceived += (sender, bytesReceived) =>
             {

@@ -37,7 +37,7 @@ namespace Mindscape.SyroRia.Receivers
     {
       // Each channel runs on its own task. A channel whose task has not started before
       // cancellation never runs.
-      _channels.ForEach(c => Task.Run(() => c.Execute(), _token));
+      _channels.ForEach(c => Task.Factory.StartNew(() => c.Execute(), _token, TaskCreationOptions.LongRunning, TaskScheduler.Default));
       // Blocks the caller until the token is cancelled.
       _token.WaitHandle.WaitOne();
     }

@@ -1,6 +1,5 @@
 using Mindscape.SyroRia.Common;
 using Mindscape.SyroRia.Common.Logging;
-using Mindscape.SyroRia.AgentEvents;
 using Mindscape.SyroRia.Logging;
 using Mindscape.SyroRia.Queue;
 using System.IO.Pipes;
@@ -14,7 +13,7 @@ namespace Mindscape.SyroRia.Receivers
   /// <summary>
   /// Accepts trace packets over a named pipe, handling each client connection on its own task.
   /// </summary>
-  public class PipeTraceReceiver : TraceReceiverBase
+  public class PipeTraceReceiver : TraceReceiverBase, ITraceReceiver
   {
     const int BufferSize = 8192;
 
@@ -32,22 +31,29 @@ namespace Mindscape.SyroRia.Receivers
 
     public void Execute()
     {
-      PipeSecurity pipeSecurity;
-      // A throwaway instance is created only to copy the default pipe ACL, which is then extended
-      // below.
-      using (var tempPipe = new NamedPipeServerStream(_pipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances))
+      PipeSecurity pipeSecurity = null;
+      // Pipe ACLs and message mode exist only on Windows; elsewhere the pipe is a plain byte-mode
+      // pipe.
+      if (OperatingSystem.IsWindows())
       {
-        pipeSecurity = tempPipe.GetAccessControl();
+        // A throwaway instance is created only to copy the default pipe ACL, which is then
+        // extended below.
+        using (var tempPipe = new NamedPipeServerStream(_pipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances))
+        {
+          pipeSecurity = tempPipe.GetAccessControl();
+        }
+        // Gives authenticated users write access, so profiled processes under other accounts can
+        // connect.
+        pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.Write, AccessControlType.Allow));
       }
-      // Gives authenticated users write access, so profiled processes under other accounts can
-      // connect.
-      pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.Write, AccessControlType.Allow));
 
       while (!_token.IsCancellationRequested)
       {
         // A new server instance is created for every client. MaxAllowedServerInstances lets
         // connections overlap.
-        var pipeClient = new NamedPipeServerStream(_pipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Message, PipeOptions.None, BufferSize, BufferSize, pipeSecurity);
+        var pipeClient = OperatingSystem.IsWindows()
+          ? NamedPipeServerStreamAcl.Create(_pipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Message, PipeOptions.None, BufferSize, BufferSize, pipeSecurity)
+          : new NamedPipeServerStream(_pipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.None, BufferSize, BufferSize);
         // Blocks until a client connects, so the token is only checked between connections.
         pipeClient.WaitForConnection();
 
@@ -63,7 +69,7 @@ namespace Mindscape.SyroRia.Receivers
             };
             receiver.Execute();
           }
-        }, _token);
+        }, _token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
       }
     }
 

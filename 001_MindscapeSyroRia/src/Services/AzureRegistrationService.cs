@@ -77,7 +77,7 @@ namespace Mindscape.SyroRia.Services
     private void SetEnvironmentVariables(IProfilerConfiguration configuration)
     {
       var applicationHostTransformPath = Path.Combine(AzureConfigurationHelper.GetHomeDirectory(), "SiteExtensions", "Elrolix.AzureAppService.Extension", "applicationHost.xdt");
-      var debugLogging = (_agentConfiguration.LogLevel == LogLevel.Trace);
+      var debugLogging = (_agentConfiguration.LogLevel == LogLevel.Verbose);
 
       if (!(new FileInfo(applicationHostTransformPath)).Exists)
       {

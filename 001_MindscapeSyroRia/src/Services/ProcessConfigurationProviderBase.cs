@@ -83,7 +83,7 @@ namespace Mindscape.SyroRia.Services
       }
 
       // Any unrecognised process name, or a name that cannot be read, defaults to .NET Framework.
-      return ProcessType.DotNet;
+      return ProcessType.Standalone;
     }
 
     private string GetRuntimeDllName(int processId)

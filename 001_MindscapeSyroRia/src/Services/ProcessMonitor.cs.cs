@@ -76,7 +76,7 @@ namespace Mindscape.SyroRia.Services
             try
             {
                 var iisWorkerProcesses = GetIISWorkerProcesses();
-                RefreshProcessesByProcessType(ProcessType.IISWorkerProcess, iisWorkerProcesses);
+                RefreshProcessesByProcessType(ProcessType.IIS, iisWorkerProcesses);
             }
             catch (Exception ex)
             {
@@ -86,7 +86,7 @@ namespace Mindscape.SyroRia.Services
             try
             {
                 var windowsProcesses = GetWindowsProcesses();
-                RefreshProcessesByProcessType(ProcessType.WindowsProcess, windowsProcesses);
+                RefreshProcessesByProcessType(ProcessType.WindowsService, windowsProcesses);
             }
             catch (Exception ex)
             {
@@ -96,7 +96,7 @@ namespace Mindscape.SyroRia.Services
             try
             {
                 var dotNetCoreProcesses = GetDotNetCoreProcesses();
-                RefreshProcessesByProcessType(ProcessType.DotNetCoreProcess, dotNetCoreProcesses);
+                RefreshProcessesByProcessType(ProcessType.DotNetCore, dotNetCoreProcesses);
             }
             catch (Exception ex)
             {
@@ -110,10 +110,10 @@ namespace Mindscape.SyroRia.Services
         /// </summary>
         public virtual IDictionary<int, IProcessConfiguration> GetIISWorkerProcesses()
         {
-            if (!_serverConfigurator.CanProfile(ProcessType.IISWorkerProcess))
+            if (!_serverConfigurator.CanProfile(ProcessType.IIS))
                 return null;
 
-            var allIisSiteConfigurations = _agentSettingsStore.GetConfigurations(ProcessType.IISWorkerProcess);
+            var allIisSiteConfigurations = _agentSettingsStore.GetConfigurations(ProcessType.IIS);
             if (allIisSiteConfigurations.Length == 0)
                 return null;
 
@@ -148,10 +148,10 @@ namespace Mindscape.SyroRia.Services
 
         public virtual IDictionary<int, IProcessConfiguration> GetWindowsProcesses()
         {
-            if (!_serverConfigurator.CanProfile(ProcessType.WindowsProcess))
+            if (!_serverConfigurator.CanProfile(ProcessType.WindowsService))
                 return null;
 
-            var allWindowsProcessConfigurations = _agentSettingsStore.GetConfigurations(ProcessType.WindowsProcess);
+            var allWindowsProcessConfigurations = _agentSettingsStore.GetConfigurations(ProcessType.WindowsService);
             if (allWindowsProcessConfigurations.Length == 0)
                 return null;
 
@@ -159,7 +159,7 @@ namespace Mindscape.SyroRia.Services
 
             foreach (var config in allWindowsProcessConfigurations)
             {
-                var pid = config.Identifier.GetProcessId();
+                var pid = ProcessExtensions.GetProcessId(config.Identifier);
                 // A zero id means no running process was found for this identifier.
                 if (pid != 0) //may be a stale executable so just ignore it for now
                 {
@@ -174,10 +174,10 @@ namespace Mindscape.SyroRia.Services
 
         public virtual IDictionary<int, IProcessConfiguration> GetDotNetCoreProcesses()
         {
-            if (!_serverConfigurator.CanProfile(ProcessType.DotNetCoreProcess))
+            if (!_serverConfigurator.CanProfile(ProcessType.DotNetCore))
                 return null;
 
-            var allDotNetCoreProcessConfigurations = _agentSettingsStore.GetConfigurations(ProcessType.DotNetCoreProcess);
+            var allDotNetCoreProcessConfigurations = _agentSettingsStore.GetConfigurations(ProcessType.DotNetCore);
             if (allDotNetCoreProcessConfigurations.Length == 0)
                 return null;
 
@@ -266,17 +266,17 @@ namespace Mindscape.SyroRia.Services
 
                     switch (processType)
                     {
-                        case ProcessType.IISWorkerProcess:
+                        case ProcessType.IIS:
                             var iisWorkerProcesses = GetIISWorkerProcesses();
-                            RefreshProcessesByProcessType(ProcessType.IISWorkerProcess, iisWorkerProcesses);
+                            RefreshProcessesByProcessType(ProcessType.IIS, iisWorkerProcesses);
                             break;
-                        case ProcessType.WindowsProcess:
+                        case ProcessType.WindowsService:
                             var windowsProcesses = GetWindowsProcesses();
-                            RefreshProcessesByProcessType(ProcessType.WindowsProcess, windowsProcesses);
+                            RefreshProcessesByProcessType(ProcessType.WindowsService, windowsProcesses);
                             break;
-                        case ProcessType.DotNetCoreProcess:
+                        case ProcessType.DotNetCore:
                             var dotNetCoreProcesses = GetDotNetCoreProcesses();
-                            RefreshProcessesByProcessType(ProcessType.DotNetCoreProcess, dotNetCoreProcesses);
+                            RefreshProcessesByProcessType(ProcessType.DotNetCore, dotNetCoreProcesses);
                             break;
                     }
 
@@ -308,7 +308,7 @@ namespace Mindscape.SyroRia.Services
                 return new ProcessConfiguration()
                            {
                                ApiKey = apiKey,
-                               ProcessType = GenericProcessTypes.Default,
+                               ProcessType = ProcessType.Fallback,
                            };
 
             return null;

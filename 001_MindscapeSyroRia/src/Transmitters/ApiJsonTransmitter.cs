@@ -1,8 +1,10 @@
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Threading;
 using Mindscape.SyroRia.Common.Logging;
 using Mindscape.SyroRia.Logging;
+using Mindscape.SyroRia.Utils;
 using Mindscape.Elrolix.APM.Messages;
 using Newtonsoft.Json;
 
@@ -12,8 +14,8 @@ namespace Mindscape.SyroRia.Transmitters
     {
         private readonly string _apiEndpoint;
 
-        public ApiJsonTransmitter(string apiEndpoint, string agentId, IAgentLogger logger)
-            : base(logger, agentId)
+        public ApiJsonTransmitter(string apiEndpoint, string agentId, IAgentLogger logger, IHttpClientProxy httpClient, CancellationToken cancellationToken)
+            : base(logger, agentId, httpClient, cancellationToken)
         {
             _apiEndpoint = apiEndpoint.TrimEnd('/') + "/traces";
         }
@@ -24,7 +26,7 @@ namespace Mindscape.SyroRia.Transmitters
             // tells the caller the bundle was not sent.
             if (string.IsNullOrEmpty(bundle.ApiKey))
             {
-                _logger.Log(bundle.Id, LogLevel.Error, "API Key not specified, abort sending to Elrolix.");
+                Logger.Log(bundle.Id, LogLevel.Error, "API Key not specified, abort sending to Elrolix.");
                 return false;
             }
 

@@ -50,8 +50,10 @@ namespace Mindscape.SyroRia.Transmitters
                     content.Headers.Add("x-agentid", _agentId);
                     content.Headers.ContentType = JsonMediaType;
                     // Blocking on Result turns transport failures into AggregateException, the
-                    // only kind the retry loop catches.
-                    return _httpClient.PostAsync(endpoint, content, _cancellationToken).Result.StatusCode == HttpStatusCode.Accepted;
+                    // only kind the retry loop catches; an error status is thrown with its code.
+                    var response = _httpClient.PostAsync(endpoint, content, _cancellationToken).Result;
+                    response.EnsureSuccessStatusCode();
+                    return response.StatusCode == HttpStatusCode.Accepted;
                 }
             });
         }
@@ -71,8 +73,9 @@ namespace Mindscape.SyroRia.Transmitters
 
                     var response = _httpClient.PostAsync(endpoint, content, _cancellationToken).Result;
 
-                    // Any status other than 202, including errors, returns false at once without a
-                    // retry.
+                    // An error status is thrown with its code, without a retry, so the caller can
+                    // count it; any other status than 202 returns false.
+                    response.EnsureSuccessStatusCode();
                     return response.StatusCode == HttpStatusCode.Accepted;
                 }
             });

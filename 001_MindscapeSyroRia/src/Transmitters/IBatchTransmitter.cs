@@ -1,7 +1,7 @@
 namespace Mindscape.SyroRia.Transmitters
 {
   using System.Collections.Generic;
-  using APM.Messages.Binary;
+  using Mindscape.Elrolix.APM.Messages.Binary;
 
   /// <summary>
   /// Two overloads: one bundle or a list; each returns a bool result.

@@ -1,6 +1,6 @@
 namespace Mindscape.SyroRia.Transmitters
 {
-  using APM.Messages;
+  using Mindscape.Elrolix.APM.Messages;
 
   public interface ITraceTransmitter
   {

@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Mindscape.SyroRia.Common.Logging;
@@ -48,12 +49,12 @@ namespace Mindscape.SyroRia.Transmitters
             // A null transmitter disables its loop entirely.
             if (_batchTransmitter != null)
             {
-                Task.Run(() => Execute(SendBatches), _token);
+                Task.Factory.StartNew(() => Execute(SendBatches), _token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             }
 
             if (_traceTransmitter != null)
             {
-                Task.Run(() => Execute(SendTraces), _token);
+                Task.Factory.StartNew(() => Execute(SendTraces), _token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             }
         }
 
@@ -89,7 +90,7 @@ namespace Mindscape.SyroRia.Transmitters
 
                 // A failed batch is logged and dropped, not requeued.
                 var success = _batchTransmitter.Send(batch);
-                _logger.Log("", LogLevel.Information, string.Format("Delivered batch of {0} traces, success = {1}", batch.Count, success));
+                _logger.Log("", LogLevel.Info, string.Format("Delivered batch of {0} traces, success = {1}", batch.Count, success));
                 bundle = _batchQueue.Dequeue();
             }
         }
@@ -102,7 +103,7 @@ namespace Mindscape.SyroRia.Transmitters
                 Processed++;
 
                 var success = _traceTransmitter.Send(bundle);
-                _logger.Log(bundle.Id, LogLevel.Information, string.Format("Delivered trace, success = {0}", success));
+                _logger.Log(bundle.Id, LogLevel.Info, string.Format("Delivered trace, success = {0}", success));
                 bundle = _traceQueue.Dequeue();
             }
         }
@@ -119,14 +120,14 @@ namespace Mindscape.SyroRia.Transmitters
                 {
                     loopFunc();
                 }
-                catch (WebException webException)
+                catch (HttpRequestException webException)
                 {
                     Failed++;
-                    if (webException.Response != null)
+                    if (webException.StatusCode != null)
                     {
                         // Status codes other than 403, 404 and 429 count only toward Failed, and
                         // nothing is logged for them.
-                        switch ((int)((HttpWebResponse)webException.Response).StatusCode)
+                        switch ((int)webException.StatusCode)
                         {
                             case 403:
                                 InvalidApiKey++;

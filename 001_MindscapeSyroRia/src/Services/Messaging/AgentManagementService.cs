@@ -20,8 +20,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Security;
-using System.Security.Permissions;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -197,13 +195,15 @@ namespace Mindscape.SyroRia.Services.Messaging
                                         var folder = string.IsNullOrEmpty(path) ? null : new DirectoryInfo(path);
                                         if (folder != null && folder.Exists)
                                         {
-                                            var permissions = new PermissionSet(PermissionState.None);
-                                            var permission = new FileIOPermission(FileIOPermissionAccess.Write, folder.FullName);
-
-                                            permissions.AddPermission(permission);
-
-                                            // Check that we've got the required permissions
-                                            if (!permissions.IsSubsetOf(AppDomain.CurrentDomain.PermissionSet))
+                                            // Check that we've got the required permissions by
+                                            // writing a file that is deleted when closed
+                                            try
+                                            {
+                                                using (File.Create(Path.Combine(folder.FullName, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose))
+                                                {
+                                                }
+                                            }
+                                            catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
                                             {
                                                 path = null;
                                             }
@@ -272,7 +272,7 @@ namespace Mindscape.SyroRia.Services.Messaging
 
                     _logger.Log("AgentManagementService stopped");
 
-                }, _token);
+                }, _token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
         /// <summary>
@@ -302,12 +302,12 @@ namespace Mindscape.SyroRia.Services.Messaging
 
                 // With no API key, or while deregistering, no request is made, but the attempt
                 // still counts and the wait still grows.
-                if (!string.IsNullOrEmpty(_agentSettingsStore.DefaultApiKey) && _agentSettingsStore.RegistrationStatus != RegistrationStatus.IsDeRegistering)
+                if (!string.IsNullOrEmpty(_agentSettingsStore.DefaultApiKey) && _agentSettingsStore.RegistrationStatus != RegistrationStatus.Deregistered)
                 {
                     _logger.Log("Attempting registration");
                     Register();
 
-                    if (_agentSettingsStore.RegistrationStatus == RegistrationStatus.IsRegistered)
+                    if (_agentSettingsStore.RegistrationStatus == RegistrationStatus.Registered)
                     {
                         _initialised = true;
                         _logger.Log($"Agent successfully registered with ID: {_agentSettingsStore.AgentId:N}");
@@ -392,7 +392,7 @@ namespace Mindscape.SyroRia.Services.Messaging
                 _logger.Log($"Agent registration status: {registrationStatus.Status}");
                 _agentSettingsStore.RegistrationStatus = registrationStatus.Status;
 
-                if (registrationStatus.Status == RegistrationStatus.IsRegistered)
+                if (registrationStatus.Status == RegistrationStatus.Registered)
                 {
                     if (Registered != null)
                     {
@@ -402,7 +402,7 @@ namespace Mindscape.SyroRia.Services.Messaging
             }
             catch (WebException webEx)
             {
-                _agentSettingsStore.RegistrationStatus = RegistrationStatus.FailedToRegister;
+                _agentSettingsStore.RegistrationStatus = RegistrationStatus.ServerError;
 
                 if (webEx.Response != null)
                 {
@@ -422,12 +422,12 @@ namespace Mindscape.SyroRia.Services.Messaging
                             _logger.Log($"Failed to register the Agent with Elrolix, forbidden (403). Invalid API key = {invalidApiKey}, invalid registration hash = {invalidRegistrationHash}, {webEx.Message}");
                             // A 403 whose text matches neither known message is recorded as
                             // UnableToConnect.
-                            _agentSettingsStore.RegistrationStatus = invalidApiKey ? RegistrationStatus.InvalidApiKey : invalidRegistrationHash ? RegistrationStatus.InvalidRegistrationHash : RegistrationStatus.UnableToConnect;
+                            _agentSettingsStore.RegistrationStatus = invalidApiKey ? RegistrationStatus.ServerErrorInvalidApiKey : invalidRegistrationHash ? RegistrationStatus.ServerErrorMismatchedRegistrationHash : RegistrationStatus.ConnectionError;
                             break;
 
                         case 404:
                             _logger.Log("Failed to register the Agent with Elrolix, invalid API endpoint (404): " + webEx.Message);
-                            _agentSettingsStore.RegistrationStatus = RegistrationStatus.InvalidApiEndpoint;
+                            _agentSettingsStore.RegistrationStatus = RegistrationStatus.ServerErrorNotFound;
                             break;
 
                         case 409:
@@ -455,7 +455,7 @@ namespace Mindscape.SyroRia.Services.Messaging
             }
             catch (Exception ex)
             {
-                _agentSettingsStore.RegistrationStatus = RegistrationStatus.FailedToRegister;
+                _agentSettingsStore.RegistrationStatus = RegistrationStatus.ServerError;
                 _logger.Log("Failed to register the Agent with Elrolix");
                 _logger.LogException(ex);
             }
@@ -473,7 +473,7 @@ namespace Mindscape.SyroRia.Services.Messaging
                 var registrationStatus = _requestHandler.Execute<Guid, AgentRegistrationStatus>(agentGuid, _agentSettingsStore.DefaultApiKey, _agentInformation.ApiEndpoint + "/agent/registration?id=" + agentGuid.ToString("N"), "DELETE");
                 _logger.Log($"Agent de-registration status: {registrationStatus.Status}");
                 _agentSettingsStore.RegistrationStatus = registrationStatus.Status;
-                if (registrationStatus.Status == RegistrationStatus.IsDeRegistering)
+                if (registrationStatus.Status == RegistrationStatus.Deregistered)
                 {
                     if (Deregistered != null)
                     {
@@ -483,12 +483,12 @@ namespace Mindscape.SyroRia.Services.Messaging
             }
             catch (WebException webEx)
             {
-                _agentSettingsStore.RegistrationStatus = RegistrationStatus.FailedToRegister;
+                _agentSettingsStore.RegistrationStatus = RegistrationStatus.ServerError;
                 _logger.LogDebug("Failed to deregister the Agent with Elrolix: " + webEx.Message);
             }
             catch (Exception ex)
             {
-                _agentSettingsStore.RegistrationStatus = RegistrationStatus.FailedToRegister;
+                _agentSettingsStore.RegistrationStatus = RegistrationStatus.ServerError;
                 _logger.Log("Failed to deregister the Agent with Elrolix");
                 _logger.LogException(ex);
             }

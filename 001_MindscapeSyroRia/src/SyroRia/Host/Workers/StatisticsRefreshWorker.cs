@@ -1,7 +1,7 @@
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Mindscape.SyroRia.Common;
-using SyroRia.Core.Statistics;
+using Mindscape.SyroRia.Statistics;
 
 namespace SyroRia.Host.Workers;
 
