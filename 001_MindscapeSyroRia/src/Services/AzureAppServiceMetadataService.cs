@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Mindscape.SyroRia.Trace;
 
 namespace Mindscape.SyroRia.Services
@@ -6,7 +7,7 @@ namespace Mindscape.SyroRia.Services
   /// <summary>
   /// Tries to get metadata from variables provided by Azure App Services: https://docs.microsoft.com/en-us/azure/app-service/app-service-environment-variables
   /// </summary>
-  public class AzureAppServiceMetadataService : IInstanceMetadataService
+  public class AzureAppServiceMetadataService : IInstanceMetadataService, ITagPairSource
   {
     /// <summary>
     /// Nothing to load here, because every value is read from environment variables each time
@@ -28,6 +29,11 @@ namespace Mindscape.SyroRia.Services
         Location = Environment.GetEnvironmentVariable("REGION_NAME"),
         PrivateIpAddress = Environment.GetEnvironmentVariable("LOCAL_ADDR"),
       };
+    }
+
+    public IDictionary<string, string> GetTagPairs(int processId)
+    {
+      return GetInfo().GetTagPairs(processId);
     }
   }
 }
