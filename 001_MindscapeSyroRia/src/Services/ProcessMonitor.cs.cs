@@ -159,7 +159,7 @@ namespace Mindscape.SyroRia.Services
 
             foreach (var config in allWindowsProcessConfigurations)
             {
-                var pid = ProcessExtensions.GetProcessId(config.Identifier);
+                var pid = config.Identifier.GetProcessId();
                 // A zero id means no running process was found for this identifier.
                 if (pid != 0) //may be a stale executable so just ignore it for now
                 {
