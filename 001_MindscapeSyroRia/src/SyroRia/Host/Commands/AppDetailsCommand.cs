@@ -1,4 +1,4 @@
-using SyroRia.Core.ProcessDetection;
+using Elrolix.ConfigurationUtil.ProcessDetection;
 using SyroRia.Host.Management;
 using Spectre.Console;
 using Spectre.Console.Cli;
@@ -48,7 +48,7 @@ public class AppDetailsCommand : AsyncCommand<AppDetailsCommand.Options>
         // JSON mode prints only the projection and returns 0, so stdout stays parseable.
         if (settings.Json)
         {
-            AnsiConsole.WriteLine(JsonSerialiser.Serialize(CreateJsonOutput(detail), JsonOptions));
+            AnsiConsole.Profile.Out.Writer.WriteLine(JsonSerialiser.Serialize(CreateJsonOutput(detail), JsonOptions));
             return 0;
         }
 
@@ -182,5 +182,7 @@ public class AppDetailsCommand : AsyncCommand<AppDetailsCommand.Options>
 
         [CommandOption("--json")] [Description("Write stable machine-readable JSON.")] [DefaultValue(false)]
         public bool Json { get; set; }
+
+        public override ValidationResult Validate() => SettingsValidation.Validate(this);
     }
 }

@@ -1,4 +1,4 @@
-using SyroRia.Core.ProcessDetection;
+using Elrolix.ConfigurationUtil.ProcessDetection;
 using SyroRia.Host.Management;
 using Spectre.Console;
 using Spectre.Console.Cli;
@@ -39,8 +39,10 @@ public class AppListCommand : AsyncCommand<AppListCommand.ListOptions>
 
         if (settings.Json)
         {
-            // An empty result still prints "[]" in JSON mode, so scripts always get an array.
-            AnsiConsole.WriteLine(JsonSerialiser.Serialize(appArray, JsonOptions));
+            // An empty result still prints "[]" in JSON mode, so scripts always get an array. JSON
+            // goes to the console's writer as it is: AnsiConsole.WriteLine folds lines at the
+            // console width (80 when redirected), also inside JSON strings.
+            AnsiConsole.Profile.Out.Writer.WriteLine(JsonSerialiser.Serialize(appArray, JsonOptions));
             return 0;
         }
 

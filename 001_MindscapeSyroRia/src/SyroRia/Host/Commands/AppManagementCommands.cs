@@ -1,4 +1,4 @@
-using SyroRia.Core.Services.ApplicationManagement;
+using Mindscape.SyroRia.Services.ApplicationManagement;
 using SyroRia.Host.Management;
 using Spectre.Console;
 using Spectre.Console.Cli;
@@ -12,6 +12,8 @@ public class AppManagementSettings : CommandSettings
     [System.ComponentModel.DataAnnotations.Range(1, int.MaxValue)] public int ProcessId { get; set; }
     [CommandOption("--json")][Description("Write stable machine-readable JSON without secrets.")][DefaultValue(false)]
     public bool Json { get; set; }
+
+    public override ValidationResult Validate() => SettingsValidation.Validate(this);
 }
 
 public sealed class AppProfilingCommandSettings : AppManagementSettings
@@ -38,7 +40,7 @@ internal static class ApplicationManagementCommandOutput
 
     public static int Write(ApplicationManagementResult result, bool json)
     {
-        if (json) AnsiConsole.WriteLine(System.Text.Json.JsonSerializer.Serialize(result, JsonOptions));
+        if (json) AnsiConsole.Profile.Out.Writer.WriteLine(System.Text.Json.JsonSerializer.Serialize(result, JsonOptions));
         else
         {
             var colour = result.Success ? "green" : "red";
@@ -73,7 +75,7 @@ internal static class ApplicationManagementCommandOutput
             message,
             ApplicationManagementFailure.InvalidRequest);
         if (json)
-            AnsiConsole.WriteLine(System.Text.Json.JsonSerializer.Serialize(result, JsonOptions));
+            AnsiConsole.Profile.Out.Writer.WriteLine(System.Text.Json.JsonSerializer.Serialize(result, JsonOptions));
         else
             AnsiConsole.MarkupLine($"[red]{Markup.Escape(message)}[/]");
         return 12;
@@ -82,7 +84,7 @@ internal static class ApplicationManagementCommandOutput
     public static int WriteUnavailable(bool json)
     {
         if (json)
-            AnsiConsole.WriteLine(System.Text.Json.JsonSerializer.Serialize(
+            AnsiConsole.Profile.Out.Writer.WriteLine(System.Text.Json.JsonSerializer.Serialize(
                 new { success = false,code="AgentUnavailable",message="The SyroRia is unavailable. Check that its service is running."},
                 JsonOptions));
         else
