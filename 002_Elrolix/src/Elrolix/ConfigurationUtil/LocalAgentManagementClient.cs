@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Net.Http;
 using Mindscape.SyroRia.Common.Management;
 
 namespace Elrolix.ConfigurationUtil;

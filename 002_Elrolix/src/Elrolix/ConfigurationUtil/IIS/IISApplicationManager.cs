@@ -113,23 +113,9 @@ public sealed class IISApplicationManager
         // The settings are already committed at this point, so a failed recycle reports failure
         // but does not roll back the registration. The environment only takes effect in worker
         // processes started after a recycle.
-        if (recycleAppPool)
+        if (recycleAppPool && Recycle(appPool, "registered") is { } recycleFailure)
         {
-            try
-            {
-                var recycleResult = appPool.Recycle();
-                // Any state other than Starting or Started counts as a failed recycle, even though
-                // the configuration change stands.
-                if (recycleResult != ObjectState.Starting &&
-                    recycleResult != ObjectState.Started)
-                {
-                    return new Result(false, "The profiler has been registered but failed to recycle the application pool.");
-                }
-            }
-            catch (Exception e)
-            {
-                return new Result(false, $"The profiler has been registered but failed to recycle the application pool: {e.Message}");
-            }
+            return recycleFailure;
         }
 
         return new Result(true, "The profiler has been registered for the application pool.");
@@ -176,24 +162,96 @@ public sealed class IISApplicationManager
 
         serverManager.CommitChanges();
 
-        if (recycleAppPool)
+        if (recycleAppPool && Recycle(appPool, "unregistered") is { } recycleFailure)
         {
-            try
-            {
-                var recycleResult = appPool.Recycle();
-                if (recycleResult != ObjectState.Starting &&
-                    recycleResult != ObjectState.Started)
-                {
-                    return new Result(false, "The profiler has been unregistered but failed to recycle the application pool.");
-                }
-            }
-            catch (Exception e)
-            {
-                return new Result(false, $"The profiler has been unregistered but failed to recycle the application pool: {e.Message}");
-            }
+            return recycleFailure;
         }
 
         return new Result(true, "The profiler has been unregistered.");
+    }
+
+    /// <summary>
+    /// Turns profiling back on for a registered pool by setting its *_ENABLE_PROFILING variables to
+    /// 1; the rest of the registration stays as it is.
+    /// </summary>
+    public Result EnableProfiling(int processId, bool recycleAppPool)
+    {
+        return SetProfilingEnabled(processId, true, recycleAppPool);
+    }
+
+    /// <summary>
+    /// Turns profiling off for a registered pool by setting its *_ENABLE_PROFILING variables to 0,
+    /// keeping the registration so that EnableProfiling can restore it.
+    /// </summary>
+    public Result DisableProfiling(int processId, bool recycleAppPool)
+    {
+        return SetProfilingEnabled(processId, false, recycleAppPool);
+    }
+
+    private Result SetProfilingEnabled(int processId, bool enabled, bool recycleAppPool)
+    {
+        if (!TryGetProcess(processId, out var workerResult))
+        {
+            return workerResult.Item2!;
+        }
+
+        using var serverManager = new ServerManager();
+        // Like Unregister, this only changes a registration that exists, so shared pools are
+        // allowed.
+        if (!TryFindApplicationPool(workerResult.Item1!, serverManager, allowSharedApplicationPool: true, out var appPoolResult))
+        {
+            return appPoolResult.Item2!;
+        }
+
+        var appPool = appPoolResult.Item1!;
+        var environmentVariables = GetEnvironmentVariables(serverManager, appPool.Name);
+        var switches = new[] { "COR_ENABLE_PROFILING", "CORECLR_ENABLE_PROFILING" }
+            .Where(name => GetEnvironmentVariable(environmentVariables, name) is not null)
+            .ToArray();
+        if (switches.Length == 0)
+        {
+            return new Result(false, $"The profiler is not registered for the application pool '{appPool.Name}'.");
+        }
+
+        foreach (var name in switches)
+        {
+            SetEnvironmentVariable(environmentVariables, name, enabled ? "1" : "0");
+        }
+
+        serverManager.CommitChanges();
+
+        var action = enabled ? "enabled" : "disabled";
+        if (recycleAppPool && Recycle(appPool, action) is { } recycleFailure)
+        {
+            return recycleFailure;
+        }
+
+        return new Result(true, $"Profiling has been {action} for the application pool.");
+    }
+
+    /// <summary>
+    /// Returns null when the pool recycled, else the failure to report. The configuration change
+    /// named by <paramref name="action"/> is already committed and stays either way.
+    /// </summary>
+    private static Result? Recycle(ApplicationPool appPool, string action)
+    {
+        try
+        {
+            var recycleResult = appPool.Recycle();
+            // Any state other than Starting or Started counts as a failed recycle, even though
+            // the configuration change stands.
+            if (recycleResult != ObjectState.Starting &&
+                recycleResult != ObjectState.Started)
+            {
+                return new Result(false, $"The profiler has been {action} but failed to recycle the application pool.");
+            }
+        }
+        catch (Exception e)
+        {
+            return new Result(false, $"The profiler has been {action} but failed to recycle the application pool: {e.Message}");
+        }
+
+        return null;
     }
 
     /// <summary>
@@ -363,13 +421,11 @@ public sealed class IISApplicationManager
         };
     }
 
-    private static void RemoveProfilerEnvironment(
-        ConfigurationElementCollection environmentVariables,
-        bool removeStartupHook)
-    {
-        // Includes DOTNET_ profiler names that this tool never sets, so entries set by other means
-        // are cleared too.
-        string[] names =
+    /// <summary>
+    /// Includes DOTNET_ profiler names that this tool never sets, so entries set by other means
+    /// are cleared too; ProcessDetails shows the same names.
+    /// </summary>
+    internal static readonly string[] ProfilerVariableNames =
         [
             "COR_ENABLE_PROFILING",
             "COR_PROFILER",
@@ -395,7 +451,11 @@ public sealed class IISApplicationManager
             "PROTON_NETWORK_MODE"
         ];
 
-        foreach (var name in names)
+    private static void RemoveProfilerEnvironment(
+        ConfigurationElementCollection environmentVariables,
+        bool removeStartupHook)
+    {
+        foreach (var name in ProfilerVariableNames)
         {
             DeleteEnvironmentVariable(environmentVariables, name);
         }
@@ -457,6 +517,24 @@ public sealed class IISApplicationManager
 
         var environmentVariables = appPoolElem.GetCollection("environmentVariables");
         return environmentVariables;
+    }
+
+    /// <summary>
+    /// The variables configured on the pool, by name, for the details of its worker process.
+    /// </summary>
+    internal static Dictionary<string, string> GetPoolEnvironment(ServerManager serverManager, string appPoolName)
+    {
+        var variables = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var element in GetEnvironmentVariables(serverManager, appPoolName))
+        {
+            var name = element.GetAttributeValue("name")?.ToString();
+            if (!string.IsNullOrEmpty(name))
+            {
+                variables[name] = element.GetAttributeValue("value")?.ToString() ?? string.Empty;
+            }
+        }
+
+        return variables;
     }
 
     /// <summary>

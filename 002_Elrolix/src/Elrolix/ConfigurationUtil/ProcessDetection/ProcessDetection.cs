@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Versioning;
@@ -6,6 +7,7 @@ using System.IO;
 using System.ServiceProcess;
 using System.Text;
 using System.Diagnostics;
+using System.Reflection.Metadata;
 using Microsoft.Web.Administration;
 
 namespace Elrolix.ConfigurationUtil.ProcessDetection;

@@ -1,3 +1,5 @@
+using System;
+
 namespace Elrolix.ConfigurationUtil.ProcessDetection;
 
 internal static class ProcessEnvironmentValuePolicy

@@ -430,9 +430,9 @@ public partial class AgentStatus : UserControl, INotifyPropertyChanged
     {
         try
         {
-            // The handler is shared and static, so disposeHandler must stay false; disposing it
-            // here would break every later status check.
-            using var httpClient = new HttpClient(ClientHandler, false);
+            // The handler is shared and static; the client leaves it undisposed, so later status
+            // checks reuse it. It carries the token the agent requires.
+            using var httpClient = LocalAgentManagementClient.Create(ClientHandler);
             // Timeout applies to this client only. A hung agent fails the check after 5 seconds
             // and is reported as not responding.
             httpClient.Timeout = TimeSpan.FromSeconds(5);

@@ -14,7 +14,7 @@ using Avalonia.Media;
 
 namespace Elrolix.ConfigurationUtil.TabContent
 {
-    public class Details : UserControl, System.ComponentModel.INotifyPropertyChanged
+    public partial class Details : UserControl, System.ComponentModel.INotifyPropertyChanged
     {
         private int _processId;
         private ProcessDetection.ProcessDetails.Detail? _processInfo;
@@ -112,9 +112,10 @@ namespace Elrolix.ConfigurationUtil.TabContent
           get => _processId;
           set
           {
-              if (SetAndRaise(ProcessIdProperty, ref _processId, value) && value > 0)
+              SetAndRaise(ProcessIdProperty, ref _processId, value);
+              if (value > 0)
               {
-                  // Process ID has changed, load new details
+                  // Load on every open, also of the same process, so a change made since shows
                   LoadProcessDetails();
               }
           }
@@ -197,16 +198,5 @@ namespace Elrolix.ConfigurationUtil.TabContent
               return ConfigurationUtilServices.ProcessDetails.GetProcessDetail(processId);
           });
       }
-
-    [SuppressMessage("Major Code Smell", "S1144:Unused private types or members should be removed", Justification = "Method used by Avalonia framework after compilation")]
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-      if (loadXaml)
-      {
-        AvaloniaXamlLoader.Load(this);
-      }
-    }
     }
 }
