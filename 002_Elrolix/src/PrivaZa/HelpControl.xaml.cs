@@ -266,6 +266,7 @@ namespace PrivaZa
             if (processPath == null)
             {
                 MessageBox.Show(result, "Failed start the profiler test as the test application was not found.", "Test failed");
+                this.TestProfilerButton.IsEnabled = true;
                 return;
             }
 
@@ -339,7 +340,7 @@ namespace PrivaZa
 
             var agentTraceOutput = new StringLogger();
 
-            var traceTail = new AgentTailCommand(NetworkTransmissionMode.None, false, false, agentTraceOutput, _agentConfiguration);
+            var traceTail = new AgentTailCommand(NetworkTransmissionMode.Invalid, false, false, agentTraceOutput, _agentConfiguration);
             Task.Run(() => traceTail.Execute());
 
             // The tailer will start seeking to the end.
