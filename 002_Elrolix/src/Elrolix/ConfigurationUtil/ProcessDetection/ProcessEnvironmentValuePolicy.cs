@@ -1,5 +1,3 @@
-using System;
-
 namespace Elrolix.ConfigurationUtil.ProcessDetection;
 
 internal static class ProcessEnvironmentValuePolicy

@@ -1,6 +1,4 @@
-using System;
 using System.Diagnostics;
-using System.Linq;
 using System.Management;
 
 namespace Elrolix.ConfigurationUtil.ProcessDetection;
