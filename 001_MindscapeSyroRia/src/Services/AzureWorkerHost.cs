@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Threading;
 using Mindscape.Elrolix.Common.Interfaces.Utilities;
 using Mindscape.SyroRia.Common;
+using Mindscape.SyroRia.Common.ProfilerConfiguration;
 using Mindscape.SyroRia.Logging;
 using Mindscape.SyroRia.Trace;
 

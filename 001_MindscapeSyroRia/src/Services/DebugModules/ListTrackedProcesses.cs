@@ -33,7 +33,7 @@ namespace Mindscape.SyroRia.Services.DebugModules
                     // no method cache get an empty list.
                     details.KnownMethods = (context.TraceManager.MethodCaches.ContainsKey(kvp.Value.ProcessId))
                                                ? context.TraceManager.MethodCaches[kvp.Value.ProcessId].MethodCache.GetAll()
-                                               : new List<APM.Messages.Binary.ProfiledMethodInfo>();
+                                               : new List<Mindscape.Elrolix.APM.Messages.Binary.ProfiledMethodInfo>();
 
                     processDetails.Add(details);
                 }
