@@ -148,7 +148,7 @@ namespace Mindscape.SyroRia.Trace
             // Bundle files dropped in the inbound folder are replayed beside the command loop.
             if (!string.IsNullOrEmpty(_localTraceFolder))
             {
-                new Thread(MonitorForLocalTraceFiles) { IsBackground = true }.Start();
+                Task.Factory.StartNew(MonitorForLocalTraceFiles, _token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             }
 
             while (!_token.IsCancellationRequested)
