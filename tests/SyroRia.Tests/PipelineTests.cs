@@ -1,6 +1,7 @@
 using Mindscape.Elrolix.APM.Messages;
 using Mindscape.Elrolix.APM.Messages.Binary;
 using Mindscape.Elrolix.APM.Messages.Converters;
+using Mindscape.SyroRia.Common.Model;
 using Mindscape.SyroRia.Model.Binary;
 using Mindscape.SyroRia.Model.WireProtocol;
 using Xunit;
@@ -134,9 +135,9 @@ public class PipelineTests
     {
         using var pipeline = new Pipeline();
         var simple = pipeline.Processes.Add(401, ProcessType.DotNetCore);
-        (simple.SamplingMethod, simple.SamplingConfig) = (Mindscape.SyroRia.Common.Model.DataSamplingMethod.Simple, "{ SampleAmount: 1, SampleBucketSize: 3 }");
+        (simple.SamplingMethod, simple.SamplingConfig) = (DataSamplingMethod.Simple, "{ SampleAmount: 1, SampleBucketSize: 3 }");
         var thumbprint = pipeline.Processes.Add(402, ProcessType.DotNetCore);
-        (thumbprint.SamplingMethod, thumbprint.SamplingConfig) = (Mindscape.SyroRia.Common.Model.DataSamplingMethod.Thumbprint, "{ SampleAmount: 2, SampleIntervalAmount: 60 }");
+        (thumbprint.SamplingMethod, thumbprint.SamplingConfig) = (DataSamplingMethod.Thumbprint, "{ SampleAmount: 2, SampleIntervalAmount: 60 }");
         var profilerSampled = pipeline.Processes.Add(403, ProcessType.DotNetCore);
         (profilerSampled.SamplingMethod, profilerSampled.SamplingConfig) = (thumbprint.SamplingMethod, thumbprint.SamplingConfig);
         pipeline.Send(Command(CommandType.CT_PROFILER_SAMPLING, 403));
