@@ -9,9 +9,10 @@ using Mindscape.SyroRia.Common.Providers;
 namespace Mindscape.SyroRia.Common.ProfilerConfiguration
 {
     /// <summary>
-    /// Routes each process type to its provider: .NET Core always, IIS through the site provider
-    /// in Azure. A type without a provider cannot be profiled. Each provider loads its data on
-    /// first use and again when asked to reload.
+    /// Routes each process type to its provider: .NET Core always; IIS through the site provider
+    /// in Azure, else through the application pools when this machine has IIS. A type without a
+    /// provider cannot be profiled. Each provider loads its data on first use and again when asked
+    /// to reload.
     /// </summary>
     public class ServerConfigurator : IServerConfigurator
     {
@@ -26,6 +27,10 @@ namespace Mindscape.SyroRia.Common.ProfilerConfiguration
             if (inAzure)
             {
                 _providers[ProcessType.IIS] = new AzureAppServiceConfigurationProvider(agentSettingsStore, agentVersion);
+            }
+            else if (IISConfigurationProvider.IsAvailable())
+            {
+                _providers[ProcessType.IIS] = new IISConfigurationProvider(agentSettingsStore, agentConfiguration, agentVersion);
             }
         }
 

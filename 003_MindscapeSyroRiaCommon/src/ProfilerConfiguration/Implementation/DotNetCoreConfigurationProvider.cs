@@ -33,13 +33,29 @@ namespace Mindscape.SyroRia.Common.ProfilerConfiguration.Implementation
         }
 
         /// <summary>
-        /// Every application the settings store knows of.
+        /// Every application the settings store knows of and every one a running "dotnet" process
+        /// runs; a process whose command line cannot be read is left out.
         /// </summary>
         public override void LoadConfigurationData()
         {
             _agentSettingsStore.Reload();
-            _configurations = _agentSettingsStore.GetConfigurations(ProcessType.DotNetCore)
-                .Select(c => (IProfilerConfiguration)CreateConfiguration(c.Identifier, _agentSettingsStore, null))
+            var running = new Dictionary<string, Process>(StringComparer.OrdinalIgnoreCase);
+            foreach (var process in Process.GetProcessesByName("dotnet"))
+            {
+                try
+                {
+                    var assembly = process.GetDotNetCoreProcessName();
+                    if (assembly != null)
+                        running[assembly] = process;
+                }
+                catch (Exception)
+                {
+                }
+            }
+
+            _configurations = _agentSettingsStore.GetConfigurations(ProcessType.DotNetCore).Select(c => c.Identifier)
+                .Union(running.Keys, StringComparer.OrdinalIgnoreCase)
+                .Select(identifier => (IProfilerConfiguration)CreateConfiguration(identifier, _agentSettingsStore, running.GetValueOrDefault(identifier)))
                 .ToList();
         }
 
