@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 namespace Mindscape.SyroRia.Common.Providers
@@ -24,14 +25,15 @@ namespace Mindscape.SyroRia.Common.Providers
     }
 
     /// <summary>
-    /// Writes a temporary file first and moves it over the old one, so a reader in another
-    /// process never sees a half-written file.
+    /// Writes a temporary file of its own first and moves it over the old one, so a reader or
+    /// writer in another process (agent and utility share the folder) never sees a half-written
+    /// file.
     /// </summary>
     public void SaveFile(string fileName, string fileContent)
     {
       Directory.CreateDirectory(_directory);
       var path = Path.Combine(_directory, fileName);
-      var temporaryPath = path + ".tmp";
+      var temporaryPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
       File.WriteAllText(temporaryPath, fileContent);
       File.Move(temporaryPath, path, overwrite: true);
     }
