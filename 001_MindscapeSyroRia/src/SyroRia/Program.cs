@@ -1,5 +1,15 @@
+using System.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Mindscape.SyroRia;
+using Mindscape.SyroRia.Common;
+using Mindscape.SyroRia.Common.Configuration;
+using Mindscape.SyroRia.Common.Logging;
+using Mindscape.SyroRia.Logging;
+using Mindscape.SyroRia.Services;
 using Spectre.Console.Cli;
 using SyroRia.Host.Commands;
+using SyroRia.Host.Workers;
 
 namespace SyroRia;
 
@@ -7,11 +17,51 @@ public static class Program
 {
     public static int Main(string[] args)
     {
+        // Without arguments the agent runs as the service; any argument goes to the command line.
+        if (args.Length == 0)
+        {
+            RunAgent();
+            return 0;
+        }
+
         var app = new CommandApp<LegacyCommand>();
         app.Configure(config =>
         {
             config.SetApplicationName("SyroRia");
         });
         return app.Run(args);
+    }
+
+    /// <summary>
+    /// Runs the agent until Ctrl+C, SIGTERM or the service stop: the Windows service "SyroRia" on
+    /// Windows, the console elsewhere.
+    /// </summary>
+    private static void RunAgent()
+    {
+        var configuration = ConfigurationFactory.GetAgentConfiguration(ConfigurationManager.AppSettings);
+        IAgentLogger logger = configuration.RunAsService
+            ? LoggingProvider.GetDefaultLogger(file => new FileAgentLogger(file, configuration.LogLevel, configuration.ElrolixClientApiKey), "SyroRia", configuration.MaxArchivedLogFiles)
+            : new ConsoleAgentLogger(configuration.LogLevel, configuration.ElrolixClientApiKey);
+        BuildAgentHost(configuration, logger).Run();
+    }
+
+    /// <summary>
+    /// The agent's host: the worker host, in its Azure App Service form when running there, and
+    /// the statistics refresh beside it on the same statistics. The logger follows the configured
+    /// level.
+    /// </summary>
+    public static IHost BuildAgentHost(IAgentConfiguration configuration, IAgentLogger logger)
+    {
+        configuration.LogLevelChanged += (sender, e) => logger.LogLevel = configuration.LogLevel;
+
+        var workerHost = AzureConfigurationHelper.InAzure ? new AzureWorkerHost(logger, configuration) : new WorkerHost(logger, configuration);
+
+        var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder();
+        builder.Services.AddWindowsService(options => options.ServiceName = "SyroRia");
+        builder.Services.AddSingleton(configuration);
+        builder.Services.AddSingleton(workerHost.Statistics);
+        builder.Services.AddHostedService(_ => workerHost);
+        builder.Services.AddHostedService<StatisticsRefreshWorker>();
+        return builder.Build();
     }
 }
