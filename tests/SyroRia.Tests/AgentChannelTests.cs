@@ -25,9 +25,14 @@ public class AgentChannelTests
         Assert.All(run.Api.ReceivedBundles, b => Assert.Equal((AgentRun.Key, "Shop.Orders.Get"), (b.ApiKey, b.Bundle.PrimaryTrace.DisplayName)));
         var packages = processes.Select(p => Path.Combine(run.Settings["TraceFolder"], $"{p}-1-1.package"));
         Assert.All(packages, p => Assert.Equal(2, CompressedTracePackage.Decompress(File.ReadAllBytes(p)).Single().PrimaryTrace.Calls.Count));
-        // The tags of the AWS and Azure instance metadata services, which the stand-in answers.
-        var tags = run.Api.ReceivedBundles[0].Bundle.PrimaryTrace.Tags;
-        Assert.True(tags.Contains("InstanceId:i-0abc") && tags.Contains("Location:zone-1a") && tags.Contains("InstanceId:vm-1") && tags.Contains("Hostname:azure-vm"));
+        // Once loaded in the background, the AWS and Azure instance metadata the stand-in serves
+        // tag the traces of processes seen from then on.
+        var processId = 5_000_006;
+        AgentRun.WaitFor(() =>
+        {
+            run.SendTcp(AgentRun.Trace(processId++));
+            return run.Api.ReceivedBundles.Select(b => b.Bundle.PrimaryTrace.Tags).Any(t => t.Contains("InstanceId:i-0abc") && t.Contains("Location:zone-1a") && t.Contains("InstanceId:vm-1") && t.Contains("Hostname:azure-vm"));
+        }, "instance metadata tags", pause: 1000);
     }
 
     [Fact]

@@ -56,6 +56,18 @@ public class AgentServiceTests
     }
 
     [Fact]
+    public void AnAgentIdRegisteredFromAnotherHostIsReplacedByANewOneThatRegisters()
+    {
+        var clashing = Guid.Empty;
+        using var run = new AgentRun(AgentRun.Key, (data, agentId) => data.Agents[(clashing = agentId).ToString()] = "another-host").Start();
+
+        AgentRun.WaitFor(() => run.Api.Registrations.Count == 2, "registration under a new id");
+        run.Store.Reload();
+        Assert.NotEqual(clashing, run.Store.AgentId);
+        Assert.Equal(Environment.MachineName, run.Api.Registrations[run.Store.AgentId].HostName);
+    }
+
+    [Fact]
     public void InAzureAppServiceTheKeyOfItsSettingRegistersTheSiteAndThePipelineRuns()
     {
         using var run = new AgentRun(defaultApiKey: null);
@@ -72,13 +84,15 @@ public class AgentServiceTests
     [Fact]
     public void WithAutoStatsRefreshTheStatisticsOfTheWorkerHostAreRefreshedEveryThreeSeconds()
     {
+        var started = DateTime.UtcNow;
         using var run = new AgentRun(("AutoStatsRefresh", "true")).Start();
-        var refreshes = new List<DateTime>();
-        run.Services.GetRequiredService<AgentStatistics>().RefreshRequested += (sender, args) => { lock (refreshes) refreshes.Add(DateTime.UtcNow); };
+        var refreshes = new List<double>();
+        run.Services.GetRequiredService<AgentStatistics>().RefreshRequested += (sender, args) => { lock (refreshes) refreshes.Add((DateTime.UtcNow - started).TotalSeconds); };
 
-        AgentRun.WaitFor(() => { lock (refreshes) return refreshes.Count >= 3; }, "three refreshes");
+        AgentRun.WaitFor(() => { lock (refreshes) return refreshes.Count >= 2; }, "two refreshes");
 
-        lock (refreshes) Assert.All(refreshes.Skip(1).Zip(refreshes), r => Assert.True(r.First - r.Second > TimeSpan.FromSeconds(2.5)));
+        // The timer ticks at 3 s, 6 s, ... after the start, and a tick never comes early.
+        lock (refreshes) Assert.True(refreshes[0] >= 3 && refreshes[1] >= 6, string.Join(", ", refreshes));
         Assert.True(run.Services.GetRequiredService<AgentStatistics>().TraceStatistics.UpTime > 0);
     }
 }
@@ -103,12 +117,22 @@ sealed class AgentRun : IDisposable
     IHost _host;
     Process _process;
 
-    public AgentRun(params (string Key, string Value)[] settings) : this(Key, settings)
+    public AgentRun(params (string Key, string Value)[] settings) : this(Key, null, settings)
     {
     }
 
-    public AgentRun(string defaultApiKey, params (string Key, string Value)[] settings)
+    /// <summary>
+    /// The stand-in accepts Key and OtherKey and has settings for Key; the agent's store has the
+    /// default key and Key for standalone processes named "sleep". apiData changes what the
+    /// stand-in starts with.
+    /// </summary>
+    public AgentRun(string defaultApiKey, Action<ElrolixApiData, Guid> apiData = null, params (string Key, string Value)[] settings)
     {
+        Store = new AgentSettingsStore(new SettingsFileStore(Folder("settings")), new TestLogger());
+        Store.DefaultApiKey = defaultApiKey;
+        Store.SetConfiguration(ProcessType.Standalone, new ProfilerConfigurationModel("sleep") { ApiKey = Key, IsEnabled = true });
+        Store.SaveChanges();
+
         var data = new ElrolixApiData
         {
             ApiKeys = { Key, OtherKey },
@@ -116,6 +140,7 @@ sealed class AgentRun : IDisposable
             AwsMetadata = { ["instance-id"] = "i-0abc", ["placement/availability-zone"] = "zone-1a" },
             AzureMetadata = JObject.Parse("{ compute: { vmId: 'vm-1', name: 'azure-vm', location: 'region-1' } }"),
         };
+        apiData?.Invoke(data, Store.AgentId);
         File.WriteAllText(Path.Combine(Root, "api.json"), JsonConvert.SerializeObject(data));
         Api = new ElrolixApiServer(0, Path.Combine(Root, "api.json"), Folder("api"));
         Api.Start();
@@ -132,11 +157,6 @@ sealed class AgentRun : IDisposable
             ["PollForMessagesInterval"] = "00:00:01", ["LogLevel"] = "Debug",
         };
         foreach (var (key, value) in settings) Settings[key] = value;
-
-        Store = new AgentSettingsStore(new SettingsFileStore(Settings["SettingsDirectoryPath"]), new TestLogger());
-        Store.DefaultApiKey = defaultApiKey;
-        Store.SetConfiguration(ProcessType.Standalone, new ProfilerConfigurationModel("sleep") { ApiKey = Key, IsEnabled = true });
-        Store.SaveChanges();
         Connector = new AgentConnector(int.Parse(Settings["AgentManagementUdpListeningPort"]));
     }
 
