@@ -1,6 +1,8 @@
+using System.Diagnostics;
 using System.Net;
 using Mindscape.Elrolix.APM.Messages.Binary;
 using Mindscape.Elrolix.APM.Messages.Compressed;
+using Mindscape.SyroRia.Common.ProfilerConfiguration.Implementation;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -38,9 +40,9 @@ public class AgentChannelTests
     [Fact]
     public void TracesTheApiRefusesAreCountedAsDeliveriesFailedForAnInvalidKey()
     {
-        using var sleep = System.Diagnostics.Process.Start("sleep", "60");
+        using var sleep = Process.Start("sleep", "60");
         using var run = new AgentRun();
-        run.Store.SetConfiguration(ProcessType.Standalone, new Mindscape.SyroRia.Common.ProfilerConfiguration.Implementation.ProfilerConfigurationModel("sleep") { ApiKey = AgentRun.UnknownKey });
+        run.Store.SetConfiguration(ProcessType.Standalone, new ProfilerConfigurationModel("sleep") { ApiKey = AgentRun.UnknownKey });
         run.Store.SaveChanges();
         run.Start().WaitForPipeline().SendTcp(AgentRun.Trace(sleep.Id));
 
