@@ -69,7 +69,7 @@ sealed class Pipeline : IDisposable
         Run(TraceManager.Execute);
     }
 
-    void Run(Action stage) => Task.Run(stage, _stop.Token);
+    void Run(Action stage) => Task.Factory.StartNew(stage, _stop.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 
     public void Send(params byte[][] packets)
     {
