@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Mindscape.SyroRia;
@@ -7,6 +8,7 @@ using Mindscape.SyroRia.Common.Configuration;
 using Mindscape.SyroRia.Common.Logging;
 using Mindscape.SyroRia.Logging;
 using Mindscape.SyroRia.Services;
+using Mindscape.SyroRia.Services.ApplicationManagement;
 using Spectre.Console.Cli;
 using SyroRia.Host.Commands;
 using SyroRia.Host.Management;
@@ -67,6 +69,19 @@ public static class Program
         IAgentLogger logger = configuration.RunAsService
             ? LoggingProvider.GetDefaultLogger(file => new FileAgentLogger(file, configuration.LogLevel, configuration.ElrolixClientApiKey), "SyroRia", configuration.MaxArchivedLogFiles)
             : new ConsoleAgentLogger(configuration.LogLevel, configuration.ElrolixClientApiKey);
+
+        // The local management API of the app commands and the utility lives as long as the host.
+        using var management = new LocalManagementService(configuration.SettingsDirectoryPath);
+        try
+        {
+            management.Start();
+        }
+        catch (HttpListenerException ex)
+        {
+            // Another agent holds the port; this one still collects traces.
+            logger.Log($"The local management API could not listen on {LocalManagementService.DefaultEndpoint}: {ex.Message}");
+        }
+
         BuildAgentHost(configuration, logger).Run();
     }
 
