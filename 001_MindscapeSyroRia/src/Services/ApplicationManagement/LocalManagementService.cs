@@ -207,11 +207,15 @@ namespace Mindscape.SyroRia.Services.ApplicationManagement
             }
         }
 
+        /// <summary>
+        /// Does nothing when the listener never started (its port was taken).
+        /// </summary>
         public void Stop()
         {
+            if (!_running)
+                return;
             _running = false;
-            if (_listener != null)
-                _listener.Stop();
+            _listener.Stop();
         }
 
         public void Dispose()
