@@ -7,5 +7,15 @@ internal sealed class TestFolder : IDisposable
 
     public string Sub(params string[] parts) => System.IO.Path.Combine([Path, .. parts]);
 
-    public void Dispose() => Directory.Delete(Path, recursive: true);
+    public void Dispose()
+    {
+        try
+        {
+            Directory.Delete(Path, recursive: true);
+        }
+        catch (IOException)
+        {
+            // A stopped agent's workers may still be writing into it; the temp folder is left.
+        }
+    }
 }

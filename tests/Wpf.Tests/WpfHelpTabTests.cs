@@ -77,7 +77,7 @@ public class WpfHelpTabTests
         }
     }
 
-    private static int FreeUdpPort()
+    internal static int FreeUdpPort()
     {
         using var probe = new UdpClient(0);
         return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
