@@ -1,10 +1,7 @@
 using Mindscape.Elrolix.APM.Messages.Binary;
-using Mindscape.SyroRia.Common.Logging;
 using Mindscape.SyroRia.Common.ProfilerConfiguration;
 using Mindscape.SyroRia.Common.ProfilerConfiguration.Implementation;
-using Mindscape.SyroRia.Common.Providers;
 using Mindscape.SyroRia.Common.Utilities;
-using Mindscape.SyroRia.Services.Blacklist;
 using Xunit;
 using static Wpf.Tests.WpfHelpTabTests;
 
@@ -14,20 +11,25 @@ namespace Wpf.Tests;
 public class WpfDotNetCoreTabTests
 {
     [Fact]
-    public void TheInstructionsNameTheBlacklistFileTheAgentWritesForTheRegisteredKey()
+    public async Task RegisteringAnAssemblyReloadsTheAgentWhichWritesTheBlacklistTheInstructionsName()
     {
-        using var folder = new TestFolder();
-        const string apiKey = "AAECAwQFBgcICQoLDA0ODw==";
-        var configuration = Configuration(("BlacklistDirectoryPath", folder.Sub("blacklist")));
-        var logger = new SimpleFileLogger(folder.Sub("utility.log"), LogLevel.Info, configuration.ElrolixClientApiKey);
-        var store = new AgentSettingsStore(new SettingsFileStore(folder.Sub("settings")), logger, false);
-        var registered = new DotNetCoreConfiguration("App.dll", null) { ApiKey = apiKey, StartupPeriod = 60 };
-        new ServerConfigurator(logger, store, configuration, new Version(1, 0), false).Enable(ProcessType.DotNetCore, registered);
-        store.SetUserDefinedBlacklist(ProcessType.DotNetCore, "App.dll", ["Example.Web.HealthController.Ping"]);
+        using var run = new LocalAgent(LocalAgent.AcceptedKey);
+        run.Start();
+        await Until(() => run.AgentLog.Contains("Initialization completed"));
+        var configurator = new ServerConfigurator(run.Logger, run.Store, run.Configuration, new Version(1, 0), false);
 
-        Assert.True(new BlacklistFileWriterService(configuration.BlacklistDirectoryPath, logger, store, false).WriteBlacklistFiles());
+        // As the tab's Register button does: settings saved, the agent told, then profiling enabled.
+        var registered = new DotNetCoreConfiguration("App.dll", null) { ApiKey = LocalAgent.AcceptedKey, StartupPeriod = 30 };
+        run.Store.SetConfiguration(ProcessType.DotNetCore, registered);
+        run.Store.SaveChanges();
+        var reload = run.Connector.ReloadApiSettings();
+        Assert.True(reload.Success, reload.Message);
+        run.Store.Reload();
+        Assert.True(configurator.Enable(ProcessType.DotNetCore, registered));
 
-        var instructionsPath = BlacklistUtils.GetBlacklistFilePath(configuration, registered.ApiKey);
-        Assert.Equal("Example.Web.HealthController.Ping", File.ReadAllText(instructionsPath));
+        // The grid lists the enabled ones; the agent adds the .NET Core processes it sees, not enabled.
+        var listed = Assert.Single(configurator.GetConfigurations(ProcessType.DotNetCore, true), c => c.IsEnabled);
+        Assert.Equal(("App.dll", true, 30), (listed.Identifier, listed.IsEnabled, listed.StartupPeriod));
+        Assert.Equal(LocalAgent.Blacklisted, File.ReadAllText(BlacklistUtils.GetBlacklistFilePath(run.Configuration, listed.ApiKey)));
     }
 }
