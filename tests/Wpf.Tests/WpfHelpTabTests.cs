@@ -15,9 +15,12 @@ namespace Wpf.Tests;
 public class WpfHelpTabTests
 {
     [Fact]
-    public async Task AgentTailCommandPrintsTheCommandsSentToItSingleAndBatched()
+    public async Task AgentTailCommandPrintsTheCommandsSentToItSingleAndBatchedBesideTheRunningAgent()
     {
-        var configuration = Configuration(("TraceUdpListeningPort", FreeUdpPort().ToString()));
+        using var run = new LocalAgent(LocalAgent.AcceptedKey);
+        run.Start();
+        await Until(() => run.AgentLog.Contains("Initialization completed"));
+        var configuration = run.Configuration;
         var output = new StringLogger();
         var tail = new AgentTailCommand(NetworkTransmissionMode.Invalid, false, false, output, configuration);
         var running = Task.Run(tail.Execute);
