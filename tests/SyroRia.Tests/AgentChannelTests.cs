@@ -38,7 +38,7 @@ public class AgentChannelTests
     }
 
     [Fact]
-    public void TracesTheApiRefusesAreCountedAsDeliveriesFailedForAnInvalidKey()
+    public void TracesTheApiRefusesOrCannotTakeAreCountedAsFailedDeliveries()
     {
         using var sleep = Process.Start("sleep", "60");
         using var run = new AgentRun();
@@ -49,6 +49,10 @@ public class AgentChannelTests
         AgentRun.WaitFor(() => File.Exists(Path.Combine(run.Settings["TraceFolder"], $"{sleep.Id}-1-1.package")), "package");
         AgentRun.WaitFor(() => JObject.Parse(run.Connector.DumpStatistics())["TraceStatistics"]["DeliveryFailedInvalidApiKey"].Value<int>() == 1, "failure count");
         Assert.Empty(run.Api.ReceivedBundles);
+
+        run.Api.Stop();
+        run.SendTcp(AgentRun.Trace(5_000_001));
+        AgentRun.WaitFor(() => JObject.Parse(run.Connector.DumpStatistics())["TraceStatistics"]["DeliveryFailedTotal"].Value<int>() == 2, "unreachable API");
         sleep.Kill();
     }
 }

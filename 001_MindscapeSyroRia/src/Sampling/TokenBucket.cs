@@ -32,7 +32,7 @@ namespace Mindscape.SyroRia.Sampling
       lock (_lock)
       {
         var now = _dateProvider.UtcNow;
-        var intervals = _interval > TimeSpan.Zero ? (now - _lastRefill).Ticks / _interval.Ticks : 0;
+        var intervals = (now - _lastRefill).Ticks / _interval.Ticks;
         if (intervals > 0)
         {
           _tokens = Math.Min(_capacity, _tokens + intervals * _refillAmount);

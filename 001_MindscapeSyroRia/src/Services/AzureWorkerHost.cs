@@ -15,8 +15,8 @@ namespace Mindscape.SyroRia.Services
   /// </summary>
   public class AzureWorkerHost : WorkerHost
   {
-    public AzureWorkerHost(IAgentLogger logger, IAgentConfiguration configuration, CancellationTokenSource stopTokenSource = null)
-      : base(logger, configuration, stopTokenSource)
+    public AzureWorkerHost(IAgentLogger logger, IAgentConfiguration configuration)
+      : base(logger, configuration)
     {
     }
 

@@ -39,8 +39,8 @@ namespace Mindscape.SyroRia.Transmitters
 
                 Logger.LogDebug(string.Format("Sending {0} traces with API key {1} ({2} bytes)", group.Count(), group.Key, package.Length));
 
-                // Every group is attempted even after an earlier group fails; the result is true
-                // only if all succeeded.
+                // An error status or an unreachable API throws and ends the batch; otherwise the
+                // result is true only if every group was accepted.
                 sentAll &= Send(_apiEndpoint, group.Key, package);
             }
 

@@ -50,10 +50,8 @@ namespace Mindscape.SyroRia.Transmitters
                     content.Headers.Add("x-agentid", _agentId);
                     content.Headers.ContentType = JsonMediaType;
                     // Blocking on Result turns transport failures into AggregateException, the
-                    // only kind the retry loop catches; an error status is thrown with its code.
-                    var response = _httpClient.PostAsync(endpoint, content, _cancellationToken).Result;
-                    response.EnsureSuccessStatusCode();
-                    return response.StatusCode == HttpStatusCode.Accepted;
+                    // only kind the retry loop catches.
+                    return _httpClient.PostAsync(endpoint, content, _cancellationToken).Result.StatusCode == HttpStatusCode.Accepted;
                 }
             });
         }
@@ -83,7 +81,7 @@ namespace Mindscape.SyroRia.Transmitters
 
         /// <summary>
         /// Up to five attempts, stopped early by cancellation; exceptions other than
-        /// AggregateException propagate to the caller.
+        /// AggregateException, and the last attempt's HttpRequestException, propagate to the caller.
         /// </summary>
         private bool TrySendWithRetry(Func<bool> send)
         {
@@ -98,6 +96,12 @@ namespace Mindscape.SyroRia.Transmitters
                 }
                 catch (AggregateException e)
                 {
+                    // An unreachable API, after the last attempt, counts as a failed delivery.
+                    if (attempts == API_SEND_RETRY_LIMIT && e.InnerException is HttpRequestException last)
+                    {
+                        throw last;
+                    }
+
                     // Either waits before the next attempt or logs, depending on cancellation and
                     // the attempt count.
                     WaitAndLog(attempts, e);

@@ -68,7 +68,7 @@ namespace Mindscape.SyroRia.Services.ApplicationManagement
                         HandleRequest(ctx);
                     });
                 }
-                catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException)
+                catch (HttpListenerException)
                 {
                     // local stop
                 }
@@ -138,20 +138,13 @@ namespace Mindscape.SyroRia.Services.ApplicationManagement
             // Looked up first, as a recycle replaces the worker process.
             var applicationPool = FindApplicationPool(processId);
             IISApplicationManager.Result result;
-            try
+            switch (action)
             {
-                switch (action)
-                {
-                    case "register": result = _applicationManager.Register(processId, request.ApiKey, request.AllowSharedPool, recycle); break;
-                    case "unregister": result = _applicationManager.Unregister(processId, recycle); break;
-                    case "enable": result = _applicationManager.EnableProfiling(processId, recycle); break;
-                    case "disable": result = _applicationManager.DisableProfiling(processId, recycle); break;
-                    default: return null;
-                }
-            }
-            catch (UnauthorizedAccessException ex)
-            {
-                return new ApplicationManagementResult(false, false, action, processId, applicationPool, ex.Message, ApplicationManagementFailure.AccessDenied);
+                case "register": result = _applicationManager.Register(processId, request.ApiKey, request.AllowSharedPool, recycle); break;
+                case "unregister": result = _applicationManager.Unregister(processId, recycle); break;
+                case "enable": result = _applicationManager.EnableProfiling(processId, recycle); break;
+                case "disable": result = _applicationManager.DisableProfiling(processId, recycle); break;
+                default: return null;
             }
 
             return new ApplicationManagementResult(result.Success, result.Success && recycle, action, processId, applicationPool, result.Message, ToFailure(result));
@@ -171,21 +164,13 @@ namespace Mindscape.SyroRia.Services.ApplicationManagement
         }
 
         /// <summary>
-        /// Null when no pool lists the process or IIS configuration cannot be read; the manager
-        /// reports why.
+        /// Null when no pool lists the process; the manager reports why.
         /// </summary>
         private static string FindApplicationPool(int processId)
         {
-            try
+            using (var serverManager = new ServerManager())
             {
-                using (var serverManager = new ServerManager())
-                {
-                    return serverManager.ApplicationPools.FirstOrDefault(pool => pool.WorkerProcesses.Any(wp => wp.ProcessId == processId))?.Name;
-                }
-            }
-            catch (Exception)
-            {
-                return null;
+                return serverManager.ApplicationPools.FirstOrDefault(pool => pool.WorkerProcesses.Any(wp => wp.ProcessId == processId))?.Name;
             }
         }
 

@@ -17,13 +17,12 @@ namespace Mindscape.SyroRia.Transformers.Fillers
 
 		public void Transform(MethodPair method, TransformerContext context)
 		{
-			if (!(method.Call.Arguments[0].Values[0] is int milliseconds) || milliseconds <= 0)
+			if (!(method.Call.Arguments[0].Values[0] is int milliseconds))
 			{
 				return;
 			}
 
-			var frequency = context.Trace.Frequency > 0 ? context.Trace.Frequency : TimeUtils.GetFrequency();
-			var sleepTicks = TimeUtils.ConvertToTicks(milliseconds * 1000L, frequency);
+			var sleepTicks = TimeUtils.ConvertToTicks(milliseconds * 1000L, context.Trace.Frequency);
 			if (method.Call.Duration < sleepTicks)
 			{
 				method.Call.Duration = sleepTicks;
