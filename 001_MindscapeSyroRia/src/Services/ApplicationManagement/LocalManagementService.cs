@@ -164,13 +164,20 @@ namespace Mindscape.SyroRia.Services.ApplicationManagement
         }
 
         /// <summary>
-        /// Null when no pool lists the process; the manager reports why.
+        /// Null when no pool lists the process or IIS cannot be read; the manager reports why.
         /// </summary>
         private static string FindApplicationPool(int processId)
         {
-            using (var serverManager = new ServerManager())
+            try
             {
-                return serverManager.ApplicationPools.FirstOrDefault(pool => pool.WorkerProcesses.Any(wp => wp.ProcessId == processId))?.Name;
+                using (var serverManager = new ServerManager())
+                {
+                    return serverManager.ApplicationPools.FirstOrDefault(pool => pool.WorkerProcesses.Any(wp => wp.ProcessId == processId))?.Name;
+                }
+            }
+            catch (Exception)
+            {
+                return null;
             }
         }
 
