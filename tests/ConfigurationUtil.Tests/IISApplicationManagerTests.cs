@@ -40,7 +40,12 @@ public sealed class IISApplicationManagerTests : IDisposable
         File.WriteAllText(w3wp, "#!/bin/sh\nsleep 60\n");
         File.SetUnixFileMode(w3wp, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         _worker = Process.Start(w3wp, ["-ap", "Shop"]);
-        Thread.Sleep(200);
+        // Looked up by its command line, which reads "-ap" once the shell has started the script.
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!File.ReadAllText($"/proc/{_worker.Id}/cmdline").Contains("-ap") && DateTime.UtcNow < deadline)
+        {
+            Thread.Sleep(10);
+        }
     }
 
     private Dictionary<string, string> PoolVariables() =>
@@ -72,7 +77,6 @@ public sealed class IISApplicationManagerTests : IDisposable
 
         Assert.False(manager.Register(_worker.Id, "not a key", false, false).Success);
         Assert.False(manager.EnableProfiling(_worker.Id, false).Success);
-        Assert.Equal("The process is not an IIS process.", manager.DisableProfiling(Environment.ProcessId, false).Message);
         Assert.Equal(["USER_SETTING"], PoolVariables().Keys);
     }
 

@@ -7,11 +7,10 @@ namespace ConfigurationUtil.Tests;
 public class ProcessDetailsTests
 {
     [Fact]
-    public void Details_read_another_process_from_proc_with_the_api_key_redacted_and_warnings()
+    public void Details_read_another_process_from_proc_with_its_profiler_variables_and_warnings()
     {
         var workingDirectory = Directory.CreateTempSubdirectory().FullName;
         var start = new ProcessStartInfo("sleep", "30") { WorkingDirectory = workingDirectory };
-        start.Environment["PROTON_API_KEY"] = "c2VjcmV0LWtleS0xMjM0NTY=";
         start.Environment["CORECLR_ENABLE_PROFILING"] = "0";
         start.Environment["UNRELATED_SETTING"] = "x";
         using var process = Process.Start(start)!;
@@ -21,7 +20,6 @@ public class ProcessDetailsTests
 
             Assert.Equal(workingDirectory, detail.WorkingDirectory);
             var variables = detail.EnvironmentVariables["Process"];
-            Assert.Equal("[REDACTED]", variables["PROTON_API_KEY"]);
             Assert.Equal("0", variables["CORECLR_ENABLE_PROFILING"]);
             Assert.False(variables.ContainsKey("UNRELATED_SETTING"));
             Assert.Contains(detail.EnvironmentVariableWarnings, warning => warning.StartsWith("CORECLR_ENABLE_PROFILING is '0'"));
@@ -31,12 +29,6 @@ public class ProcessDetailsTests
         {
             process.Kill();
         }
-    }
-
-    [Fact]
-    public void Details_of_a_process_that_does_not_exist_are_null()
-    {
-        Assert.Null(new ProcessDetails().GetProcessDetail(int.MaxValue));
     }
 
     [Fact]

@@ -15,17 +15,23 @@ public class AgentChannelTests
     {
         using var run = new AgentRun().Start().WaitForPipeline();
 
-        run.SendUdp(IPAddress.Loopback, AgentRun.Trace(5_000_001));
-        run.SendUdp(IPAddress.Parse("239.100.15.215"), AgentRun.Trace(5_000_002));
         run.SendTcp(AgentRun.Trace(5_000_003));
         run.SendPipe(5_000_004, AgentRun.Trace(5_000_004));
         run.SendFile(5_000_005, AgentRun.Trace(5_000_005));
+        // UDP is not answered, so it is sent again, under a new process each time (5_000_1xx to the
+        // port, 5_000_2xx to the group), until one of each arrives.
+        int unicast = 5_000_100, multicast = 5_000_200;
+        AgentRun.WaitFor(() =>
+        {
+            run.SendUdp(IPAddress.Loopback, AgentRun.Trace(++unicast));
+            run.SendUdp(run.Configuration.TraceUdpMulticastAddress, AgentRun.Trace(++multicast));
+            var received = run.Api.ReceivedBundles.Select(b => b.Bundle.ProcessId).ToList();
+            return new[] { 5_000_003, 5_000_004, 5_000_005 }.All(received.Contains) && received.Any(p => p / 100 == 50_001) && received.Any(p => p / 100 == 50_002);
+        }, "a bundle of each channel", pause: 1000);
 
-        int[] processes = [5_000_001, 5_000_002, 5_000_003, 5_000_004, 5_000_005];
-        AgentRun.WaitFor(() => run.Api.ReceivedBundles.Count == 5, "five bundles");
-        Assert.Equal(processes, run.Api.ReceivedBundles.Select(b => b.Bundle.ProcessId).Order());
-        Assert.All(run.Api.ReceivedBundles, b => Assert.Equal((AgentRun.Key, "Shop.Orders.Get"), (b.ApiKey, b.Bundle.PrimaryTrace.DisplayName)));
-        var packages = processes.Select(p => Path.Combine(run.Settings["TraceFolder"], $"{p}-1-1.package"));
+        var bundles = run.Api.ReceivedBundles;
+        Assert.All(bundles, b => Assert.Equal((AgentRun.Key, "Shop.Orders.Get"), (b.ApiKey, b.Bundle.PrimaryTrace.DisplayName)));
+        var packages = bundles.Select(b => Path.Combine(run.Settings["TraceFolder"], $"{b.Bundle.ProcessId}-1-1.package"));
         Assert.All(packages, p => Assert.Equal(2, CompressedTracePackage.Decompress(File.ReadAllBytes(p)).Single().PrimaryTrace.Calls.Count));
         // Once loaded in the background, the AWS and Azure instance metadata the stand-in serves
         // tag the traces of processes seen from then on.

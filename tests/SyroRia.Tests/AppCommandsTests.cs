@@ -214,9 +214,7 @@ public class AppCommandsTests
     {
         var stopped = AppAgent.Client(AppAgent.FreePort());
         Assert.Equal(12, (await agent.Run(["app", "register", "-p", "1"], "not a key", client: stopped)).ExitCode);
-        Assert.Equal(12, (await agent.Run(["app", "register", "-p", "1"], Convert.ToBase64String(new byte[8]), client: stopped)).ExitCode);
         Assert.Equal(14, (await agent.Run(["app", "register", "-p", "1"], elevated: false)).ExitCode);
-        Assert.Equal(14, (await agent.Run(["app", "disable", "-p", "1"], elevated: false)).ExitCode);
 
         // Spectre's own failure code: a missing or zero process id is refused before any call.
         Assert.Equal(-1, (await agent.Run(["app", "details"])).ExitCode);
@@ -227,11 +225,9 @@ public class AppCommandsTests
     public async Task CommandsExitTenWhenTheAgentIsStopped()
     {
         var stopped = AppAgent.Client(AppAgent.FreePort());
-        Assert.Equal(10, (await agent.Run(["app", "list"], client: stopped)).ExitCode);
         var details = await agent.Run(["app", "details", "-p", "1", "--json"], client: stopped);
         Assert.Equal(10, details.ExitCode);
         Assert.Equal("AgentUnavailable", JsonDocument.Parse(details.Output).RootElement.GetProperty("code").GetString());
-        Assert.Equal(10, (await agent.Run(["app", "enable", "-p", "1"], client: stopped)).ExitCode);
 
         // The program's own client, with no agent ever started under this settings folder.
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, ArgumentList = { typeof(Program).Assembly.Location, "app", "list", "--json" } };

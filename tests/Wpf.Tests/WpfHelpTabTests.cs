@@ -26,8 +26,9 @@ public class WpfHelpTabTests
         var running = Task.Run(tail.Execute);
         await Until(() => output.ToString().Contains("Listening"));
 
-        // Sent as the profiler sends them, to the agent's multicast group.
-        using var profiler = new UdpClient();
+        // Sent as the profiler sends them, to the agent's multicast group, kept on this machine.
+        using var profiler = new UdpClient { MulticastLoopback = true };
+        profiler.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 0);
         var group = new IPEndPoint(configuration.TraceUdpMulticastAddress, configuration.TraceUdpListeningPort);
         await profiler.SendAsync(Command(CommandType.CT_PROCESS_START, 4321), group);
         await profiler.SendAsync(Batch(4321, Command(CommandType.CT_THREAD_START, 4321), Command(CommandType.CT_PROCESS_END, 4321)), group);

@@ -18,15 +18,19 @@ public class WpfStatusCheckTests
     {
         using var run = new LocalAgent(apiKey);
 
-        // In Azure the profiler is looked for under the site's home folder; only the 64-bit one is there.
-        var home = Environment.GetEnvironmentVariable("HOME");
-        Environment.SetEnvironmentVariable("HOME", run.Folder.Path);
-        var profiler = run.Folder.Sub("SiteExtensions", "Elrolix.AzureAppService.Extension", "Elrolix", "ElrolixProfiler", "latest", "x64", "ElrolixProfiler.dll");
-        Directory.CreateDirectory(Path.GetDirectoryName(profiler)!);
-        File.WriteAllText(profiler, "");
-        var down = AgentStatus.RunStatusChecks(run.Connector, run.Store, true);
-        Environment.SetEnvironmentVariable("HOME", home);
-        Assert.Equal((false, false, false, false, true), (down.AgentConnected, down.ApiConnected, down.ApiKeyValid, down.ProfilerX86Found, down.ProfilerX64Found));
+        // The agent down is checked once. In Azure the profiler is looked for under the site's
+        // home folder; only the 64-bit one is there.
+        if (accepted)
+        {
+            var home = Environment.GetEnvironmentVariable("HOME");
+            Environment.SetEnvironmentVariable("HOME", run.Folder.Path);
+            var profiler = run.Folder.Sub("SiteExtensions", "Elrolix.AzureAppService.Extension", "Elrolix", "ElrolixProfiler", "latest", "x64", "ElrolixProfiler.dll");
+            Directory.CreateDirectory(Path.GetDirectoryName(profiler)!);
+            File.WriteAllText(profiler, "");
+            var down = AgentStatus.RunStatusChecks(run.Connector, run.Store, true);
+            Environment.SetEnvironmentVariable("HOME", home);
+            Assert.Equal((false, false, false, false, true), (down.AgentConnected, down.ApiConnected, down.ApiKeyValid, down.ProfilerX86Found, down.ProfilerX64Found));
+        }
 
         run.Start();
         // The agent passes through ServerError while it reads a refusal, so its answer is awaited.

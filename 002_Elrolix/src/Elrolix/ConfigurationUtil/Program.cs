@@ -1,4 +1,3 @@
-using System;
 using Avalonia;
 
 namespace Elrolix.ConfigurationUtil;
@@ -15,7 +14,6 @@ internal static class Program
     {
         return AppBuilder.Configure<ConfigurationUtilApp>()
             .UsePlatformDetect()
-            .WithInterFont()
-            .LogToTrace();
+            .WithInterFont();
     }
 }

@@ -430,8 +430,9 @@ public partial class AgentStatus : UserControl, INotifyPropertyChanged
     {
         try
         {
-            // The handler is shared and static; the client leaves it undisposed, so later status
-            // checks reuse it. It carries the token the agent requires.
+            // The handler is shared and static, so disposeHandler must stay false; disposing it
+            // here would break every later status check.
+            // Create keeps it false and adds the token the agent requires.
             using var httpClient = LocalAgentManagementClient.Create(ClientHandler);
             // Timeout applies to this client only. A hung agent fails the check after 5 seconds
             // and is reported as not responding.
