@@ -2,7 +2,7 @@
  * Stand-in for the one Kernel32.dll export that Mindscape's TimeUtils calls, for machines that
  * have no Windows API. Built as a shared library named Kernel32.dll beside every program that
  * loads 004, so the project's own DllImport stays as written.
- * The counter it describes is CLOCK_MONOTONIC in 100 ns units, the frequency Windows reports.
+ * It reports the 100 ns counter unit (10 MHz) that Windows reports and the profiler's timestamps use.
  */
 #include <stdint.h>
 

@@ -11,17 +11,10 @@ namespace Mindscape.SyroRia.Common.Logging
     /// </summary>
     public static class LoggingProvider
     {
-        private static string _logDirectoryPath;
-
         /// <summary>
-        /// The configuration's LogDirectoryPath (app settings, then Elrolix_ environment) unless
-        /// set.
+        /// The configuration's LogDirectoryPath (app settings, then Elrolix_ environment).
         /// </summary>
-        public static string LogDirectoryPath
-        {
-            get => _logDirectoryPath ??= ConfigurationFactory.GetAgentConfiguration(ConfigurationManager.AppSettings).LogDirectoryPath;
-            set => _logDirectoryPath = value;
-        }
+        public static string LogDirectoryPath => ConfigurationFactory.GetAgentConfiguration(ConfigurationManager.AppSettings).LogDirectoryPath;
 
         /// <summary>
         /// The logger writes to &lt;logName&gt;.log. A file left by an earlier run becomes

@@ -74,10 +74,6 @@ namespace Mindscape.SyroRia.Common.Providers
       {
         // The JToken conversion will throw if the value in the JSON isn't in a valid format
       }
-      catch (JsonException)
-      {
-        // ToObject throws this for an enum name or number it does not know
-      }
 
       return default(T?);
     }

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 
 namespace Mindscape.SyroRia.Common.Providers
@@ -24,18 +23,10 @@ namespace Mindscape.SyroRia.Common.Providers
       return File.Exists(path) ? File.ReadAllText(path) : null;
     }
 
-    /// <summary>
-    /// Writes a temporary file of its own first and moves it over the old one, so a reader or
-    /// writer in another process (agent and utility share the folder) never sees a half-written
-    /// file.
-    /// </summary>
     public void SaveFile(string fileName, string fileContent)
     {
       Directory.CreateDirectory(_directory);
-      var path = Path.Combine(_directory, fileName);
-      var temporaryPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-      File.WriteAllText(temporaryPath, fileContent);
-      File.Move(temporaryPath, path, overwrite: true);
+      File.WriteAllText(Path.Combine(_directory, fileName), fileContent);
     }
   }
 }

@@ -9,7 +9,7 @@ public class FileLoggerTests
     public void TheFileLoggerWritesAtItsLevelAndEachStartKeepsTheNewestArchives()
     {
         using var folder = new TestFolder();
-        LoggingProvider.LogDirectoryPath = folder.Path;
+        Environment.SetEnvironmentVariable("Elrolix_LogDirectoryPath", folder.Path);
         try
         {
             SimpleFileLogger logger = null;
@@ -31,7 +31,7 @@ public class FileLoggerTests
         }
         finally
         {
-            LoggingProvider.LogDirectoryPath = null;
+            Environment.SetEnvironmentVariable("Elrolix_LogDirectoryPath", null);
         }
     }
 }

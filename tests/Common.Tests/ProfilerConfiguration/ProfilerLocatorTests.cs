@@ -7,14 +7,13 @@ namespace Common.Tests.ProfilerConfiguration;
 public class ProfilerLocatorTests
 {
     [Fact]
-    public void TheNewestProfilerUpToTheAgentVersionIsFoundAndLatestWins()
+    public void TheProfilerIsFoundInTheLatestFolder()
     {
         using var root = new TestFolder();
-        foreach (var version in new[] { "1.2.0", "1.10.0", "3.0.0" })
-            Place(root.Sub("Elrolix", "ElrolixProfiler", version, "x64", "ElrolixProfiler.dll"));
-        var locator = new ProfilerLocator([root.Path], new Version(2, 0));
+        Place(root.Sub("Elrolix", "ElrolixProfiler", "latest", "x64", "ElrolixProfiler.dll"));
+        var locator = new ProfilerLocator([root.Path]);
 
-        Assert.Equal(root.Sub("Elrolix", "ElrolixProfiler", "1.10.0", "x64", "ElrolixProfiler.dll"), locator.DiscoverLatestProfilerX64DllPath());
+        Assert.Equal(root.Sub("Elrolix", "ElrolixProfiler", "latest", "x64", "ElrolixProfiler.dll"), locator.DiscoverLatestProfilerX64DllPath());
         Assert.Null(locator.DiscoverLatestProfilerX86DllPath());
 
         Place(root.Sub("Elrolix", "ElrolixProfiler", "latest", "LowOverhead", "x86", "ElrolixProfilerd.dll"));

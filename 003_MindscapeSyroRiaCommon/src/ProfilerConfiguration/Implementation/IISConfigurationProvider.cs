@@ -16,14 +16,6 @@ namespace Mindscape.SyroRia.Common.ProfilerConfiguration.Implementation
     /// </summary>
     public class IISConfigurationProvider : ConfigurationProviderBase
     {
-        private static readonly string[] ProfilerVariableNames =
-        {
-            CorEnableProfilingKeyName, CorProfilerKeyName, CorProfilerPath32KeyName, CorProfilerPath64KeyName,
-            CoreClrEnableProfilingKeyName, CoreClrProfilerKeyName, CoreClrProfilerPath32KeyName, CoreClrProfilerPath64KeyName,
-            ProfilerCompatibilityKeyName, ProfilerBlacklistKeyName, ProfilerDebugLogLevelKeyName, ProfilerStartupPeriodKeyName,
-            ProfilerUseMulticastKeyName, ProfilerNetworkModeKeyName, ProfilerFileIPCFolderKeyName
-        };
-
         private readonly IAgentSettingsStore _agentSettingsStore;
         private readonly IAgentConfiguration _agentConfiguration;
         private IList<IProfilerConfiguration> _configurations = new List<IProfilerConfiguration>();
@@ -143,8 +135,8 @@ namespace Mindscape.SyroRia.Common.ProfilerConfiguration.Implementation
         }
 
         /// <summary>
-        /// Removes every profiler variable from the pool's environment, then adds the given ones;
-        /// false when there is no such pool.
+        /// Removes every profiler variable from the pool's environment, the way IISApplicationManager
+        /// does, then sets the given ones; false when there is no such pool.
         /// </summary>
         private static bool ChangeEnvironment(string poolName, IDictionary<string, string> variables)
         {
@@ -155,17 +147,11 @@ namespace Mindscape.SyroRia.Common.ProfilerConfiguration.Implementation
                     return false;
 
                 var environment = pool.GetCollection("environmentVariables");
-                foreach (var element in environment.Where(e => ProfilerVariableNames.Contains(e.GetAttributeValue("name")?.ToString())).ToList())
-                {
-                    environment.Remove(element);
-                }
-
+                IISApplicationManager.RemoveProfilerEnvironment(environment, removeStartupHook: false);
+                IISApplicationManager.DeleteEnvironmentVariable(environment, ProfilerFileIPCFolderKeyName);
                 foreach (var variable in variables)
                 {
-                    var element = environment.CreateElement("add");
-                    element.SetAttributeValue("name", variable.Key);
-                    element.SetAttributeValue("value", variable.Value);
-                    environment.Add(element);
+                    IISApplicationManager.SetEnvironmentVariable(environment, variable.Key, variable.Value);
                 }
 
                 serverManager.CommitChanges();

@@ -1,6 +1,6 @@
 namespace Elrolix.ConfigurationUtil.IIS;
 
-public static class ApiKeyValidation
+internal static class ApiKeyValidation
 {
     /// <summary>
     /// Decoded-length bounds are a range; keep the minimum below the maximum.

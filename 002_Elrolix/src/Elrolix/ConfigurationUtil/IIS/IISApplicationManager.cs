@@ -451,7 +451,7 @@ public sealed class IISApplicationManager
             "PROTON_NETWORK_MODE"
         ];
 
-    private static void RemoveProfilerEnvironment(
+    internal static void RemoveProfilerEnvironment(
         ConfigurationElementCollection environmentVariables,
         bool removeStartupHook)
     {
@@ -466,7 +466,7 @@ public sealed class IISApplicationManager
         }
     }
 
-    private static void SetEnvironmentVariable(ConfigurationElementCollection environmentVariables, string name, string value)
+    internal static void SetEnvironmentVariable(ConfigurationElementCollection environmentVariables, string name, string value)
     {
         // Update in place to preserve any user-defined variables sharing the process.
         var existing = FindElement(environmentVariables, "add", "name", name);
@@ -482,7 +482,7 @@ public sealed class IISApplicationManager
         existing.SetAttributeValue("value", value);
     }
 
-    private static void DeleteEnvironmentVariable(ConfigurationElementCollection environmentVariables, string name)
+    internal static void DeleteEnvironmentVariable(ConfigurationElementCollection environmentVariables, string name)
     {
         var existing = FindElement(environmentVariables, "add", "name", name);
         if (existing is not null)

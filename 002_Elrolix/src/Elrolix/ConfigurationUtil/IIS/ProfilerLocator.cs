@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 
 namespace Mindscape.SyroRia.Common.ProfilerConfiguration;
 
 public class ProfilerLocator
 {
     private readonly string[] _defaultProfilerSearchRoots;
-    private readonly Version? _agentVersion;
 
     private const string ProfilerName = "ElrolixProfiler.dll";
     private const string DebugProfilerName = "ElrolixProfilerd.dll";
@@ -31,12 +29,10 @@ public class ProfilerLocator
     }
 
     /// <summary>
-    /// Without a "latest" folder, the newest version folder not above the agent's version is
-    /// used. In Azure the profiler sits in the agent's site extension under the home directory.
+    /// In Azure the profiler sits in the agent's site extension under the home directory.
     /// </summary>
     public ProfilerLocator(Version agentVersion, bool inAzure = false) : this()
     {
-        _agentVersion = agentVersion;
         if (inAzure)
         {
             _defaultProfilerSearchRoots = [Path.Combine(AzureConfigurationHelper.GetHomeDirectory(), "SiteExtensions", "Elrolix.AzureAppService.Extension")];
@@ -46,10 +42,9 @@ public class ProfilerLocator
     /// <summary>
     /// Lets tests point the search at custom roots.
     /// </summary>
-    internal ProfilerLocator(string[] profilerSearchRoots, Version? agentVersion = null)
+    internal ProfilerLocator(string[] profilerSearchRoots)
     {
         _defaultProfilerSearchRoots = profilerSearchRoots;
-        _agentVersion = agentVersion;
     }
 
     /// <summary>
@@ -100,8 +95,8 @@ public class ProfilerLocator
     }
     
     /// <summary>
-    /// Expects root\Elrolix\ElrolixProfiler\latest\&lt;bitness&gt;\&lt;dll&gt;, or else
-    /// root\Elrolix\ElrolixProfiler\&lt;version&gt;\&lt;bitness&gt;\&lt;dll&gt;.
+    /// Expects root\Elrolix\ElrolixProfiler\latest\&lt;bitness&gt;\&lt;dll&gt;. Only the "latest"
+    /// folder is checked, and versioned folders are not scanned.
     /// </summary>
     internal string? DiscoverProfiler(string root, string bitness, bool debug)
     {
@@ -129,14 +124,6 @@ public class ProfilerLocator
         {
             return dllFileInfo.FullName;
         }
-
-        // Version folders are compared as versions, so 10.0 is newer than 9.0.
-        var newest = new DirectoryInfo(profilerRootDirectoryPath).GetDirectories()
-            .Select(d => (Directory: d, Version: Version.TryParse(d.Name, out var version) ? version : null))
-            .Where(v => v.Version != null && (_agentVersion == null || v.Version <= _agentVersion))
-            .OrderByDescending(v => v.Version)
-            .Select(v => BuildProfilerDllFileInfo(v.Directory.FullName, bitness, debug))
-            .FirstOrDefault(f => f.Exists);
-        return newest?.FullName;
+        return null;
     }
 }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Elrolix.ConfigurationUtil.IIS;
 using Microsoft.Web.Administration;
+using Mindscape.SyroRia.Common.ProfilerConfiguration.Implementation;
 
 namespace Elrolix.ConfigurationUtil.ProcessDetection;
 
@@ -14,8 +15,6 @@ namespace Elrolix.ConfigurationUtil.ProcessDetection;
 /// </summary>
 public class ProcessDetails
 {
-    private const string ProfilerId = "{e2338988-38cc-48cd-a6b6-b441c31f34f1}";
-
     /// <summary>
     /// Null when no process has the id. A process that is not .NET still gets its name, working
     /// directory and environment, with the runtime fields left empty.
@@ -233,7 +232,7 @@ public class ProcessDetails
                 {
                     detail.EnvironmentVariableWarnings.Add($"{name} is '{value}' in {location}, so profiling is off.");
                 }
-                else if (name.EndsWith("_PROFILER", StringComparison.OrdinalIgnoreCase) && !string.Equals(value, ProfilerId, StringComparison.OrdinalIgnoreCase))
+                else if (name.EndsWith("_PROFILER", StringComparison.OrdinalIgnoreCase) && !string.Equals(value, ConfigurationProviderBase.CorProfilerValue, StringComparison.OrdinalIgnoreCase))
                 {
                     detail.EnvironmentVariableWarnings.Add($"{name} in {location} names another profiler: {value}");
                 }
