@@ -61,9 +61,8 @@ public class AgentServiceTests
         var clashing = Guid.Empty;
         using var run = new AgentRun(AgentRun.Key, (data, agentId) => data.Agents[(clashing = agentId).ToString()] = "another-host").Start();
 
-        AgentRun.WaitFor(() => run.Api.Registrations.Count == 2, "registration under a new id");
-        run.Store.Reload();
-        Assert.NotEqual(clashing, run.Store.AgentId);
+        // The agent saves its new id after the API has answered, so the store is read until it holds it.
+        AgentRun.WaitFor(() => { run.Store.Reload(); return run.Store.AgentId != clashing && run.Api.Registrations.ContainsKey(run.Store.AgentId); }, "registration under a new id");
         Assert.Equal(Environment.MachineName, run.Api.Registrations[run.Store.AgentId].HostName);
     }
 
@@ -128,7 +127,7 @@ sealed class AgentRun : IDisposable
     /// </summary>
     public AgentRun(string defaultApiKey, Action<ElrolixApiData, Guid> apiData = null, params (string Key, string Value)[] settings)
     {
-        Store = new AgentSettingsStore(new SettingsFileStore(Folder("settings")), new TestLogger());
+        Store = new AgentSettingsStore(new SettingsFileStore(Folder("settings")), new TestLogger(), autoSave: false);
         Store.DefaultApiKey = defaultApiKey;
         Store.SetConfiguration(ProcessType.Standalone, new ProfilerConfigurationModel("sleep") { ApiKey = Key, IsEnabled = true });
         Store.SaveChanges();
