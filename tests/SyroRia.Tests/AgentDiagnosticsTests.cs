@@ -35,8 +35,7 @@ public class AgentDiagnosticsTests
         run.SendTcp(commands.ToArray());
 
         var blacklist = Path.Combine(run.Settings["BlacklistDirectoryPath"], ApiKeySanitizer.Sanitize(AgentRun.Key) + ".txt");
-        AgentRun.WaitFor(() => File.ReadAllText(blacklist).Contains("L-Shop.Cache::Hit"), "live blacklist entry");
-        Assert.Equal(["Shop.Health.Ping", "L-Shop.Cache::Hit"], File.ReadAllText(blacklist).Split('\n'));
+        AgentRun.WaitFor(() => AgentRun.ReadOrEmpty(blacklist) == "Shop.Health.Ping\nL-Shop.Cache::Hit", "live blacklist entry");
         sleep.Kill();
     }
 

@@ -36,8 +36,7 @@ public class AgentServiceTests
 
         AgentRun.WaitFor(() => run.Api.Registrations.ContainsKey(run.Store.AgentId), "registration");
         var blacklist = Path.Combine(run.Settings["BlacklistDirectoryPath"], ApiKeySanitizer.Sanitize(AgentRun.Key) + ".txt");
-        AgentRun.WaitFor(() => File.Exists(blacklist), "blacklist file");
-        Assert.Equal("Shop.Health.Ping", File.ReadAllText(blacklist));
+        AgentRun.WaitFor(() => AgentRun.ReadOrEmpty(blacklist) == "Shop.Health.Ping", "blacklist file");
         run.Store.Reload();
         Assert.Equal(["Shop.Health.Ping"], run.Store.GetConfiguration(ProcessType.Standalone, "sleep").UserDefinedBlacklist);
         Assert.Equal(RegistrationStatus.Registered, run.Connector.GetAgentInformation().Status);
@@ -48,9 +47,10 @@ public class AgentServiceTests
     {
         using var run = new AgentRun(defaultApiKey: AgentRun.UnknownKey).Start();
 
-        AgentRun.WaitFor(() => run.Connector.GetAgentInformation().Status == RegistrationStatus.ServerErrorInvalidApiKey, "invalid key status");
+        // Registration.log is written after the status is set.
+        AgentRun.WaitFor(() => run.Connector.GetAgentInformation().Status == RegistrationStatus.ServerErrorInvalidApiKey
+            && File.Exists(Path.Combine(run.Settings["SettingsDirectoryPath"], "Registration.log")), "invalid key status and registration log");
         Assert.Empty(run.Api.Registrations);
-        Assert.True(File.Exists(Path.Combine(run.Settings["SettingsDirectoryPath"], "Registration.log")));
         // Statistics are answered before any pipeline has started.
         Assert.Equal(0, JObject.Parse(run.Connector.DumpStatistics())["TraceStatistics"]["TotalProcessed"].Value<int>());
     }
@@ -272,6 +272,14 @@ sealed class AgentRun : IDisposable
         var folder = Folder("staging/" + processId);
         File.WriteAllBytes(Path.Combine(folder, "0001.stream"), stream);
         Directory.Move(folder, Path.Combine(Settings["ProfilerCommandStreamFilePath"], processId.ToString()));
+    }
+
+    /// <summary>
+    /// The agent deletes and rewrites its blacklist files, so a read may fall between the two.
+    /// </summary>
+    public static string ReadOrEmpty(string path)
+    {
+        try { return File.ReadAllText(path); } catch (FileNotFoundException) { return ""; }
     }
 
     public static void WaitFor(Func<bool> condition, string what, int seconds = 30, int pause = 100)

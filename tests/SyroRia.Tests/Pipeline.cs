@@ -29,13 +29,15 @@ sealed class Pipeline : IDisposable
     public readonly PostProcessingQueue ThreadDetectionInput;
     public readonly BatchQueue Output = new();
     public readonly TestLogger Logger = new();
-    public readonly TestProcesses Processes = new();
+    public readonly TestProcesses Processes;
     public readonly TraceManager TraceManager;
     public readonly SamplingWorker Sampling;
     public readonly string Folder = Directory.CreateTempSubdirectory("pipeline").FullName;
 
-    public Pipeline(IDateProvider dates = null, params (string Key, string Value)[] settings)
+    /// <param name="processes">Configurations that must be known before the stages start.</param>
+    public Pipeline(IDateProvider dates = null, TestProcesses processes = null, params (string Key, string Value)[] settings)
     {
+        Processes = processes ?? new();
         dates ??= DateProviderFactory.Instance;
         var appSettings = new NameValueCollection { { "TraceFolder", Path.Combine(Folder, "traces") }, { "SettingsDirectoryPath", Folder }, { "BlacklistDirectoryPath", Folder } };
         foreach (var (key, value) in settings) appSettings[key] = value;
@@ -118,7 +120,7 @@ sealed class TestLogger : IAgentLogger
 /// </summary>
 sealed class TestProcesses : IProcessConfigurationProvider
 {
-    readonly Dictionary<int, ProcessConfiguration> _configurations = new();
+    readonly System.Collections.Concurrent.ConcurrentDictionary<int, ProcessConfiguration> _configurations = new();
 
     public ProcessConfiguration Add(int processId, ProcessType type) =>
         _configurations[processId] = new ProcessConfiguration { ProcessType = type, ApiKey = "key-" + processId, Identifier = "shop" };

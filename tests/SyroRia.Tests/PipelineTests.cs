@@ -112,14 +112,18 @@ public class PipelineTests
     public void ATraceOverItsCallCountOrDurationBecomesAGhostAndIsWrittenAsInvalid()
     {
         var dates = new ShiftedDates();
-        using var pipeline = new Pipeline(dates, ("MaximumTraceCallCount", "2"), ("LongRunningTraceCleanupFrequencySeconds", "0"));
+        using var pipeline = new Pipeline(dates, null, ("MaximumTraceCallCount", "2"), ("LongRunningTraceCleanupFrequencySeconds", "0"));
         pipeline.Processes.Add(300, ProcessType.DotNetCore);
         pipeline.Send(MethodInfo(300, 1, "Shop.Import", "Run"), MethodInfo(300, 2, "Shop.Import", "Step"),
             Begin(300, 1, 1, 0), Begin(300, 1, 2, Second), Begin(300, 1, 2, 2 * Second), Begin(300, 2, 1, 2 * Second));
-        WaitFor(() => pipeline.TraceManager.CommandsApplied == 6);
+        var invalidFiles = () => Directory.GetFiles(Path.Combine(pipeline.Folder, "traces"), "*.invalid");
+        // A command is counted before its trace is delivered and cleaned up, so the first ghost's
+        // file is awaited too, and the clock moves only once that command is surely done.
+        WaitFor(() => pipeline.TraceManager.CommandsApplied == 6 && invalidFiles().Length == 1);
+        Thread.Sleep(200);
         dates.Shift = TimeSpan.FromMinutes(11);
         pipeline.Send(Begin(300, 2, 2, 3 * Second));
-        WaitFor(() => pipeline.TraceManager.CommandsApplied == 7);
+        WaitFor(() => pipeline.TraceManager.CommandsApplied == 7 && invalidFiles().Length == 2);
 
         var builders = pipeline.TraceManager.ActiveTraces.Values.OrderBy(b => b.UniqueKey).ToList();
         Assert.All(builders, b => Assert.IsType<GhostTraceDetails>(Assert.Single(b.CurrentTraces)));
@@ -170,8 +174,9 @@ public class PipelineTests
         replayed.Pop(1, false, 3 * Second, null);
         File.WriteAllBytes(Path.Combine(inbound, "nightly.bundle"), new DetailsBundle(replayed).ToBytes());
 
-        using var pipeline = new Pipeline(null, ("LocalInboundTraceFolder", inbound));
-        pipeline.Processes.Add(-1, ProcessType.Standalone).ApiKey = "current-key";
+        var processes = new TestProcesses();
+        processes.Add(-1, ProcessType.Standalone).ApiKey = "current-key";
+        using var pipeline = new Pipeline(null, processes, ("LocalInboundTraceFolder", inbound));
         pipeline.Processes.Add(500, ProcessType.DotNetCore);
         pipeline.Send(MethodInfo(500, 1, "Shop.Orders", "Get"), Begin(500, 4, 1, 0));
         WaitFor(() => pipeline.TraceManager.CommandsApplied == 2);
@@ -187,7 +192,7 @@ public class PipelineTests
 
     static void WaitFor(Func<bool> condition)
     {
-        for (var deadline = DateTime.UtcNow.AddSeconds(10); !condition() && DateTime.UtcNow < deadline;) Thread.Sleep(20);
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); !condition() && DateTime.UtcNow < deadline;) Thread.Sleep(20);
         Assert.True(condition());
     }
 }
