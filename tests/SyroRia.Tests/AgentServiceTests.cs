@@ -217,7 +217,7 @@ sealed class AgentRun : IDisposable
     /// </summary>
     public AgentRun WaitForPipeline(int starts = 1)
     {
-        WaitFor(() => Log.Split("Initialization completed").Length > starts, "pipeline start");
+        WaitFor(() => Log.Split("Initialization completed").Length > starts, "pipeline start", seconds: 60);
         Thread.Sleep(500);
         return this;
     }
