@@ -145,13 +145,13 @@ namespace Mindscape.SyroRia
             _applicationSettingsManagementService = new ApplicationSettingsManagementService(Logger, _agentManagementService, _blacklistFileWriter, AgentSettingsStore);
 
             // Each registration gets a fresh token source, since a source cancelled by an earlier
-            // stop cannot be reused. If the pipeline is already running, StartProcessingPipeline
-            // returns early and this new source is left unused.
+            // stop cannot be reused. If the pipeline is already running, it keeps its own source
+            // (so DeRegister and Stop still cancel it) and StartProcessingPipeline returns early.
             _agentManagementService.Registered += (sender, args) =>
             {
                 lock (_startLock)
                 {
-                    _pipelineTokenSource = new CancellationTokenSource();
+                    _pipelineTokenSource = _started ? _pipelineTokenSource : new CancellationTokenSource();
                     StartProcessingPipeline(_pipelineTokenSource.Token);
                 }
             };

@@ -17,22 +17,7 @@ public class AgentDiagnosticsTests
         // A running process named as the run's configuration for standalone processes.
         using var sleep = Process.Start("sleep", "60");
         using var run = new AgentRun().Start().WaitForPipeline();
-        var pid = sleep.Id;
-        var commands = new List<byte[]>
-        {
-            Command(CommandType.CT_PROCESS_FREQUENCY, pid, body: w => w.Write(10_000_000UL)),
-            MethodInfo(pid, 1, "Shop.Orders", "Get"), MethodInfo(pid, 2, "Shop.Cart", "Add"),
-            Command(CommandType.CT_METHODINFO_2, pid, body: w => { w.Write(3); Ascii(w, "Shop.Cache"); Ascii(w, "Hit"); w.Write((byte)12); }),
-            Begin(pid, 1, 1, 1_000_000),
-        };
-        // Sixty calls of half a microsecond, each the only call of its parent.
-        for (var t = 1_000_100L; commands.Count < 5 + 4 * 60; t += 100)
-        {
-            commands.AddRange([Begin(pid, 1, 2, t), Begin(pid, 1, 3, t + 1), End(pid, 1, 3, t + 6), End(pid, 1, 2, t + 50)]);
-        }
-        commands.Add(End(pid, 1, 1, 1_500_000));
-
-        run.SendTcp(commands.ToArray());
+        run.SendTcp(QuickLeafCalls(sleep.Id));
 
         var blacklist = Path.Combine(run.Settings["BlacklistDirectoryPath"], ApiKeySanitizer.Sanitize(AgentRun.Key) + ".txt");
         AgentRun.WaitFor(() => AgentRun.ReadOrEmpty(blacklist) == "Shop.Health.Ping\nL-Shop.Cache::Hit", "live blacklist entry");
@@ -54,6 +39,27 @@ public class AgentDiagnosticsTests
         var dump = Get(http, "trace/dump?id=" + trace["Key"]);
         Assert.StartsWith("Trace (1 of 1): 5000020:4:1", dump);
         Assert.Throws<HttpRequestException>(() => Get(http, "nothing"));
+    }
+
+    /// <summary>
+    /// A request whose sixty calls of half a microsecond to Shop.Cache.Hit, a native method, are
+    /// each the only call of their parent: the live blacklist takes Shop.Cache::Hit.
+    /// </summary>
+    internal static byte[][] QuickLeafCalls(int pid)
+    {
+        var commands = new List<byte[]>
+        {
+            Command(CommandType.CT_PROCESS_FREQUENCY, pid, body: w => w.Write(10_000_000UL)),
+            MethodInfo(pid, 1, "Shop.Orders", "Get"), MethodInfo(pid, 2, "Shop.Cart", "Add"),
+            Command(CommandType.CT_METHODINFO_2, pid, body: w => { w.Write(3); Ascii(w, "Shop.Cache"); Ascii(w, "Hit"); w.Write((byte)12); }),
+            Begin(pid, 1, 1, 1_000_000),
+        };
+        for (var t = 1_000_100L; commands.Count < 5 + 4 * 60; t += 100)
+        {
+            commands.AddRange([Begin(pid, 1, 2, t), Begin(pid, 1, 3, t + 1), End(pid, 1, 3, t + 6), End(pid, 1, 2, t + 50)]);
+        }
+        commands.Add(End(pid, 1, 1, 1_500_000));
+        return commands.ToArray();
     }
 
     static string Get(HttpClient http, string path) => http.GetStringAsync(path).GetAwaiter().GetResult();

@@ -40,7 +40,11 @@ public class AgentManagementTests
         connector.DumpInternalState(run.Folder("dump"));
         AgentRun.WaitFor(() => run.Api.ReceivedObjects.Any(o => o.Key.StartsWith(run.Store.AgentId.ToString())), "diagnostics upload");
 
+        // Register on the running agent leaves its pipeline the source that DeRegister cancels.
+        Assert.Equal(RegistrationStatus.Registered, connector.RegisterAgent().Status);
+        var stops = run.Log.Split("MessageProcessor stopped").Length;
         Assert.Equal(RegistrationStatus.Deregistered, connector.DeRegisterAgent().Status);
+        AgentRun.WaitFor(() => run.Log.Split("MessageProcessor stopped").Length > stops, "pipeline stopped by DeRegister");
         Assert.Empty(run.Api.Registrations);
         Assert.Equal(RegistrationStatus.Registered, connector.RegisterAgent().Status);
         Assert.Single(run.Api.Registrations);

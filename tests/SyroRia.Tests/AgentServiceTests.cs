@@ -72,12 +72,18 @@ public class AgentServiceTests
         using var run = new AgentRun(defaultApiKey: null);
         run.StartProgram(("WEBSITE_SITE_NAME", "shop-site"), ("WEBSITE_INSTANCE_ID", "instance-1"), ("HOME", run.Folder("home")), ("Elrolix_ApiKey", AgentRun.Key));
 
-        run.WaitForPipeline().SendTcp(AgentRun.Trace(5_000_100));
+        // A live-blacklist save keeps the site's stored configuration IIS, so a process seen after it is delivered.
+        run.WaitForPipeline().SendTcp(AgentDiagnosticsTests.QuickLeafCalls(5_000_101));
+        var blacklist = Path.Combine(run.Settings["BlacklistDirectoryPath"], ApiKeySanitizer.Sanitize(AgentRun.Key) + ".txt");
+        AgentRun.WaitFor(() => AgentRun.ReadOrEmpty(blacklist).Contains("L-Shop.Cache::Hit"), "live blacklist entry");
+        run.SendTcp(AgentRun.Trace(5_000_100));
 
-        AgentRun.WaitFor(() => run.Api.ReceivedBundles.Count > 0, "bundle");
-        var received = run.Api.ReceivedBundles.Single();
+        AgentRun.WaitFor(() => run.Api.ReceivedBundles.Any(b => b.Bundle.ProcessId == 5_000_100), "bundle");
+        var received = run.Api.ReceivedBundles.Single(b => b.Bundle.ProcessId == 5_000_100);
         Assert.Equal(AgentRun.Key, received.ApiKey);
         Assert.True(received.Bundle.PrimaryTrace.Tags.Contains("Hostname:shop-site") && received.Bundle.PrimaryTrace.Tags.Contains("InstanceId:instance-1"));
+        run.Store.Reload();
+        Assert.Single(run.Store.GetConfigurations(ProcessType.IIS));
     }
 
     [Fact]

@@ -34,7 +34,7 @@ internal sealed class LocalAgent : IDisposable
             """);
         Api = new ElrolixApiServer(0, Folder.Sub("api.json"), Folder.Sub("api"));
         Api.Start();
-        Configuration = WpfHelpTabTests.Configuration(("ApiEndpoint", Api.BaseUrl), ("AWSMetadataHost", $"127.0.0.1:{Api.Port}"), ("AzureMetadataHost", $"127.0.0.1:{Api.Port}"), ("AgentManagementUdpListeningPort", FreeTcpPort().ToString()),
+        Configuration = WpfHelpTabTests.Configuration(("ApiEndpoint", Api.BaseUrl), ("AWSMetadataHost", $"127.0.0.1:{Api.Port}"), ("AzureMetadataHost", $"127.0.0.1:{Api.Port}"), ("DiagnosticsUploadEndpoint", Api.BaseUrl), ("AgentManagementUdpListeningPort", FreeTcpPort().ToString()),
             ("TraceUdpListeningPort", FreeUdpPort().ToString()), ("SettingsDirectoryPath", Folder.Sub("settings")),
             ("LogDirectoryPath", Folder.Sub("logs")), ("BlacklistDirectoryPath", Folder.Sub("blacklist")));
         Logger = new SimpleFileLogger(Folder.Sub("utility.log"), LogLevel.Info, Configuration.ElrolixClientApiKey);

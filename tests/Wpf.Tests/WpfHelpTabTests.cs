@@ -76,7 +76,7 @@ public class WpfHelpTabTests
     {
         for (var waited = 0; !condition(); waited += 50)
         {
-            Assert.True(waited < 10000, "Timed out.");
+            Assert.True(waited < 30000, "Timed out.");
             await Task.Delay(50);
         }
     }

@@ -39,7 +39,7 @@ namespace Mindscape.SyroRia.Logging
 
         public void Log(string message)
         {
-            // Log prints at every level except None.
+            // Log prints at every level except Nothing.
             if (LogLevel > LogLevel.Nothing)
                 WriteInternal(2, message);
         }

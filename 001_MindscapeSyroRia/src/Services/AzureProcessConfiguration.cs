@@ -30,7 +30,8 @@ namespace Mindscape.SyroRia.Services
       var processType = this.GetProcessTypeById(processId);
 
       // Every process shares the first IIS configuration. This throws if the store holds none.
-      var configuration = this._agentSettingsStore.GetConfigurations(ProcessType.IIS).First();
+      // Each gets a copy of it, so the type set below stays out of the store, which keeps IIS.
+      var configuration = ((ProcessConfiguration)this._agentSettingsStore.GetConfigurations(ProcessType.IIS).First()).Copy();
       configuration.ProcessType = processType; // override ProcessType setting with determined ProcessType
 
       // If another thread added an entry first, that entry is kept and is the one returned.

@@ -23,6 +23,9 @@ namespace Mindscape.SyroRia.Common.Providers
     public IList<string> UserDefinedBlacklist { get; set; } = new List<string>();
     public IList<LiveBlacklistConfiguration> LiveBlacklists { get; set; } = new List<LiveBlacklistConfiguration>();
 
+    /// <summary>A copy that shares this configuration's lists.</summary>
+    public ProcessConfiguration Copy() => (ProcessConfiguration)MemberwiseClone();
+
     public ISamplingSettingsProvider GetSamplingSettingsProvider()
     {
       return new JsonSamplingSettingsProvider(SamplingMethod, SamplingConfig);

@@ -421,7 +421,7 @@ namespace Mindscape.SyroRia.Services.Messaging
                             var invalidRegistrationHash = errorDetail.EndsWith("mismatched registration data", StringComparison.OrdinalIgnoreCase);
                             _logger.Log($"Failed to register the Agent with Elrolix, forbidden (403). Invalid API key = {invalidApiKey}, invalid registration hash = {invalidRegistrationHash}, {webEx.Message}");
                             // A 403 whose text matches neither known message is recorded as
-                            // UnableToConnect.
+                            // ConnectionError.
                             _agentSettingsStore.RegistrationStatus = invalidApiKey ? RegistrationStatus.ServerErrorInvalidApiKey : invalidRegistrationHash ? RegistrationStatus.ServerErrorMismatchedRegistrationHash : RegistrationStatus.ConnectionError;
                             break;
 
@@ -462,8 +462,8 @@ namespace Mindscape.SyroRia.Services.Messaging
         }
 
         /// <summary>
-        /// Raises Deregistered only when the service answers IsDeRegistering; any failure is stored
-        /// as FailedToRegister.
+        /// Raises Deregistered only when the service answers Deregistered; any failure is stored
+        /// as ServerError.
         /// </summary>
         public void DeRegister()
         {

@@ -22,22 +22,18 @@ namespace Mindscape.SyroRia.Common.Diagnostics.Commands
         /// </summary>
         private const int BatchHeaderLength = 13;
         private readonly NetworkTransmissionMode _networkTransmissionMode;
-        private readonly bool _printBytes;
-        private readonly bool _printBatches;
         private readonly IOutputLogger _outputLogger;
         private readonly IAgentConfiguration _agentConfiguration;
         private UdpClient _client;
         private volatile bool _completed;
 
         /// <summary>
-        /// Invalid follows the agent's configured channel. printBytes adds each packet in hex,
-        /// printBatches a line for each batch before its commands.
+        /// Invalid follows the agent's configured channel. printBytes and printBatches are not
+        /// used: the one caller passes false for both.
         /// </summary>
         public AgentTailCommand(NetworkTransmissionMode networkTransmissionMode, bool printBytes, bool printBatches, IOutputLogger outputLogger, IAgentConfiguration agentConfiguration)
         {
             _networkTransmissionMode = networkTransmissionMode;
-            _printBytes = printBytes;
-            _printBatches = printBatches;
             _outputLogger = outputLogger;
             _agentConfiguration = agentConfiguration;
         }
@@ -102,11 +98,6 @@ namespace Mindscape.SyroRia.Common.Diagnostics.Commands
 
         private void PrintPacket(byte[] packet)
         {
-            if (_printBytes)
-            {
-                _outputLogger.WriteLine(ByteUtils.GetHexValue(packet));
-            }
-
             if (packet.Length < BatchHeaderLength || packet[2] != (byte)CommandType.CT_BATCH)
             {
                 PrintCommand(packet);
@@ -114,10 +105,6 @@ namespace Mindscape.SyroRia.Common.Diagnostics.Commands
             }
 
             var batch = new BatchedCommand(packet);
-            if (_printBatches)
-            {
-                _outputLogger.WriteLine("Batch {0} from process {1} with {2} commands", batch.Counter, batch.ProcessId, batch.CommandCount);
-            }
 
             // Each command in the batch starts with its own Int16 length, which is also the step to
             // the next one.

@@ -38,7 +38,7 @@ namespace Mindscape.SyroRia.Common.Diagnostics.Log
             var agentInformation = _agentConnector.GetAgentInformation();
             File.WriteAllText(Path.Combine(directory.FullName, "agent.json"), JsonConvert.SerializeObject(agentInformation, Formatting.Indented));
             _agentConnector.SetLogLevel(LogLevel.Debug);
-            _agentConnector.SetTraceFolder(Path.Combine(directory.FullName, "traces"));
+            _agentConnector.SetTraceFolder(directory.CreateSubdirectory("traces").FullName);
             _outputLogger.WriteLine($"Diagnostics session {SessionId} started (agent: {agentInformation.Status}).");
         }
 
