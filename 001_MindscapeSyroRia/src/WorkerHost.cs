@@ -144,9 +144,9 @@ namespace Mindscape.SyroRia
                 Configuration, AgentSettingsStore, settingsFileStore, requestHandler, _agentStatistics, Logger, _stopTokenSource.Token);
             _applicationSettingsManagementService = new ApplicationSettingsManagementService(Logger, _agentManagementService, _blacklistFileWriter, AgentSettingsStore);
 
-            // Each registration gets a fresh token source, since a source cancelled by an earlier
-            // stop cannot be reused. If the pipeline is already running, it keeps its own source
-            // (so DeRegister and Stop still cancel it) and StartProcessingPipeline returns early.
+            // A registration that starts the pipeline gets a fresh token source, since a source
+            // cancelled by an earlier stop cannot be reused. A running pipeline keeps its own
+            // source (so DeRegister and Stop still cancel it) and StartProcessingPipeline returns early.
             _agentManagementService.Registered += (sender, args) =>
             {
                 lock (_startLock)
