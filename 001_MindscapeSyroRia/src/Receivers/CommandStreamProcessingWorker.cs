@@ -95,6 +95,16 @@ namespace Mindscape.SyroRia.Receivers
           {
             break;
           }
+          catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+          {
+            // The file could not be opened right now; release any partial map and retry on the
+            // next pass.
+            _logger.Log(LogKey, LogLevel.Verbose, "Unable to open memory map " + workingViewAccessorFilePath + ": " + ex.Message);
+            _currentWorkingMap?.Dispose();
+            _currentWorkingMap = null;
+            Thread.Sleep(IDLE_THRESHOLD);
+            continue;
+          }
         }
 
         var readResult = TryReadNextSegment(workingViewAccessor);
