@@ -12,7 +12,6 @@ namespace Mindscape.SyroRia.Receivers
     public class PipeClientWorker : IDisposable
     {
         private const int BufferSize = 1024 * 64; // 64KB Receive Buffer
-        private const int PollingDelay = 10;
 
         private readonly NamedPipeServerStream _pipe;
         private readonly IProcessingQueue<byte[]> _queue;
@@ -36,14 +35,12 @@ namespace Mindscape.SyroRia.Receivers
                 if (!_pipe.IsConnected)
                     break;
 
-                // Read blocks until data arrives; zero bytes is treated as a pause rather than a
-                // closed pipe, so the loop only ends through IsConnected or cancellation.
+                // Read blocks until data arrives; zero bytes means the client closed the pipe.
                 var bytesIn = _pipe.Read(_receiveBuffer, 0, BufferSize);
 
                 if (bytesIn == 0)
                 {
-                    Thread.Sleep(PollingDelay);
-                    continue;
+                    break;
                 }
 
                 DataReceived?.Invoke(this, bytesIn);

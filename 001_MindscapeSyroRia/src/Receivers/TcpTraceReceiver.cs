@@ -96,7 +96,6 @@ namespace Mindscape.SyroRia.Receivers
     public class TcpClientWorker
     {
         private const int BufferSize = 1024 * 64; // 64KB Receive Buffer
-        private const int PollingDelay = 10;
 
         private readonly TcpClient _client;
         private readonly ILogger _logger;
@@ -147,9 +146,9 @@ namespace Mindscape.SyroRia.Receivers
 
                         if (bytesIn == 0)
                         {
-                            // Don't hog cpu
-                            Thread.Sleep(PollingDelay);
-                            continue;
+                            // A zero-byte read means the client closed the connection
+                            running = false;
+                            break;
                         }
 
                         // Process incoming data into data packets
@@ -220,6 +219,7 @@ namespace Mindscape.SyroRia.Receivers
 
                                 prevDataLen = packetLength - bytesRemaining; // Length we still need for this packet
                                 prevDataBytesSoFar = bytesRemaining; // What we have so far
+                                bytesRemaining = 0;
                             }
                             else
                             {
