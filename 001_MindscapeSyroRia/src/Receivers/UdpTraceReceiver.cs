@@ -35,8 +35,8 @@ namespace Mindscape.SyroRia.Receivers
             {
                 try
                 {
-                    // Receive blocks; endpoint is overwritten with the sender's address, and that
-                    // sender endpoint is what a later rebind would use.
+                    // Receive blocks; endpoint is overwritten with the sender's address, so a later
+                    // rebind uses the local listening endpoint instead.
                     var data = _client.Receive(ref endpoint);
                     _packetsReceived++;
                     _bytesReceived += data.Length;
@@ -49,7 +49,7 @@ namespace Mindscape.SyroRia.Receivers
                 }
                 catch (ObjectDisposedException)
                 {
-                    ConfigureClient(endpoint);
+                    ConfigureClient(new IPEndPoint(IPAddress.Any, _port));
                 }
                 catch (Exception e)
                 {
