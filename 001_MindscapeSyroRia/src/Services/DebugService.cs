@@ -78,11 +78,11 @@ namespace Mindscape.SyroRia.Services
         // The first module that handles the URL answers. A URL no module handles gets a 404.
         if (module.Handles(context.Request.Url))
         {
-          // Handle is called outside the try block, so an exception from a module reaches the
-          // thread-pool thread.
-          var result = module.Handle(context.Request.Url, _context);
+          // Handle is called inside the try block, so an exception from a module ends only this
+          // request.
           try
           {
+            var result = module.Handle(context.Request.Url, _context);
             context.Response.StatusCode = 200;
             using (var writer = new StreamWriter(context.Response.OutputStream))
             {
@@ -95,6 +95,10 @@ namespace Mindscape.SyroRia.Services
           catch (HttpListenerException)
           {
             // local stop
+          }
+          catch (Exception)
+          {
+            context.Response.Abort();
           }
           return;
         }
