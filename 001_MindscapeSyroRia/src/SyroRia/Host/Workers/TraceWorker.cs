@@ -142,7 +142,7 @@ public class TraceWorker : BackgroundService
         }
         catch (Exception ex)
         {
-            AnsiConsole.MarkupLine("[bold Red]Error in TraceWorker: " + ex.Message + "[/]");
+            AnsiConsole.MarkupLine("[bold Red]Error in TraceWorker: " + ex.Message.EscapeMarkup() + "[/]");
             throw;
         }
         finally
@@ -224,7 +224,7 @@ public class TraceWorker : BackgroundService
         }
         catch (Exception ex)
         {
-            AnsiConsole.MarkupLine($"[red]Exception: {ex}[/]");
+            AnsiConsole.MarkupLine($"[red]Exception: {ex.ToString().EscapeMarkup()}[/]");
             throw;
         }
     }
