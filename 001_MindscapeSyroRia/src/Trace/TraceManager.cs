@@ -199,7 +199,7 @@ namespace Mindscape.SyroRia.Trace
             // A batch can arrive for a process whose ProcessStarting was never seen (agent started
             // after the application), so the process is seeded with this batch's counter as the
             // expected one, making this first batch in sequence.
-            if (!IsKnownProcess(command.ProcessId))
+            if (!IsKnownProcess(command.ProcessId) || !_processCaches.ContainsKey(command.ProcessId))
             {
                 InitializeProcess(command.ProcessId, command.Counter);
                 _logger.Log("HandleBatchedCommand", LogLevel.Debug, string.Format("Initializing existing process {0} at batch {1}", command.ProcessId, command.Counter));
@@ -723,10 +723,13 @@ namespace Mindscape.SyroRia.Trace
 
                 _logger.Log(GetUniqueKey(call).ToString(), LogLevel.Debug, string.Format("Applying frequency update for process {0} from {1} to {2}", freqCmd.ProcessId, _processCaches[call.ProcessId].Frequency, freqCmd.Frequency));
                 _processCaches[call.ProcessId].Frequency = freqCmd.Frequency;
-                // Every active builder is visited, not only this process's, so traces from other
-                // processes also receive this frequency.
+                // Only this process's active builders receive the new frequency.
                 foreach (var builder in _activeTraceBuilders)
                 {
+                    if (builder.Value == null || builder.Value.ProcessId != call.ProcessId)
+                    {
+                        continue;
+                    }
                     foreach (var details in builder.Value.CurrentTraces)
                     {
                         if (details != null)
