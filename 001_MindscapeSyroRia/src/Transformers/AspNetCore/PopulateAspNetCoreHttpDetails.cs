@@ -31,9 +31,10 @@ namespace Mindscape.SyroRia.Transformers.AspNetCore
         /// <returns></returns>
         public bool Handles(MethodPair method)
         {
-            // IIS context and HostString calls are accepted here even when no details transformer
-            // matches them.
+            // IIS context, status code and HostString calls are accepted here even when no details
+            // transformer matches them.
             if (method.MethodInfo.ClassName == WellKnownHttpRelatedNames.IISHttpContextClassName ||
+                method.MethodInfo.MethodName == WellKnownHttpRelatedNames.HttpFeatureGetStatusCodeMethodName ||
                 (method.MethodInfo.ClassName == WellKnownHttpRelatedNames.AspNetCoreHostStringClassName &&
                  method.MethodInfo.MethodName == WellKnownHttpRelatedNames.AspNetCoreHostStringFromUriComponentMethodName))
             {

@@ -23,7 +23,7 @@ namespace Mindscape.SyroRia.Transformers.AspNetCore.HttpDetails
             "Microsoft.AspNetCore.Http.Features.IHttpRequestFeature.get_Scheme";
 
         public static readonly string HttpFeatureGetStatusCodeMethodName =
-            "Microsoft.AspNetCore.Http.Features.IHttpRequestFeature.get_StatusCode";
+            "Microsoft.AspNetCore.Http.Features.IHttpResponseFeature.get_StatusCode";
 
         public static readonly string IISHttpContextGetOriginalPathMethodName = "GetOriginalPath";
         public static readonly string IISHttpContextClassName = "Microsoft.AspNetCore.Server.IIS.Core.IISHttpContext";
