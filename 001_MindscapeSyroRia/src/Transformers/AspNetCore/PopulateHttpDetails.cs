@@ -81,8 +81,12 @@ namespace Mindscape.SyroRia.Transformers.AspNetCore
                     else if (currentMethod.MethodInfo.ClassName.StartsWith(AspNetCoreVer2KestrelHttpNamespace) &&
                              currentMethod.MethodInfo.MethodName == "OnAbsoluteFormTarget")
                     {
-                        // This branch indexes the first child without checking that it exists.
-                        uri = (string)context.GetByParentId(currentMethod.Call.Id)[0].Call.ReturnValue.Values[0];
+                        // This branch reads the first child only when one exists.
+                        var children = context.GetByParentId(currentMethod.Call.Id);
+                        if (children is not null && children.Count >= 1)
+                        {
+                            uri = (string)children[0].Call.ReturnValue.Values[0];
+                        }
                     }
                     else if (currentMethod.MethodInfo.ClassName.StartsWith(AspNetCoreVer1KestrelHttpNamespace) &&
                              currentMethod.MethodInfo.MethodName == "get_HeaderConnection")
