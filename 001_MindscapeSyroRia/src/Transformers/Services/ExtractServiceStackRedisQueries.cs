@@ -95,8 +95,8 @@ namespace Mindscape.SyroRia.Transformers.Services
 
             // The factory call whose return value matches this client's instance id created the
             // client. Its return value may be recorded as an int or a long, so both are compared.
-            // SingleOrDefault throws if more than one factory call matches.
-            var clientsManager = context.GetByClassName(ServiceStackClientFactoryClassName)?.SingleOrDefault(
+            // The first matching factory call is used when more than one matches.
+            var clientsManager = context.GetByClassName(ServiceStackClientFactoryClassName)?.FirstOrDefault(
                 c => c.MethodInfo.MethodName == ServiceStackClientFactoryMethodName &&
                      c.Call.ReturnValue != null &&
                      ((c.Call.ReturnValue.Type == VariableType.VT_INT32 && 
@@ -107,7 +107,7 @@ namespace Mindscape.SyroRia.Transformers.Services
 
             // The cache client factory is only searched when the clients manager factory yields no
             // match.
-            var cacheClients = clientsManager ?? context.GetByClassName(ServiceStackCacheClientFactoryClassName)?.SingleOrDefault(
+            var cacheClients = clientsManager ?? context.GetByClassName(ServiceStackCacheClientFactoryClassName)?.FirstOrDefault(
                 c => c.MethodInfo.MethodName == ServiceStackClientFactoryMethodName &&
                      c.Call.ReturnValue != null &&
                      ((c.Call.ReturnValue.Type == VariableType.VT_INT32 &&
