@@ -213,7 +213,7 @@ namespace Mindscape.SyroRia.Transformers.Services
 				case "SetRemove": return StackExchangeRedisCommand.SREM;
 				case "SetScan": return StackExchangeRedisCommand.SSCAN;
 				case "Sort":
-				case "SortAndStore":
+				case "SortAndStore": return StackExchangeRedisCommand.SORT;
 				case "SortedSetAdd": return StackExchangeRedisCommand.ZADD;
 				case "SortedSetDecrement":
 				case "SortedSetIncrement": return StackExchangeRedisCommand.ZINCRBY;
