@@ -273,6 +273,10 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 				{
 					method.FunctionId = ++_methodSequence;
 				}
+				else if(method.FunctionId > _methodSequence)
+				{
+					_methodSequence = method.FunctionId;
+				}
 				
 				if(!_methodsById.ContainsKey(method.FunctionId))
 				{
