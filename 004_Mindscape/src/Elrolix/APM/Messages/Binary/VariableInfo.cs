@@ -49,7 +49,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 		}
 
 		/// <summary>
-		/// Largest number of characters Parse reads from a large string; the rest of its length is
+		/// Largest number of characters Parse keeps from a large string; the rest of its length is
 		/// only reported as a count.
 		/// </summary>
 		const short MAX_STRING_LENGTH = 4096;
@@ -79,7 +79,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 				ms.WriteByte((byte)0);
 			}
 
-			if(_values.Count > 0)
+			if(_values.Count > 0 || Type == VariableType.VT_NULLOBJECT || Type == VariableType.VT_OBJECT || Type == VariableType.VT_STRUCT || Type == VariableType.VT_ARRAY)
 			{
 				switch (Type)
 				{
@@ -161,15 +161,57 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 						{
 							case VariableType.VT_BOOLEAN:
 							case VariableType.VT_BYTE:
-								foreach (byte i in _values)
+								foreach (object i in _values)
 								{
-									ms.WriteByte(i);
+									ms.WriteByte(Convert.ToByte(i));
 								}
 								break;
 							case VariableType.VT_INT32:
 								foreach (int i in _values)
 								{
 									ms.Write(BitConverter.GetBytes(i), 0, 4);
+								}
+								break;
+							case VariableType.VT_UNSIGNED_INT32:
+								foreach (uint i in _values)
+								{
+									ms.Write(BitConverter.GetBytes(i), 0, 4);
+								}
+								break;
+							case VariableType.VT_FLOAT:
+								foreach (float i in _values)
+								{
+									ms.Write(BitConverter.GetBytes(i), 0, 4);
+								}
+								break;
+							case VariableType.VT_SHORT:
+								foreach (short i in _values)
+								{
+									ms.Write(BitConverter.GetBytes(i), 0, 2);
+								}
+								break;
+							case VariableType.VT_UNSIGNED_SHORT:
+								foreach (ushort i in _values)
+								{
+									ms.Write(BitConverter.GetBytes(i), 0, 2);
+								}
+								break;
+							case VariableType.VT_LONG:
+								foreach (long i in _values)
+								{
+									ms.Write(BitConverter.GetBytes(i), 0, 8);
+								}
+								break;
+							case VariableType.VT_UNSIGNED_LONG:
+								foreach (ulong i in _values)
+								{
+									ms.Write(BitConverter.GetBytes(i), 0, 8);
+								}
+								break;
+							case VariableType.VT_DOUBLE:
+								foreach (double i in _values)
+								{
+									ms.Write(BitConverter.GetBytes(i), 0, 8);
 								}
 								break;
 							case VariableType.VT_ARRAY:
@@ -198,7 +240,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 			Int16 bytes = 1; //type
 			bytes += (Int16)(1 + (String.IsNullOrEmpty(Name) ? 0 : Math.Min(200, Name.Length)));
 
-			if(_values.Count > 0)
+			if(_values.Count > 0 || Type == VariableType.VT_NULLOBJECT || Type == VariableType.VT_OBJECT || Type == VariableType.VT_STRUCT || Type == VariableType.VT_ARRAY)
 			{
 				switch (Type)
 				{
@@ -349,9 +391,10 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 					break;
 				case VariableType.VT_LARGESTRING:
 					var length = ByteUtils.ReadInt32(stream);
-					// The text is read only up to MAX_STRING_LENGTH, and the omitted size is added
-					// as a note in the text.
-					values.Add(ByteUtils.ReadUnicodeString(stream, MAX_STRING_LENGTH) + String.Format(" (+ {0} more bytes)", length - MAX_STRING_LENGTH));
+					var text = Encoding.Unicode.GetString(ByteUtils.Read(stream, length));
+					// The text is kept only up to MAX_STRING_LENGTH characters, and the omitted size is
+					// added as a note in the text.
+					values.Add(text.Length > MAX_STRING_LENGTH ? text.Substring(0, MAX_STRING_LENGTH) + String.Format(" (+ {0} more bytes)", length - MAX_STRING_LENGTH * 2) : text);
 					break;
 				case VariableType.VT_UNSIGNED_INT32:
 					values.Add(BitConverter.ToUInt32(ByteUtils.Read(stream, 4), 0));
@@ -381,6 +424,20 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 					var c = ByteUtils.ReadByte(stream); //size factor (# of elements)
 					switch (tt)
 					{
+						case VariableType.VT_BOOLEAN:
+						case VariableType.VT_SHORT:
+						case VariableType.VT_UNSIGNED_SHORT:
+						case VariableType.VT_UNSIGNED_INT32:
+						case VariableType.VT_FLOAT:
+						case VariableType.VT_LONG:
+						case VariableType.VT_UNSIGNED_LONG:
+						case VariableType.VT_DOUBLE:
+							var element = new VariableInfo { Type = tt };
+							for(int i = 0; i < c; i++)
+							{
+								values.AddRange(DecodeValues(element, stream));
+							}
+							break;
 						case VariableType.VT_BYTE:
 							for(int i = 0; i < c; i++)
 							{
