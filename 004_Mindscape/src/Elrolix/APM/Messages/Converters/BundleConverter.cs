@@ -130,6 +130,13 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
             {
                 call.Duration = TimeUtils.ConvertToTicks(call.Duration, trace.Frequency);
                 call.Timestamp = TimeUtils.ConvertToTicks(call.Timestamp, trace.Frequency);
+                var methodCall = call as ProfiledMethodCall;
+                if (methodCall != null)
+                {
+                    methodCall.ProcessingDuration = TimeUtils.ConvertToTicks(methodCall.ProcessingDuration, trace.Frequency);
+                    methodCall.MinDuration = TimeUtils.ConvertToTicks(methodCall.MinDuration, trace.Frequency);
+                    methodCall.MaxDuration = TimeUtils.ConvertToTicks(methodCall.MaxDuration, trace.Frequency);
+                }
                 trace.Add(call);
             }
 
@@ -333,21 +340,20 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
         }
 
         /// <summary>
-        /// Flattens a message tree into profiled calls. The root gets ParentId 0, and thread call
-        /// ids are numbered from 1.
+        /// Flattens a message tree into profiled calls. The root gets ParentId 0, and thread calls
+        /// keep their message ids.
         /// </summary>
         private static List<ProfiledCall> CollapseCallTree(TraceMetadataHolder metadata, TraceCallMessage message)
         {
-            var seqNo = 1;
-            return CollapseCallTree(metadata, message, 0, ref seqNo);
+            return CollapseCallTree(metadata, message, 0);
         }
 
-        private static List<ProfiledCall> CollapseCallTree(TraceMetadataHolder metadata, TraceCallMessage message, int parentId, ref int seqNo)
+        private static List<ProfiledCall> CollapseCallTree(TraceMetadataHolder metadata, TraceCallMessage message, int parentId)
         {
             var calls = new List<ProfiledCall>();
             if (message == null)
                 return calls;
-            var profiledCall = ConvertCallMessageToProfiledCall(metadata, message, ref seqNo);
+            var profiledCall = ConvertCallMessageToProfiledCall(metadata, message);
             // A call whose method is not in the metadata returns null, and it is dropped together
             // with its whole subtree.
             if (profiledCall != null)
@@ -357,16 +363,15 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
 
                 foreach (var child in message.Children)
                 {
-                    // Children point at the id of the converted call, which for thread calls is
-                    // the newly numbered id rather than the message id.
-                    calls.AddRange(CollapseCallTree(metadata, child, profiledCall.Id, ref seqNo));
+                    // Children point at the id of the converted call.
+                    calls.AddRange(CollapseCallTree(metadata, child, profiledCall.Id));
                 }
             }
             return calls;
         }
 
         [Elrolix310Attributes.DoNotProfile]
-        private static ProfiledCall ConvertCallMessageToProfiledCall(TraceMetadataHolder metadata, TraceCallMessage message, ref int seqNo)
+        private static ProfiledCall ConvertCallMessageToProfiledCall(TraceMetadataHolder metadata, TraceCallMessage message)
         {
             switch (message.Type)
             {
@@ -396,7 +401,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
                     var threadCallMessage = message as TraceThreadCallMessage;
                     return AppendTimingData(message, new ProfiledThreadCall()
                     {
-                        Id = seqNo++,
+                        Id = threadCallMessage.Id,
                         ThreadId = threadCallMessage.ThreadId,
                         SequenceNo = threadCallMessage.SequenceNo
                     });
