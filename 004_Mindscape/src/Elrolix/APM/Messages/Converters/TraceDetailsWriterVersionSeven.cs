@@ -34,7 +34,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
       byte[] tagIndexSection = WriteTagIndex(tagIndex, details);
 
       // Tags for each specific call
-      var callTags = details.Calls.Where(c => c.Tags?.Count > 0).ToList();
+      var callTags = details.Calls?.Where(c => c.Tags?.Count > 0).ToList() ?? new List<ProfiledCall>();
 
       using (MemoryStream ms = new MemoryStream())
       using (BinaryWriter bin = new BinaryWriter(ms))
@@ -152,9 +152,9 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
       // Extract the distinct tags along with their content
 
       // Consider the call tags.
-      var callTags = details.Calls
+      var callTags = details.Calls?
         .Where(c => c.Tags?.Count > 0)
-        .SelectMany(c => c.Tags.TagSet);
+        .SelectMany(c => c.Tags.TagSet) ?? Enumerable.Empty<string>();
 
       // Consider the profile tags.
       IEnumerable<string> tags = callTags;
