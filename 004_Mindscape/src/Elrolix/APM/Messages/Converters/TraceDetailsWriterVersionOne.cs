@@ -146,11 +146,11 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
       // empty strings add no text bytes, so this must agree with how WriteString encodes them.
       var length = 2 + details.Queries.Sum(
                               q => 4 +
-                              2 + (string.IsNullOrEmpty(q.Provider) ? 0 : q.Provider.Length) +
-                              2 + (string.IsNullOrEmpty(q.Host) ? 0 : q.Host.Length) +
-                              2 + (string.IsNullOrEmpty(q.Database) ? 0 : q.Database.Length) +
-                              2 + (string.IsNullOrEmpty(q.CommandText) ? 0 : q.CommandText.Length) +
-                              2 + (string.IsNullOrEmpty(q.WildcardedCommandText) ? 0 : q.WildcardedCommandText.Length)
+                              2 + WrittenLength(q.Provider) +
+                              2 + WrittenLength(q.Host) +
+                              2 + WrittenLength(q.Database) +
+                              2 + WrittenLength(q.CommandText) +
+                              2 + WrittenLength(q.WildcardedCommandText)
                               );
       
       var array = new byte[length];

@@ -50,7 +50,15 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
         public abstract byte[] WriteTags(ITraceDetails details);
 
         /// <summary>
-        /// The caller must size the buffer for 2 prefix bytes plus the string length, e.g. "GET"
+        /// The number of text bytes WriteString writes for the value.
+        /// </summary>
+        protected static int WrittenLength(string value)
+        {
+            return string.IsNullOrEmpty(value) ? 0 : Math.Min(short.MaxValue, value.Length);
+        }
+
+        /// <summary>
+        /// The caller must size the buffer for 2 prefix bytes plus WrittenLength, e.g. "GET"
         /// takes 5 bytes.
         /// </summary>
         protected void WriteString(string value, ref byte[] payload, ref int offset)
@@ -63,7 +71,12 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
             }
             else
             {
-                // This header should be an accurate length of the entire string
+                // The length prefix is a short, so longer strings are cut to short.MaxValue chars
+                // and this header is the length of the string as written.
+                if (value.Length > short.MaxValue)
+                {
+                    value = value.Substring(0, short.MaxValue);
+                }
                 BitConverter.GetBytes((short)value.Length).CopyTo(payload, offset);
                 offset += 2;
 
