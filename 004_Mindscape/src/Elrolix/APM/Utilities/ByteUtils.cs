@@ -16,14 +16,22 @@ namespace Mindscape.Elrolix.APM.Utilities
 
         /// <summary>
         /// Returns a new buffer of the requested size. It returns null instead when the stream
-        /// throws an I/O, disposed or overflow exception, and callers treat null as no value.
+        /// throws an I/O, disposed or overflow exception, or ends before the buffer is full, and
+        /// callers treat null as no value.
         /// </summary>
         public static byte[] Read(Stream stream, int length)
         {
             try
             {
                 byte[] buffer = new byte[length];
-                stream.Read(buffer, 0, length);
+                int offset = 0;
+                while (offset < length)
+                {
+                    int read = stream.Read(buffer, offset, length - offset);
+                    if (read <= 0)
+                        return null;
+                    offset += read;
+                }
                 return buffer;
             }
             catch (IOException)
@@ -212,10 +220,19 @@ namespace Mindscape.Elrolix.APM.Utilities
             // NUL characters break below, so do a quick replace with blank.
             value = value.Replace("\0", "");
             // The count is taken after NULs are removed, so it matches the bytes that follow.
-            Write(stream, (short)Encoding.UTF8.GetByteCount(value));
+            byte[] bytes = Encoding.UTF8.GetBytes(value);
+            int count = bytes.Length;
+            // The count must fit in a short, so longer text is cut at a character boundary.
+            if (count > short.MaxValue)
+            {
+                count = short.MaxValue;
+                while (count > 0 && (bytes[count] & 0xC0) == 0x80)
+                    count--;
+            }
+            Write(stream, (short)count);
             // No need to write zero bytes!
-            if (value.Length > 0)
-                Write(stream, Encoding.UTF8.GetBytes(value));
+            if (count > 0)
+                stream.Write(bytes, 0, count);
         }
 
         private static void Write(Stream stream, byte[] data)
