@@ -116,6 +116,9 @@ public class TraceFormatTests
         // Thread traces are placed on the primary's time line.
         Assert.Equal(new[] { 200L, 300L }, message.ThreadTraces.Select(t => t.Call.Offset));
         Assert.Contains("\"CorrelationId\":\"c-1\"", JsonConvert.SerializeObject(message));
+        // Converted back, the thread call keeps its id and the durations are in ticks again.
+        var back = BundleConverter.Convert(message).PrimaryTrace;
+        Assert.Equal((5, 4000L), (back.Calls.OfType<ProfiledThreadCall>().Single().Id, back.EntryPoint.MaxDuration));
     }
 
     [Fact]

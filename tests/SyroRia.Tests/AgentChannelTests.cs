@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using Mindscape.Elrolix.APM.Messages.Binary;
 using Mindscape.Elrolix.APM.Messages.Compressed;
 using Mindscape.SyroRia.Common.ProfilerConfiguration.Implementation;
@@ -17,7 +18,19 @@ public class AgentChannelTests
 
         run.SendTcp(AgentRun.Trace(5_000_003));
         run.SendPipe(5_000_004, AgentRun.Trace(5_000_004));
-        run.SendFile(5_000_005, AgentRun.Trace(5_000_005));
+        using (run.SendFile(5_000_005, AgentRun.Trace(5_000_005)))
+        {
+            // A command stream file that cannot be opened yet is tried again.
+            AgentRun.WaitFor(() => run.Log.Contains("Unable to open memory map"), "a refused open of the command stream file");
+        }
+        // A packet that two reads of the TCP channel split is joined again.
+        var split = AgentRun.Trace(5_000_007).SelectMany(command => command).ToArray();
+        using (var client = new TcpClient("127.0.0.1", int.Parse(run.Settings["TraceTcpListeningPort"])))
+        {
+            client.GetStream().Write(split, 0, 40);
+            Thread.Sleep(200);
+            client.GetStream().Write(split, 40, split.Length - 40);
+        }
         // UDP is not answered, so it is sent again, under a new process each time (5_000_1xx to the
         // port, 5_000_2xx to the group), until one of each arrives.
         int unicast = 5_000_100, multicast = 5_000_200;
@@ -26,7 +39,7 @@ public class AgentChannelTests
             run.SendUdp(IPAddress.Loopback, AgentRun.Trace(++unicast));
             run.SendUdp(run.Configuration.TraceUdpMulticastAddress, AgentRun.Trace(++multicast));
             var received = run.Api.ReceivedBundles.Select(b => b.Bundle.ProcessId).ToList();
-            return new[] { 5_000_003, 5_000_004, 5_000_005 }.All(received.Contains) && received.Any(p => p / 100 == 50_001) && received.Any(p => p / 100 == 50_002);
+            return new[] { 5_000_003, 5_000_004, 5_000_005, 5_000_007 }.All(received.Contains) && received.Any(p => p / 100 == 50_001) && received.Any(p => p / 100 == 50_002);
         }, "a bundle of each channel", pause: 1000);
 
         var bundles = run.Api.ReceivedBundles;

@@ -267,9 +267,10 @@ sealed class AgentRun : IDisposable
 
     /// <summary>
     /// A command stream file as the profiler shares it: 2048 blocks of 32 KB, one command a block
-    /// from block 1, the write and read block indexes at bytes 279 and 283 of block 0.
+    /// from block 1, the write and read block indexes at bytes 279 and 283 of block 0. It is moved
+    /// in open and unshared, so the agent can open it only once the returned stream is disposed.
     /// </summary>
-    public void SendFile(int processId, params byte[][] commands)
+    public FileStream SendFile(int processId, params byte[][] commands)
     {
         var stream = new byte[2048 * 32768];
         for (var i = 0; i < commands.Length; i++) commands[i].CopyTo(stream, (i + 1) * 32768);
@@ -277,7 +278,9 @@ sealed class AgentRun : IDisposable
         BitConverter.GetBytes(1).CopyTo(stream, 283);
         var folder = Folder("staging/" + processId);
         File.WriteAllBytes(Path.Combine(folder, "0001.stream"), stream);
+        var held = File.Open(Path.Combine(folder, "0001.stream"), FileMode.Open, FileAccess.Read, FileShare.None);
         Directory.Move(folder, Path.Combine(Settings["ProfilerCommandStreamFilePath"], processId.ToString()));
+        return held;
     }
 
     /// <summary>

@@ -23,7 +23,10 @@ public class PipelineTests
             Command(CommandType.CT_PROCESS_FREQUENCY, 100, body: w => w.Write(20_000_000UL)),
             MethodInfo(100, 1, "Shop.Orders", "Get"),
             MethodInfo(100, 2, "Shop.Orders", "Load"),
-            Begin(100, 7, 1, Second), Begin(100, 7, 2, 2 * Second), End(100, 7, 2, 3 * Second), End(100, 7, 1, 4 * Second),
+            Begin(100, 7, 1, Second), Begin(100, 7, 2, 2 * Second),
+            // Another process's frequency leaves this process's trace as it is.
+            Command(CommandType.CT_PROCESS_FREQUENCY, 101, body: w => w.Write(30_000_000UL)),
+            End(100, 7, 2, 3 * Second), End(100, 7, 1, 4 * Second),
             Command(CommandType.CT_THREAD_END, 100, 7),
             Command(CommandType.CT_PROCESS_END, 100));
 
@@ -78,6 +81,7 @@ public class PipelineTests
             .Enter("Microsoft.AspNetCore.Hosting.Internal.HostingApplication", "ProcessRequestAsync")
             .Enter(Kestrel, Feature + "get_Method").Exit("GET")
             .Enter(Kestrel, Feature + "get_Path").Exit("/orders/7")
+            .Enter(Kestrel, "Microsoft.AspNetCore.Http.Features.IHttpResponseFeature.get_StatusCode").Exit(404)
             .Enter("Shop.OrdersController", "Get")
             .Call(Sql + "Connection", ".ctor", 600, "Server=db1;Database=shop")
             .Call(Sql + "Command", ".ctor", 500, "select * from orders")
@@ -99,7 +103,7 @@ public class PipelineTests
 
         var bundle = Assert.Single(pipeline.Delivered(1));
         var http = Assert.IsType<HttpTraceDetails>(bundle.PrimaryTrace);
-        Assert.Equal(("GET", "/orders/7", 10), (http.Verb, http.Url, http.ThreadId));
+        Assert.Equal(("GET", "/orders/7", 404, 10), (http.Verb, http.Url, http.StatusCode, http.ThreadId));
         Assert.Equal(ThreadingStyle.Task, Assert.Single(bundle.ThreadTraces, t => t.ThreadId == 11).ThreadingStyle);
         Assert.Equal(11, Assert.Single(http.Calls.OfType<ProfiledThreadCall>()).ThreadId);
         Assert.Equal(new[] { "sqlserver select * from orders db1 shop", "redis GET user:1 Unknown 0", "elasticsearch GET /shop/_search es1 _search" },
