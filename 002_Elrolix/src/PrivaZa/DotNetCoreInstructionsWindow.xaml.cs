@@ -83,9 +83,9 @@ namespace PrivaZa
                 // over a live collection while callers modify Run text.
                 foreach (var child in LogicalTreeHelper.GetChildren(depObj).Cast<object>().ToList())
                 {
-                    if (child is T)
+                    if (child is T match)
                     {
-                        yield return (T)child;
+                        yield return match;
                     }
 
                     var childDepObj = child as DependencyObject;

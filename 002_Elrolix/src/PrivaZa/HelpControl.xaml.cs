@@ -27,7 +27,7 @@ namespace PrivaZa
     /// </summary>
     public partial class HelpControl
     {
-        private readonly Color _intialStateColor = (Color)ColorConverter.ConvertFromString("#158FEF");
+        private readonly Color _initialStateColor = (Color)ColorConverter.ConvertFromString("#158FEF");
         private readonly Color _goodStateColor = (Color)ColorConverter.ConvertFromString("#1CC526");
         private readonly Color _badStateColor = (Color)ColorConverter.ConvertFromString("#F73415");
 
@@ -97,12 +97,12 @@ namespace PrivaZa
             this.RunStatusChecksButton.IsEnabled = false;
             this.TestProfilerButton.IsEnabled = false;
 
-            this.AgentStatusIndicator.Fill = new SolidColorBrush(this._intialStateColor);
-            this.ApiStatusIndicator.Fill = new SolidColorBrush(_intialStateColor);
-            this.ApiKeyStatusIndicator.Fill = new SolidColorBrush(_intialStateColor);
-            this.ProfilingStatusIndicator.Fill = new SolidColorBrush(_intialStateColor);
-            this.ProfilerX32Indicator.Fill = new SolidColorBrush(_intialStateColor);
-            this.ProfilerX64Indicator.Fill = new SolidColorBrush(_intialStateColor);
+            this.AgentStatusIndicator.Fill = new SolidColorBrush(this._initialStateColor);
+            this.ApiStatusIndicator.Fill = new SolidColorBrush(_initialStateColor);
+            this.ApiKeyStatusIndicator.Fill = new SolidColorBrush(_initialStateColor);
+            this.ProfilingStatusIndicator.Fill = new SolidColorBrush(_initialStateColor);
+            this.ProfilerX32Indicator.Fill = new SolidColorBrush(_initialStateColor);
+            this.ProfilerX64Indicator.Fill = new SolidColorBrush(_initialStateColor);
 
             this.AgentStatusLabel.Content = "Checking connection to the SyroRia...";
             this.ApiStatusLabel.Content = "Checking connection to the Elrolix API...";
@@ -293,14 +293,12 @@ namespace PrivaZa
 
         private string FindCliTool()
         {
-            var versions = new List<string>
+            var candidatePaths = new List<string>
                 {
                     Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\Elrolix\\SyroRia\\rgc.exe"
                 };
 
-            var paths = versions.Where(File.Exists);
-            var processPath = paths.FirstOrDefault();
-            return processPath;
+            return candidatePaths.FirstOrDefault(File.Exists);
         }
 
         private bool RunProfilerDataTest(string processFileName, string processArguments)

@@ -58,7 +58,7 @@ public sealed class IISApplicationManager
             return new Result(false, $"Application pool '{appPool.Name}' uses unsupported managed runtime '{appPool.ManagedRuntimeVersion}'.");
         }
 
-        var environmentVariablesResult = GetVariablesToApply(runtime, appPool.Enable32BitAppOnWin64, normalizedApiKey!);
+        var environmentVariablesResult = GetVariablesToApply(runtime, appPool.Enable32BitAppOnWin64, normalizedApiKey);
         if (!environmentVariablesResult.Success)
         {
             return new Result(false, environmentVariablesResult.Error!);
@@ -515,8 +515,7 @@ public sealed class IISApplicationManager
             throw new InvalidOperationException($"Application pool '{appPoolName}' was not found.");
         }
 
-        var environmentVariables = appPoolElem.GetCollection("environmentVariables");
-        return environmentVariables;
+        return appPoolElem.GetCollection("environmentVariables");
     }
 
     /// <summary>

@@ -178,8 +178,8 @@ public class ProcessDetection
                     // A coreclr loaded from the executable's own folder means the runtime ships
                     // with the app; one from a shared install means runtime-dependent.
                     var processDir = Path.GetDirectoryName(process.MainModule!.FileName);
-                    var modulePath = Path.GetDirectoryName(module.FileName);
-                    if (!string.Equals(processDir, modulePath, StringComparison.OrdinalIgnoreCase))
+                    var moduleDir = Path.GetDirectoryName(module.FileName);
+                    if (!string.Equals(processDir, moduleDir, StringComparison.OrdinalIgnoreCase))
                     {
                         isSelfContained = false;
                     }

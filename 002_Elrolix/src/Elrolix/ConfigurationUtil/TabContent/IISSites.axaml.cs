@@ -219,8 +219,7 @@ public partial class IISSites : UserControl
                 throw new DirectoryNotFoundException("The Windows directory could not be determined.");
             }
 
-            string[] parts = [windowsDirectory, "System32", "inetsrv", "config", "applicationHost.config"];
-            var configurationPath = Path.Combine(parts);
+            var configurationPath = Path.Combine(windowsDirectory, "System32", "inetsrv", "config", "applicationHost.config");
 
             if (!File.Exists(configurationPath))
             {
