@@ -140,18 +140,18 @@ namespace Microsoft.Web.Administration
             var workingDirectory = new DirectoryInfo("/proc/" + processId + "/cwd").ResolveLinkTarget(false)?.FullName;
             // The program is the w3wp file itself; what precedes it is an interpreter that ran it
             // (as for a script).
-            var program = Array.FindIndex(arguments, a => string.Equals(Path.GetFileNameWithoutExtension(a), "w3wp", StringComparison.OrdinalIgnoreCase));
-            var file = program < 0
+            var programIndex = Array.FindIndex(arguments, a => string.Equals(Path.GetFileNameWithoutExtension(a), "w3wp", StringComparison.OrdinalIgnoreCase));
+            var file = programIndex < 0
                 ? new FileInfo("/proc/" + processId + "/exe").ResolveLinkTarget(false)?.FullName ?? arguments[0]
-                : arguments[program].Contains('/')
-                    ? Path.GetFullPath(arguments[program], workingDirectory ?? Environment.CurrentDirectory)
-                    : arguments[program];
+                : arguments[programIndex].Contains('/')
+                    ? Path.GetFullPath(arguments[programIndex], workingDirectory ?? Environment.CurrentDirectory)
+                    : arguments[programIndex];
             // A worker process has no console: the shell that starts it points its streams at /dev/null.
             var startInfo = new ProcessStartInfo("/bin/sh") { UseShellExecute = false };
             startInfo.ArgumentList.Add("-c");
             startInfo.ArgumentList.Add("exec \"$0\" \"$@\" </dev/null >/dev/null 2>&1");
             startInfo.ArgumentList.Add(file);
-            foreach (var argument in arguments.Skip(Math.Max(program, 0) + 1))
+            foreach (var argument in arguments.Skip(Math.Max(programIndex, 0) + 1))
             {
                 startInfo.ArgumentList.Add(argument);
             }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.Http;
 using System.Text;
+using Mindscape.Elrolix.APM.Messages.Binary;
 using Mindscape.SyroRia.Common.ProfilerConfiguration;
 using Mindscape.SyroRia.Model.WireProtocol;
 using Newtonsoft.Json.Linq;
@@ -51,7 +52,7 @@ public class AgentDiagnosticsTests
         {
             Command(CommandType.CT_PROCESS_FREQUENCY, pid, body: w => w.Write(10_000_000UL)),
             MethodInfo(pid, 1, "Shop.Orders", "Get"), MethodInfo(pid, 2, "Shop.Cart", "Add"),
-            Command(CommandType.CT_METHODINFO_2, pid, body: w => { w.Write(3); Ascii(w, "Shop.Cache"); Ascii(w, "Hit"); w.Write((byte)12); }),
+            Command(CommandType.CT_METHODINFO_2, pid, body: w => { w.Write(3); Ascii(w, "Shop.Cache"); Ascii(w, "Hit"); w.Write((byte)MethodCallSource.Native); }),
             Begin(pid, 1, 1, 1_000_000),
         };
         for (var t = 1_000_100L; commands.Count < 5 + 4 * 60; t += 100)
