@@ -64,7 +64,7 @@ namespace Mindscape.Elrolix.APM.Utilities
                 EnsureFrequency();
                 frequency = _frequency;
             }
-            return (long)((ticks / (double)frequency) * 1000000);
+            return (long)((ticks / (double)frequency) * NumberOfMicrosecondsInSecond);
         }
 
         public static long ConvertToTicks(long microseconds)
@@ -78,7 +78,7 @@ namespace Mindscape.Elrolix.APM.Utilities
         /// </summary>
         public static long ConvertToTicks(long microseconds, long frequency)
         {
-            return (microseconds = microseconds * frequency) / NumberOfMicrosecondsInSecond;
+            return microseconds * frequency / NumberOfMicrosecondsInSecond;
         }
 
         /// <summary>

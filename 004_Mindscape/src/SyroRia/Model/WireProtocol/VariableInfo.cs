@@ -176,17 +176,16 @@ namespace Mindscape.SyroRia.Model.WireProtocol
                 case VariableType.VT_OBJECT:
 
                     // The member count is one byte, so at most 255 members are decoded.
-                    byte size = result.ReadByte(stream);
+                    byte memberCount = result.ReadByte(stream);
                     int newDepth = depth + 1;
-                    for (int i = 0; i < size; i++)
+                    for (int i = 0; i < memberCount; i++)
                     {
                         // Each member is preceded by a two-byte length that is skipped; the member
                         // is read by its own parse.
                         stream.ReadByte();
                         stream.ReadByte();
 
-                        var variableInfo = Parse(stream, newDepth);
-                        values.Add(variableInfo);
+                        values.Add(Parse(stream, newDepth));
                     }
 
                     break;

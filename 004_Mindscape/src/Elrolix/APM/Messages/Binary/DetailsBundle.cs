@@ -15,7 +15,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
         private DetailsBundle()
         {
             // Set the default schema here
-            Schema = 7;
+            Schema = TraceDetailsSchemaManager.DefaultVersion;
         }
 
         public DetailsBundle(ITraceDetails primary)
@@ -137,11 +137,11 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 
             // The key bytes must fit after the 5-byte header, e.g. key length 32 needs at least 37
             // bytes.
-            if (payload.Length < (MinimumLength + payload[4]))
+            if (payload.Length < (MinimumLength + payload[Ordinal_ApiKeyLength]))
                 return null;
 
             if (payload[Ordinal_ApiKeyLength] != 0)
-                result.ApiKey = Encoding.ASCII.GetString(payload, MinimumLength, payload[4]);
+                result.ApiKey = Encoding.ASCII.GetString(payload, MinimumLength, payload[Ordinal_ApiKeyLength]);
 
             var offset = MinimumLength + payload[Ordinal_ApiKeyLength];
 

@@ -158,9 +158,9 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 			// has entries.
 			if(_callsById.ContainsKey(parentId) == false || _childrenByParent.ContainsKey(parentId) == false) return children;
 
-			foreach (var ix in _childrenByParent[parentId])
+			foreach (var childId in _childrenByParent[parentId])
 			{
-				children.Add(_callsById[ix]);
+				children.Add(_callsById[childId]);
 			}
 
 			return children;
@@ -442,7 +442,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 
 		public virtual void Pop(Int32 functionId, bool isTail, Int64 timestamp, VariableInfo returnValue)
 		{
-			ProfiledMethodCall ci = null;
+			ProfiledMethodCall call = null;
 
 			// Frames above the matching function are discarded, because they returned without
 			// their own Pop (for example a tail call or an exception).
@@ -450,31 +450,31 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 			{
 				if(_stack.Count > 0)
 				{
-					ci = _stack.Pop();
+					call = _stack.Pop();
 				}
 				else
 				{
-					ci = null;
+					call = null;
 				}
 				
-				if(ci != null && ci.FunctionId == functionId)
+				if(call != null && call.FunctionId == functionId)
 				{
 					break;
 				}
 			}
-			while(ci != null);
+			while(call != null);
 
 			// No frame on the stack matched the function, so the stack is now empty and the trace
 			// is treated as ended.
-			if(ci == null)
+			if(call == null)
 			{
 				Finalized = true;
 				return;
 			}
 
-			ci.IsTail = isTail;
-			ci.ReturnValue = returnValue;
-			ci.Duration = timestamp - ci.Timestamp;
+			call.IsTail = isTail;
+			call.ReturnValue = returnValue;
+			call.Duration = timestamp - call.Timestamp;
 
 			// Returning from the outermost frame ends the trace unless the return was a tail call,
 			// which may be followed by more frames.
@@ -483,12 +483,12 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 				Finalized = !isTail;
 				if(Duration == 0)
 				{
-					Duration = ci.Duration;
+					Duration = call.Duration;
 				}
 				else
 				{
 					// The trace keeps the longest top-level duration seen so far.
-					Duration = Math.Max(ci.Duration, Duration);
+					Duration = Math.Max(call.Duration, Duration);
 				}
 			}
 

@@ -114,16 +114,16 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 						ms.Write(BitConverter.GetBytes((Double)_values[0]), 0, 8);
 						break;
 					case VariableType.VT_STRING:
-						var sv = (string)_values[0];
+						var text = (string)_values[0];
 						// The byte count is stored as Int16, so strings over 16383 characters need
 						// VT_LARGESTRING.
-						ms.Write(BitConverter.GetBytes((Int16)(sv.Length * 2)), 0, 2);
-						ms.Write(Encoding.Unicode.GetBytes(sv), 0, sv.Length * 2);
+						ms.Write(BitConverter.GetBytes((Int16)(text.Length * 2)), 0, 2);
+						ms.Write(Encoding.Unicode.GetBytes(text), 0, text.Length * 2);
 						break;
 					case VariableType.VT_LARGESTRING:
-						var lv = (string)_values[0];
-						ms.Write(BitConverter.GetBytes(lv.Length * 2), 0, 4);
-						ms.Write(Encoding.Unicode.GetBytes(lv), 0, lv.Length * 2);
+						var largeText = (string)_values[0];
+						ms.Write(BitConverter.GetBytes(largeText.Length * 2), 0, 4);
+						ms.Write(Encoding.Unicode.GetBytes(largeText), 0, largeText.Length * 2);
 						break;
 					case VariableType.VT_NULLOBJECT:
 						ms.Write(BitConverter.GetBytes((Int16)ClassName.Length), 0, 2);
@@ -140,8 +140,8 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 						{
 							// Each child carries its own two-byte length prefix, which the reader
 							// skips.
-							var bar = vi.ToBytes();
-							ms.Write(bar, 0, bar.Length);
+							var childBytes = vi.ToBytes();
+							ms.Write(childBytes, 0, childBytes.Length);
 						}
 						break;
 					case VariableType.VT_STRUCT:
@@ -150,8 +150,8 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 						ms.WriteByte((byte)_values.Count);
 						foreach (VariableInfo vi in _values)
 						{
-							var bar = vi.ToBytes();
-							ms.Write(bar, 0, bar.Length);
+							var childBytes = vi.ToBytes();
+							ms.Write(childBytes, 0, childBytes.Length);
 						}
 						break;
 					case VariableType.VT_ARRAY:
@@ -217,8 +217,8 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 							case VariableType.VT_ARRAY:
 								foreach (VariableInfo vi in _values)
 								{
-									var bar = vi.ToBytes();
-									ms.Write(bar, 0, bar.Length);
+									var childBytes = vi.ToBytes();
+									ms.Write(childBytes, 0, childBytes.Length);
 								}
 								break;
 						}
@@ -414,15 +414,14 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 						// byte.
 						stream.ReadByte();
 						stream.ReadByte();
-						VariableInfo value = VariableInfo.Parse(stream);
-						values.Add(value);
+						values.Add(VariableInfo.Parse(stream));
 					}
 					break;
 				case VariableType.VT_ARRAY:
-					var tt = (VariableType)ByteUtils.ReadByte(stream);
-					result.TypeArgument = tt;
-					var c = ByteUtils.ReadByte(stream); //size factor (# of elements)
-					switch (tt)
+					var elementType = (VariableType)ByteUtils.ReadByte(stream);
+					result.TypeArgument = elementType;
+					var elementCount = ByteUtils.ReadByte(stream);
+					switch (elementType)
 					{
 						case VariableType.VT_BOOLEAN:
 						case VariableType.VT_SHORT:
@@ -432,26 +431,26 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 						case VariableType.VT_LONG:
 						case VariableType.VT_UNSIGNED_LONG:
 						case VariableType.VT_DOUBLE:
-							var element = new VariableInfo { Type = tt };
-							for(int i = 0; i < c; i++)
+							var element = new VariableInfo { Type = elementType };
+							for(int i = 0; i < elementCount; i++)
 							{
 								values.AddRange(DecodeValues(element, stream));
 							}
 							break;
 						case VariableType.VT_BYTE:
-							for(int i = 0; i < c; i++)
+							for(int i = 0; i < elementCount; i++)
 							{
 								values.Add(ByteUtils.ReadByte(stream));
 							}
 							break;
 						case VariableType.VT_INT32:
-							for(int i = 0; i < c; i++)
+							for(int i = 0; i < elementCount; i++)
 							{
 								values.Add(ByteUtils.ReadInt32(stream));
 							}
 							break;
 						case VariableType.VT_ARRAY:
-							for(int i = 0; i < c; i++)
+							for(int i = 0; i < elementCount; i++)
 							{
 								stream.ReadByte();
 								stream.ReadByte();

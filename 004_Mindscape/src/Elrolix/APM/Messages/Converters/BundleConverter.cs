@@ -118,8 +118,8 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
             var metadata = new TraceMetadataHolder();
             // Function ids are numbered from 1 in depth-first order of first appearance in the
             // call tree.
-            var seqNo = 1;
-            metadata.MethodInfos.AddRange(ExtractMethodInfos(message.Call, ref seqNo));
+            var nextFunctionId = 1;
+            metadata.MethodInfos.AddRange(ExtractMethodInfos(message.Call, ref nextFunctionId));
             metadata.QueryInfos.AddRange(ConvertQueryInfos(message.Queries));
             metadata.ExternalCallInfos.AddRange(ConvertExternalCallInfos(message.ExternalCalls));
             metadata.Exceptions.AddRange(ConvertExceptionDetails(message.Exceptions));
@@ -165,7 +165,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
         /// name pair. The first occurrence keeps its id.
         /// </summary>
         [Elrolix310Attributes.DoNotProfile]
-        private static List<ProfiledMethodInfo> ExtractMethodInfos(TraceCallMessage call, ref int seqNo)
+        private static List<ProfiledMethodInfo> ExtractMethodInfos(TraceCallMessage call, ref int nextFunctionId)
         {
             var methodInfos = new List<ProfiledMethodInfo>();
             if (call == null)
@@ -182,15 +182,15 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
                 var existing = methodInfos.SingleOrDefault(r => r.ClassName == call.ClassName && r.MethodName == call.MethodName);
                 if (existing == null)
                 {
-                    methodInfos.Add(new ProfiledMethodInfo() { FunctionId = seqNo++, ClassName = call.ClassName, MethodName = call.MethodName });
+                    methodInfos.Add(new ProfiledMethodInfo() { FunctionId = nextFunctionId++, ClassName = call.ClassName, MethodName = call.MethodName });
                 }
             }
 
-            // seqNo is shared by reference, so ids stay unique across the whole tree, not just
-            // within one branch.
+            // nextFunctionId is shared by reference, so ids stay unique across the whole tree, not
+            // just within one branch.
             foreach (var child in call.Children)
             {
-                foreach (var childMethodInfo in ExtractMethodInfos(child, ref seqNo))
+                foreach (var childMethodInfo in ExtractMethodInfos(child, ref nextFunctionId))
                 {
                     // Deduplicates by class and method name. A method seen in several branches
                     // keeps the id from its first visit.
@@ -280,7 +280,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
 
             var timestampMicrosecondsDelta = TimeUtils.ConvertToMicroseconds(timestampDelta, details.Frequency);
 
-            var result = new Dictionary<int, TraceCallMessage>();
+            var messagesById = new Dictionary<int, TraceCallMessage>();
 
             var methodLookup = new Dictionary<int, ProfiledMethodInfo>();
             details.Methods.ForEach(m => methodLookup.Add(m.FunctionId, m));
@@ -298,13 +298,13 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
             // The root is moved by the same delta as every other call, so thread trees line up
             // with the primary trace.
             root.Offset += timestampMicrosecondsDelta;
-            result.Add(details.EntryPoint.Id, root);
+            messagesById.Add(details.EntryPoint.Id, root);
 
             foreach (var call in details.Calls)
             {
                 // The entry point is already in the map as the root, and calls marked Removed are
                 // left out of the message.
-                if (result.ContainsKey(call.Id) || call.Removed)
+                if (messagesById.ContainsKey(call.Id) || call.Removed)
                     continue;
 
                 var newCall = BuildCallMessage(details, call, methodLookup);
@@ -318,9 +318,9 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
                     {
                         // A parent can only be found if it appeared earlier in Calls, so parents
                         // must come before their children in the list.
-                        if (result.ContainsKey(call.ParentId))
+                        if (messagesById.ContainsKey(call.ParentId))
                         {
-                            result[call.ParentId].Children.Add(newCall);
+                            messagesById[call.ParentId].Children.Add(newCall);
                         }
                         else
                         {
@@ -332,7 +332,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
                     }
                     // Registering after attaching lets later children find this call, whether or
                     // not it was itself an orphan.
-                    result.Add(call.Id, newCall);
+                    messagesById.Add(call.Id, newCall);
                 }
             }
 

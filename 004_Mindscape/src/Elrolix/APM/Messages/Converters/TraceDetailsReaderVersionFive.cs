@@ -17,18 +17,18 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
         public override TraceDetails CreateInstanceFromHeader(ref byte[] payload, ref int offset, out int entryPointId)
         {
             TraceDetails trace = null;
-            var environmentId = BitConverter.ToInt32(payload, offset + 1);
-            var applicationId = BitConverter.ToInt32(payload, offset + 5);
-            var id = BitConverter.ToInt32(payload, offset + 9);
+            var processId = BitConverter.ToInt32(payload, offset + 1);
+            var threadId = BitConverter.ToInt32(payload, offset + 5);
+            var sequenceNo = BitConverter.ToInt32(payload, offset + 9);
             var apiKeyLength = BitConverter.ToInt16(payload, offset + 45);
             var apiKey = apiKeyLength > 0 ? Encoding.ASCII.GetString(payload, offset + 47, apiKeyLength) : null;
             if (payload[offset] == 1)
             {
-                trace = new HttpTraceDetails(environmentId, applicationId, id, apiKey);
+                trace = new HttpTraceDetails(processId, threadId, sequenceNo, apiKey);
             }
             else
             {
-                trace = new TraceDetails(environmentId, applicationId, id, apiKey);
+                trace = new TraceDetails(processId, threadId, sequenceNo, apiKey);
             }
 
             trace.Timestamp = new DateTime(BitConverter.ToInt64(payload, offset + 13));

@@ -16,16 +16,16 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
         {
             TraceDetails trace = null;
             var isHttpDetailsPresent = ReadByte(ref payload, ref offset);
-            var environmentId = ReadInt32(ref payload, ref offset);
-            var applicationId = ReadInt32(ref payload, ref offset);
-            var id = ReadInt32(ref payload, ref offset);
+            var processId = ReadInt32(ref payload, ref offset);
+            var threadId = ReadInt32(ref payload, ref offset);
+            var sequenceNo = ReadInt32(ref payload, ref offset);
             if (isHttpDetailsPresent == 1)
             {
-                trace = new HttpTraceDetails(environmentId, applicationId, id, null);
+                trace = new HttpTraceDetails(processId, threadId, sequenceNo, null);
             }
             else
             {
-                trace = new TraceDetails(environmentId, applicationId, id, null);
+                trace = new TraceDetails(processId, threadId, sequenceNo, null);
             }
 
             trace.Timestamp = ReadDateTime(ref payload, ref offset);

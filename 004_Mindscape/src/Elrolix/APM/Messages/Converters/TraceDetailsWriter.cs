@@ -87,17 +87,17 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
         {
             var length = sections.Sum(s => s.Length);
 
-            var result = new byte[length + 8];
+            var result = new byte[length + TraceDetailsSchemaManager.PayloadHeaderLength];
             BitConverter.GetBytes(length).CopyTo(result, 0);
 
-            var position = 8;
+            var position = TraceDetailsSchemaManager.PayloadHeaderLength;
             foreach(var section in sections)
             {
                 section.CopyTo(result, position);
                 position += section.Length;
             }
 
-            BitConverter.GetBytes(Crc32CAlgorithm.Compute(result, 8, length)).CopyTo(result, 4);
+            BitConverter.GetBytes(Crc32CAlgorithm.Compute(result, TraceDetailsSchemaManager.PayloadHeaderLength, length)).CopyTo(result, 4);
             return result;
         }
     }

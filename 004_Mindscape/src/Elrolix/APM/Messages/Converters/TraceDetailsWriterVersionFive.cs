@@ -20,10 +20,9 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
         /// <returns></returns>
         public override byte[] WriteHeader(ITraceDetails details)
         {
-            // The fixed part is 47 bytes: 1 kind byte, 42 bytes of numeric fields, 2 bytes of
-            // ThreadingStyle and OwnerThreadId overlap accounted as below, and 2 bytes of key
-            // length. A 10-character key gives 57 bytes. ASCII writes one byte per character, so
-            // Length matches the encoded size.
+            // The fixed part is 47 bytes: 1 kind byte, 44 bytes of numeric fields and 2 bytes of
+            // key length. A 10-character key gives 57 bytes. ASCII writes one byte per character,
+            // so Length matches the encoded size.
             byte[] result = new byte[ 47 + (String.IsNullOrEmpty(details.ApiKey) ? 0 : details.ApiKey.Length)];
             if (details is HttpTraceDetails)
             {
@@ -65,7 +64,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
             index += 4;
 
             // ThreadingStyle and OwnerThreadId are placed before the key length, so the key length
-            // sits at byte 43 here.
+            // sits at byte 45 here.
             BitConverter.GetBytes((int)details.ThreadingStyle)
                 .CopyTo(result, index);
             index += 4;

@@ -92,12 +92,12 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
           foreach (string tag in tags)
           {
             // Offset into tag index.
-            var index = tagIndex.GetTagOffset(tag);
+            var tagIndexOffset = tagIndex.GetTagOffset(tag);
 
-            if (index == null)
+            if (tagIndexOffset == null)
               throw new InvalidOperationException("Encountered a call tag that is not in the index. The tag cannot be written");
 
-            bin.Write((ushort)index);
+            bin.Write((ushort)tagIndexOffset);
           }
         }
 

@@ -25,7 +25,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
                           4 +         // SequenceNo
                           8 +         // Timestamp
                           8 +         // Frequency
-                          4 +         // FunctionId
+                          4 +         // EntryPoint call id
                           4 +         // TerminationReason
                           4 +         // ThreadingStyle
                           4 +         // OwnerThreadId
@@ -49,7 +49,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
       BitConverter.GetBytes(details.SequenceNo).CopyTo(buff, offset);                           offset += 4;               // SequenceNo
       BitConverter.GetBytes(details.Timestamp.Ticks).CopyTo(buff, offset);                      offset += 8;               // Timestamp.Ticks
       BitConverter.GetBytes(details.Frequency).CopyTo(buff, offset);                            offset += 8;               // Frequency
-      BitConverter.GetBytes(details.EntryPoint == null ? 0 : details.EntryPoint.Id).CopyTo(buff, offset);  offset += 4;           // EntryPointFunctionId
+      BitConverter.GetBytes(details.EntryPoint == null ? 0 : details.EntryPoint.Id).CopyTo(buff, offset);  offset += 4;           // EntryPoint call id
       BitConverter.GetBytes((int)details.TerminationReason).CopyTo(buff, offset);               offset += 4;           // TerminationReason
       BitConverter.GetBytes((int)details.ThreadingStyle).CopyTo(buff, offset);                  offset += 4;           // ThreadingStyle
       BitConverter.GetBytes(details.OwnerThreadId).CopyTo(buff, offset);                        offset += 4;           // OwnerThreadId

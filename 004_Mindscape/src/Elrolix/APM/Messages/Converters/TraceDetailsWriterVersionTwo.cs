@@ -34,45 +34,45 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
             var bytes = new byte[2 + (stride * methodCalls.Count)];
             // The count is stored as a short, so more than 32767 calls would not round-trip.
             BitConverter.GetBytes((short)methodCalls.Count).CopyTo(bytes, 0);
-            uint offset = 2;
+            int offset = 2;
             foreach (var m in methodCalls)
             {
-                BitConverter.GetBytes(m.Id).CopyTo(bytes, (int)offset);
+                BitConverter.GetBytes(m.Id).CopyTo(bytes, offset);
                 offset += 4;
 
-                BitConverter.GetBytes(m.ParentId).CopyTo(bytes, (int)offset);
+                BitConverter.GetBytes(m.ParentId).CopyTo(bytes, offset);
                 offset += 4;
 
-                BitConverter.GetBytes(m.Timestamp).CopyTo(bytes, (int)offset);
+                BitConverter.GetBytes(m.Timestamp).CopyTo(bytes, offset);
                 offset += 8;
 
-                BitConverter.GetBytes(m.Duration).CopyTo(bytes, (int)offset);
+                BitConverter.GetBytes(m.Duration).CopyTo(bytes, offset);
                 offset += 8;
 
-                BitConverter.GetBytes(m.InstanceId).CopyTo(bytes, (int)offset);
+                BitConverter.GetBytes(m.InstanceId).CopyTo(bytes, offset);
                 offset += 8;
 
-                BitConverter.GetBytes(m.FunctionId).CopyTo(bytes, (int)offset);
+                BitConverter.GetBytes(m.FunctionId).CopyTo(bytes, offset);
                 offset += 4;
 
                 // The enum is written as its int value, so reordering MethodCallSource changes the
                 // meaning of stored data.
-                BitConverter.GetBytes((int)m.Source).CopyTo(bytes, (int)offset);
+                BitConverter.GetBytes((int)m.Source).CopyTo(bytes, offset);
                 offset += 4;
 
-                BitConverter.GetBytes(m.ErrorCount).CopyTo(bytes, (int)offset);
+                BitConverter.GetBytes(m.ErrorCount).CopyTo(bytes, offset);
                 offset += 4;
 
-                BitConverter.GetBytes(m.InstanceCount).CopyTo(bytes, (int)offset);
+                BitConverter.GetBytes(m.InstanceCount).CopyTo(bytes, offset);
                 offset += 4;
 
-                BitConverter.GetBytes(m.MinDuration).CopyTo(bytes, (int)offset);
+                BitConverter.GetBytes(m.MinDuration).CopyTo(bytes, offset);
                 offset += 8;
 
-                BitConverter.GetBytes(m.MaxDuration).CopyTo(bytes, (int)offset);
+                BitConverter.GetBytes(m.MaxDuration).CopyTo(bytes, offset);
                 offset += 8;
 
-                BitConverter.GetBytes(m.ProcessingDuration).CopyTo(bytes, (int)offset);
+                BitConverter.GetBytes(m.ProcessingDuration).CopyTo(bytes, offset);
                 offset += 8;
             }
             return bytes;

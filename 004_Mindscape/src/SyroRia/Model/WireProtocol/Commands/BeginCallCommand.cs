@@ -40,21 +40,15 @@ namespace Mindscape.SyroRia.Model.WireProtocol.Commands
                 FunctionId = ReadInt32(stream);
                 InstanceId = ReadUInt64(stream);
                 // Argument count is one byte, so at most 255 arguments.
-                byte arguments = ReadByte(stream);
+                byte argumentCount = ReadByte(stream);
 
-                for (var i = 0; i < arguments; i++)
+                for (var i = 0; i < argumentCount; i++)
                 {
                     // The argument length is only used to check the argument fits inside the
                     // declared payload; VariableInfo.Parse reads the argument by its own layout.
                     var argLength = ReadShort(stream);
                     ThrowOnLengthMismatch(stream.Position + argLength, payloadLength);
-                    var variable = VariableInfo.Parse(stream);
-
-                    // Parse never returns null here, so every argument is added.
-                    if (variable != null)
-                    {
-                        Arguments.Add(variable);
-                    }
+                    Arguments.Add(VariableInfo.Parse(stream));
                 }
             }
 
@@ -76,9 +70,9 @@ namespace Mindscape.SyroRia.Model.WireProtocol.Commands
                 // Arguments is left null on the result when there are none.
                 call.Arguments = new List<Mindscape.Elrolix.APM.Messages.Binary.VariableInfo>();
 
-                foreach (var term in Arguments)
+                foreach (var argument in Arguments)
                 {
-                    call.Arguments.Add(VariableInfoConverter.ConvertToBinary(term));
+                    call.Arguments.Add(VariableInfoConverter.ConvertToBinary(argument));
                 }
             }
 

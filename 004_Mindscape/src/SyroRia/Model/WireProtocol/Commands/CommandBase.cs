@@ -187,7 +187,7 @@ namespace Mindscape.SyroRia.Model.WireProtocol.Commands
         private void DecodeByte(StringBuilder builder, byte value, bool isLastByte)
         {
             // A byte is a number, a letter, or some symbol.
-            if (value >= 33 && value <= 126)
+            if (ByteUtils.IsAsciiText(value))
             {
                 builder.Append((char)value);
             }

@@ -27,12 +27,12 @@ namespace Mindscape.SyroRia.Model.WireProtocol.Commands
                 return null;
             }
 
-            var command = payload[2];
+            var commandType = payload[2];
 
             CommandBase result = null;
 
             // Add a case statement for any command you create that descends from CommandBase, and construct it here for this payload
-            switch (command)
+            switch (commandType)
             {
                 case (byte)CommandType.CT_BEGIN:
                     result = new BeginCallCommand();

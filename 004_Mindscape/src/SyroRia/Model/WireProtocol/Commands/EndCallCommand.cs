@@ -73,13 +73,13 @@ namespace Mindscape.SyroRia.Model.WireProtocol.Commands
 
                 // This gives the number of bytes the return value takes; zero means no value
                 // follows.
-                short actualLength = ReadShort(stream);
+                short returnValueLength = ReadShort(stream);
                 // The declared total must cover the value bytes that follow the current position.
                 // Example: position 26 with a 10-byte value requires a length of 36.
-                ThrowOnLengthMismatch(stream.Position + actualLength, length);
+                ThrowOnLengthMismatch(stream.Position + returnValueLength, length);
 
                 // A void or absent return leaves ReturnValue at whatever it held before this call.
-                if (actualLength > 0)
+                if (returnValueLength > 0)
                 {
                     ReturnValue = VariableInfo.Parse(stream);
                 }
