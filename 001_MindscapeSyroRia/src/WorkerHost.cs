@@ -486,9 +486,9 @@ namespace Mindscape.SyroRia
         /// The receiver and HTTP client are disposed, but other workers stop only through the
         /// cancelled token. Worker lists are cleared while their tasks may still be winding down.
         /// </summary>
-        private void StopProcessingPipeline(CancellationTokenSource stopToken)
+        private void StopProcessingPipeline(CancellationTokenSource pipelineTokenSource)
         {
-            stopToken?.Cancel();
+            pipelineTokenSource?.Cancel();
             _receiver?.Dispose();
             _httpClient?.Dispose();
 

@@ -87,10 +87,10 @@ namespace Mindscape.SyroRia.Logging
         {
             try
             {
-                var t = new StackTrace();
+                var stackTrace = new StackTrace();
                 // Shallow stacks fall back to the outermost frame instead of going out of range.
-                var m = t.GetFrame(t.FrameCount > callerFrame ? callerFrame : t.FrameCount - 1).GetMethod();
-                Console.Out.WriteLine(string.Format(CultureInfo.CurrentCulture, "[{0}] {1}:{2} : {3}", DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff", CultureInfo.CurrentCulture), m.ReflectedType == null ? string.Empty : m.ReflectedType.Name, m.Name, message));
+                var callerMethod = stackTrace.GetFrame(stackTrace.FrameCount > callerFrame ? callerFrame : stackTrace.FrameCount - 1).GetMethod();
+                Console.Out.WriteLine(string.Format(CultureInfo.CurrentCulture, "[{0}] {1}:{2} : {3}", DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff", CultureInfo.CurrentCulture), callerMethod.ReflectedType == null ? string.Empty : callerMethod.ReflectedType.Name, callerMethod.Name, message));
             }
             catch (Exception e)
             {

@@ -33,7 +33,7 @@ namespace Mindscape.SyroRia.Receivers
     /// <summary>
     /// Equals DataBlockCount × BlockSize: 2048 × 32768 = 67108864 bytes.
     /// </summary>
-    private const int FileSize = 67108864;
+    private const int FileSize = DataBlockCount * BlockSize;
     const int WritePositionOffset = 279;
     /// <summary>
     /// The read index sits right after the write index. Both are block indexes stored in the shared
@@ -115,8 +115,8 @@ namespace Mindscape.SyroRia.Receivers
           {
             // These are the same first two bytes read as the packet size, so the event reports the
             // packet's byte count.
-            var signature = BitConverter.ToInt16(readResult.Payload, 0);
-            DataReceived?.Invoke(this, signature);
+            var packetSize = BitConverter.ToInt16(readResult.Payload, 0);
+            DataReceived?.Invoke(this, packetSize);
 
             _queue.Enqueue(readResult.Payload);
             _lastTouch = DateTime.UtcNow;

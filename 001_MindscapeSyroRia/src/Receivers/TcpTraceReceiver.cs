@@ -5,6 +5,7 @@ using System.Threading;
 using Mindscape.SyroRia.Common;
 using Mindscape.SyroRia.Common.Logging;
 using Mindscape.SyroRia.Logging;
+using Mindscape.SyroRia.Model.WireProtocol.Commands;
 using Mindscape.SyroRia.Queue;
 
 namespace Mindscape.SyroRia.Receivers
@@ -201,7 +202,7 @@ namespace Mindscape.SyroRia.Receivers
                             var packetLength = BitConverter.ToInt16(_receiveBuffer, offset);
 
                             // If packetLength is less than the MINSIZE of a Elrolix APM packet then we have junk data
-                            if (packetLength < 19)
+                            if (packetLength < CommandBase.HeaderLength)
                             {
                                 running = false;
                                 break;

@@ -32,16 +32,16 @@ namespace Mindscape.SyroRia.Sampling
 
     public bool TakeSample(DetailsBundle detailsBundle)
     {
-      var processName = detailsBundle.PrimaryTrace.WildcardedDisplayName;
+      var thumbprint = detailsBundle.PrimaryTrace.WildcardedDisplayName;
 
       // Traces without a name cannot be bucketed, so they are always dropped.
-      if (string.IsNullOrEmpty(processName))
+      if (string.IsNullOrEmpty(thumbprint))
       {
         return false;
       }
 
       // Buckets are created lazily, one per name, and this class never removes them.
-      var tokenBucket = _tokenBuckets.GetOrAdd(processName, CreateTokenBucket);
+      var tokenBucket = _tokenBuckets.GetOrAdd(thumbprint, CreateTokenBucket);
       // Each kept trace costs one token. Once the bucket is empty, traces with that name are
       // dropped.
       return tokenBucket.Consume(1);

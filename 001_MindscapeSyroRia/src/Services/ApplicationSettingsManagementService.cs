@@ -108,10 +108,10 @@ namespace Mindscape.SyroRia.Services
         {
           if (agentSettingsResponse.ApplicationSettings.ContainsKey(configuration.ApiKey))
           {
-            var sampling = agentSettingsResponse.ApplicationSettings[configuration.ApiKey];
-            var settings = sampling.Sampling.ToISamplingSettings();
-            _agentSettingsStore.SetSamplingConfiguration(configuration.ProcessType, configuration.Identifier, settings, sampling.Sampling.Overrides);
-            _agentSettingsStore.SetUserDefinedBlacklist(configuration.ProcessType, configuration.Identifier, sampling.Blacklist);
+            var applicationSettings = agentSettingsResponse.ApplicationSettings[configuration.ApiKey];
+            var settings = applicationSettings.Sampling.ToISamplingSettings();
+            _agentSettingsStore.SetSamplingConfiguration(configuration.ProcessType, configuration.Identifier, settings, applicationSettings.Sampling.Overrides);
+            _agentSettingsStore.SetUserDefinedBlacklist(configuration.ProcessType, configuration.Identifier, applicationSettings.Blacklist);
           }
         }
         // Any exception, including a null ApplicationSettings, is logged and turned into a false

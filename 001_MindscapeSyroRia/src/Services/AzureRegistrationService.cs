@@ -58,17 +58,17 @@ namespace Mindscape.SyroRia.Services
         return;
 
       // Only the first configuration the configurator allows to be modified is registered.
-      var sitecoreConfiguration = _configurator.GetConfigurations(ProcessType.IIS, false).FirstOrDefault(c => c.CanModify);
-      if (sitecoreConfiguration != null)
+      var iisConfiguration = _configurator.GetConfigurations(ProcessType.IIS, false).FirstOrDefault(c => c.CanModify);
+      if (iisConfiguration != null)
       {
-        sitecoreConfiguration.ApiKey = apiKey;
-        sitecoreConfiguration.StartupPeriod = profilerStartup;
-        _agentSettingsStore.SetConfiguration(ProcessType.IIS, sitecoreConfiguration);
+        iisConfiguration.ApiKey = apiKey;
+        iisConfiguration.StartupPeriod = profilerStartup;
+        _agentSettingsStore.SetConfiguration(ProcessType.IIS, iisConfiguration);
 
-        var enabled = _configurator.Enable(ProcessType.IIS, sitecoreConfiguration);
-        this._logger.LogDebug($"Azure application {sitecoreConfiguration.Identifier} enabled = {enabled}");
+        var enabled = _configurator.Enable(ProcessType.IIS, iisConfiguration);
+        this._logger.LogDebug($"Azure application {iisConfiguration.Identifier} enabled = {enabled}");
 
-        this.SetEnvironmentVariables(sitecoreConfiguration);
+        this.SetEnvironmentVariables(iisConfiguration);
       }
     }
 

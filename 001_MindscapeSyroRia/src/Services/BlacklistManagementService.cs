@@ -69,23 +69,23 @@ namespace Mindscape.SyroRia.Services
 
         private DirectoryInfo EnsureBlacklistFolderExists()
         {
-            var policyLocation = GetBlacklistFolder();
-            if (!policyLocation.Exists)
+            var blacklistFolder = GetBlacklistFolder();
+            if (!blacklistFolder.Exists)
             {
-                policyLocation.Create();
+                blacklistFolder.Create();
                 // Refresh updates the cached Exists state after Create.
-                policyLocation.Refresh();
+                blacklistFolder.Refresh();
             }
 
-            return policyLocation;
+            return blacklistFolder;
         }
 
         private void ClearBlacklistFolder()
         {
-            var policyLocation = GetBlacklistFolder();
-            if (policyLocation.Exists)
+            var blacklistFolder = GetBlacklistFolder();
+            if (blacklistFolder.Exists)
             {
-                foreach (var file in policyLocation.GetFiles())
+                foreach (var file in blacklistFolder.GetFiles())
                 {
                     try
                     {

@@ -287,13 +287,13 @@ namespace Mindscape.SyroRia.Services
                         return _processConfigurationByProcessId[processId];
                     }
 
-                    var standaloneKey = _agentSettingsStore.GetConfiguration(ProcessType.Standalone, process.ProcessName);
-                    if (standaloneKey != null)
+                    var standaloneConfiguration = _agentSettingsStore.GetConfiguration(ProcessType.Standalone, process.ProcessName);
+                    if (standaloneConfiguration != null)
                     {
                         // Standalone matches are cached under the pid; no refresh pass removes
                         // them, since standalone is never a refreshed type.
-                        _processConfigurationByProcessId.AddOrUpdate(process.Id, standaloneKey, (id, config) => standaloneKey);
-                        return standaloneKey;
+                        _processConfigurationByProcessId.AddOrUpdate(process.Id, standaloneConfiguration, (id, config) => standaloneConfiguration);
+                        return standaloneConfiguration;
                     }
                 }
                 catch (InvalidOperationException)

@@ -155,22 +155,22 @@ namespace Mindscape.SyroRia.Trace
             var httpTraceDetails = current as HttpTraceDetails;
             if (httpTraceDetails == null)
             {
-                var newHttpTranceDetails = new HttpTraceDetails(current.ProcessId, current.ThreadId, current.SequenceNo, current.ApiKey)
+                var newHttpTraceDetails = new HttpTraceDetails(current.ProcessId, current.ThreadId, current.SequenceNo, current.ApiKey)
                 {
                     Frequency = current.Frequency,
                     Timestamp = current.Timestamp,
                     TerminationReason = current.TerminationReason
                 };
-                newHttpTranceDetails.Calls.AddRange(current.Calls);
-                newHttpTranceDetails.Methods.AddRange(current.Methods);
-                newHttpTranceDetails.Queries.AddRange(current.Queries);
-                newHttpTranceDetails.ExternalCalls.AddRange(current.ExternalCalls);
-                newHttpTranceDetails.Exceptions.AddRange(current.Exceptions);
+                newHttpTraceDetails.Calls.AddRange(current.Calls);
+                newHttpTraceDetails.Methods.AddRange(current.Methods);
+                newHttpTraceDetails.Queries.AddRange(current.Queries);
+                newHttpTraceDetails.ExternalCalls.AddRange(current.ExternalCalls);
+                newHttpTraceDetails.Exceptions.AddRange(current.Exceptions);
 
                 // Only the per-thread entry is replaced; if this thread holds the root, _rootTrace
                 // still refers to the old instance.
-                _currentTraces[command.ThreadId] = newHttpTranceDetails;
-                httpTraceDetails = _currentTraces[command.ThreadId] as HttpTraceDetails;
+                _currentTraces[command.ThreadId] = newHttpTraceDetails;
+                httpTraceDetails = newHttpTraceDetails;
             }
 
             UpdateHttpInformation(httpTraceDetails, command);

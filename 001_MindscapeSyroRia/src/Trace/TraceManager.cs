@@ -216,14 +216,14 @@ namespace Mindscape.SyroRia.Trace
                 cache.IncrementBatchCounter();
                 ProcessPendingCommands(cache);
             }
-            else if (cache.BatchCounter != command.Counter && cache.PendingBatches.Count < 10)
+            else if (cache.BatchCounter != command.Counter && cache.PendingBatches.Count < ProcessContext.MAX_PENDING_BATCHES)
             {
                 _logger.Log("HandleBatchedCommand", LogLevel.Warning, string.Format("Out of sequence batch received, expected: {0}, actual: {1}", cache.BatchCounter, command.Counter));
                 cache.PendingBatches.Add(command);
             }
             else
             {
-                _logger.Log("HandleBatchedCommand", LogLevel.Warning, string.Format("The 'Pending Batches' limit has been reached ({0}/{1}),", cache.PendingBatches.Count, 10));
+                _logger.Log("HandleBatchedCommand", LogLevel.Warning, string.Format("The 'Pending Batches' limit has been reached ({0}/{1}),", cache.PendingBatches.Count, ProcessContext.MAX_PENDING_BATCHES));
                 cache.PendingBatches.Add(command);
                 cache.CompensateForMissingBatches();
                 ProcessPendingCommands(cache);
@@ -258,14 +258,14 @@ namespace Mindscape.SyroRia.Trace
                 var offset = BATCH_STARTING_OFFSET; // Skip the original header
                 for (int i = 0; i < command.CommandCount; i++)
                 {
-                    var header = BitConverter.ToInt16(command.Payload, offset);
-                    var cmd = new byte[header];
-                    Array.Copy(command.Payload, offset, cmd, 0, header);
-                    offset += header;
-                    if (IsValidPacket(cmd))
-                        ProcessSingleCommand(cmd);
+                    var commandLength = BitConverter.ToInt16(command.Payload, offset);
+                    var commandBytes = new byte[commandLength];
+                    Array.Copy(command.Payload, offset, commandBytes, 0, commandLength);
+                    offset += commandLength;
+                    if (IsValidPacket(commandBytes))
+                        ProcessSingleCommand(commandBytes);
                     else
-                        _logger.Log("ProcessBatchedCommand", LogLevel.Error, "Invalid packet in batch: " + ByteUtils.GetHexValue(cmd));
+                        _logger.Log("ProcessBatchedCommand", LogLevel.Error, "Invalid packet in batch: " + ByteUtils.GetHexValue(commandBytes));
                 }
                 // After all CommandCount commands, the offset should land exactly on the payload
                 // end; a mismatch means the declared count and the lengths disagree, and is only
@@ -970,7 +970,7 @@ namespace Mindscape.SyroRia.Trace
                         try
                         {
                             // Fragments are serialized with format version 7.
-                            File.WriteAllBytes(fragmentPath, TraceDetailsWriter.Write(details, (short)7));
+                            File.WriteAllBytes(fragmentPath, TraceDetailsWriter.Write(details, TraceDetailsSchemaManager.DefaultVersion));
                         }
                         catch (Exception e2)
                         {

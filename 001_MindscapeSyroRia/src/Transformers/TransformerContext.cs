@@ -18,7 +18,7 @@ namespace Mindscape.SyroRia.Transformers
 
         private Dictionary<long, MethodPair> _methodCallsById = new Dictionary<long, MethodPair>();
         private Dictionary<ulong, List<MethodPair>> _methodCallsByInstanceId = new Dictionary<ulong, List<MethodPair>>();
-        private Dictionary<string, List<MethodPair>> _methodsCallsByClassName = new Dictionary<string, List<MethodPair>>();
+        private Dictionary<string, List<MethodPair>> _methodCallsByClassName = new Dictionary<string, List<MethodPair>>();
         private Dictionary<int, List<MethodPair>> _methodCallsByParentId = new Dictionary<int, List<MethodPair>>();
         private Dictionary<int, List<ProfiledCall>> _allCallsByParentId = new Dictionary<int, List<ProfiledCall>>();
         private List<MethodPair> _all = new List<MethodPair>();
@@ -76,12 +76,12 @@ namespace Mindscape.SyroRia.Transformers
                     _methodCallsByInstanceId[methodCall.InstanceId].Add(method);
                 }
 
-                if (!_methodsCallsByClassName.ContainsKey(method.MethodInfo.ClassName))
+                if (!_methodCallsByClassName.ContainsKey(method.MethodInfo.ClassName))
                 {
-                    _methodsCallsByClassName.Add(method.MethodInfo.ClassName, new List<MethodPair>());
+                    _methodCallsByClassName.Add(method.MethodInfo.ClassName, new List<MethodPair>());
                 }
 
-                _methodsCallsByClassName[method.MethodInfo.ClassName].Add(method);
+                _methodCallsByClassName[method.MethodInfo.ClassName].Add(method);
 
                 if (!_methodCallsByParentId.ContainsKey(method.Call.ParentId))
                 {
@@ -131,12 +131,12 @@ namespace Mindscape.SyroRia.Transformers
 
         public List<MethodPair> GetByClassName(string className)
         {
-            if (!_methodsCallsByClassName.ContainsKey(className))
+            if (!_methodCallsByClassName.ContainsKey(className))
             {
                 return null;
             }
 
-            return _methodsCallsByClassName[className];
+            return _methodCallsByClassName[className];
         }
 
         public List<MethodPair> GetByParentId(int parentId)

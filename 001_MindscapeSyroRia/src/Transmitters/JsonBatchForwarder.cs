@@ -32,7 +32,7 @@ namespace Mindscape.SyroRia.Transmitters
                 sw.Start();
                 var withoutBinary = BundleConverter.Convert(bundle);
                 sw.Stop();
-                _logger.Log(bundle.Key.ToString(), LogLevel.Info, string.Format("Conversion of {0} took {1}ms", bundle.PrimaryTrace.Key, sw.ElapsedMilliseconds));
+                _logger.Log(bundle.Key, LogLevel.Info, string.Format("Conversion of {0} took {1}ms", bundle.PrimaryTrace.Key, sw.ElapsedMilliseconds));
                 _traceBundleQueue.Enqueue(withoutBinary);
                 return true;
             }

@@ -24,13 +24,13 @@ namespace Mindscape.SyroRia.Services.DebugModules
             if (!queryParams.ContainsKey(ID_KEY))
                 return "Missing id parameter";
 
-            var asKey = queryParams[ID_KEY];
+            var requestedKey = queryParams[ID_KEY];
 
             // Trace keys are compared as strings, so the id must match the key's ToString form
             // exactly.
             foreach (var kvp in context.TraceManager.ActiveTraces)
             {
-                if (kvp.Key.ToString() == asKey)
+                if (kvp.Key.ToString() == requestedKey)
                 {
                     var result = new StringBuilder();
 
@@ -58,7 +58,7 @@ namespace Mindscape.SyroRia.Services.DebugModules
                 }
             }
 
-            return "No trace matching the key [" + asKey + "] was found";
+            return "No trace matching the key [" + requestedKey + "] was found";
         }
     }
 }

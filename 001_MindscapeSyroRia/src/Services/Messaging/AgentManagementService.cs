@@ -113,20 +113,20 @@ namespace Mindscape.SyroRia.Services.Messaging
                             var received = new byte[client.ReceiveBufferSize];
 
                             var byteCount = stream.Read(received, 0, client.ReceiveBufferSize);
-                            var requestStream = Encoding.UTF8.GetString(received, 0, byteCount);
+                            var requestText = Encoding.UTF8.GetString(received, 0, byteCount);
                             var arguments = new string[0];
                             // Wire format is "Command|arg1|arg2"; without a pipe the whole text is
                             // the command and arguments stay empty.
-                            if (requestStream.Contains("|"))
+                            if (requestText.Contains("|"))
                             {
-                                var splitOnCommand = requestStream.Split('|');
-                                requestStream = splitOnCommand[0];
+                                var splitOnCommand = requestText.Split('|');
+                                requestText = splitOnCommand[0];
                                 arguments = splitOnCommand.Skip(1).ToArray();
                             }
 
-                            _logger.LogDebug("Received command " + requestStream);
+                            _logger.LogDebug("Received command " + requestText);
 
-                            var eventArgs = new AgentCommandReceivedEventArgs {Command = requestStream};
+                            var eventArgs = new AgentCommandReceivedEventArgs {Command = requestText};
                             // Handlers run before the switch so "ReloadApiSettings" can report the
                             // CommandSucceeded and ResultMessage they set.
                             AgentCommandReceived?.Invoke(this, eventArgs);
@@ -134,7 +134,7 @@ namespace Mindscape.SyroRia.Services.Messaging
                             // Stays null for commands with no reply, and then nothing is written
                             // back before the socket closes.
                             string stringToReturn = null;
-                            switch (requestStream)
+                            switch (requestText)
                             {
                                 case "RefreshConfiguration":
                                     _agentSettingsStore.Reload();
@@ -623,7 +623,7 @@ namespace Mindscape.SyroRia.Services.Messaging
             return cpuInfos;
         }
 
-        private List<object> GetNetworkInfo(AgentDetail _currentAgentDetail)
+        private List<object> GetNetworkInfo(AgentDetail agentDetail)
         {
             var networkInfos = new List<object>();
 
@@ -638,18 +638,18 @@ namespace Mindscape.SyroRia.Services.Messaging
                     
                     if (networkInterface.OperationalStatus == OperationalStatus.Up)
                     {
-                        foreach (UnicastIPAddressInformation ipv4ipv6 in networkInterface.GetIPProperties().UnicastAddresses)
+                        foreach (UnicastIPAddressInformation unicastAddress in networkInterface.GetIPProperties().UnicastAddresses)
                         {
                             // Where an adapter has several addresses per family, the last one
                             // listed wins.
-                            if (ipv4ipv6.Address.AddressFamily == AddressFamily.InterNetworkV6)
+                            if (unicastAddress.Address.AddressFamily == AddressFamily.InterNetworkV6)
                             {
-                                ipv6 = ipv4ipv6.Address.ToString();
+                                ipv6 = unicastAddress.Address.ToString();
                             }
 
-                            if (ipv4ipv6.Address.AddressFamily == AddressFamily.InterNetwork)
+                            if (unicastAddress.Address.AddressFamily == AddressFamily.InterNetwork)
                             {
-                                ipv4 = ipv4ipv6.Address.ToString();
+                                ipv4 = unicastAddress.Address.ToString();
                             }
                         }
                     }
@@ -664,9 +664,9 @@ namespace Mindscape.SyroRia.Services.Messaging
                         };
 
                     // HostIP is set from the first adapter that has an IPv4 address.
-                    if (ipv4 != null && _currentAgentDetail.HostIP == null)
+                    if (ipv4 != null && agentDetail.HostIP == null)
                     {
-                        _currentAgentDetail.HostIP = ipv4;
+                        agentDetail.HostIP = ipv4;
                     }
 
                     networkInfos.Add(networkInfo);

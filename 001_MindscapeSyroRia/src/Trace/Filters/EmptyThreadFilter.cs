@@ -47,13 +47,13 @@ namespace Mindscape.SyroRia.Trace.Filters
                 }
 
                 removeList.Add(thread);
-                foreach (var primaryTrace in bundle.Traces)
+                foreach (var trace in bundle.Traces)
                 {
-                    foreach (var methodInfo in primaryTrace.Calls.OfType<ProfiledThreadCall>()
+                    foreach (var threadCall in trace.Calls.OfType<ProfiledThreadCall>()
                                                            .Where(p => p.ThreadId == thread.ThreadId)
                                                            .ToList())
                     {
-                        primaryTrace.Calls.Remove(methodInfo);
+                        trace.Calls.Remove(threadCall);
                     }
                 }
             }

@@ -35,9 +35,9 @@ namespace Mindscape.SyroRia.Trace.Filters
                 trace.Queries.Remove(query);
             }
 
-            foreach (var query in trace.ExternalCalls.Where(x => !allExternalCallIds.Contains(x.CallId)).ToArray())
+            foreach (var externalCall in trace.ExternalCalls.Where(x => !allExternalCallIds.Contains(x.CallId)).ToArray())
             {
-                trace.ExternalCalls.Remove(query);
+                trace.ExternalCalls.Remove(externalCall);
             }
 
             foreach (var exception in trace.Exceptions.Where(x => !allExceptionIds.Contains(x.ExceptionId)).ToArray())

@@ -32,10 +32,10 @@ namespace Mindscape.SyroRia.Transformers.AspNet
 
             // Adds a synthetic method and points the entry call at it, so the root frame is shown
             // under the request-scope name.
-            var f = new ProfiledMethodInfo { ClassName = string.Empty, MethodName = "ASP.NET Request Scope" };
-            context.Trace.Add(f);
+            var requestScopeMethod = new ProfiledMethodInfo { ClassName = string.Empty, MethodName = "ASP.NET Request Scope" };
+            context.Trace.Add(requestScopeMethod);
 
-            method.Call.FunctionId = f.FunctionId;
+            method.Call.FunctionId = requestScopeMethod.FunctionId;
 
             foreach (var frame in context.GetAll())
             {

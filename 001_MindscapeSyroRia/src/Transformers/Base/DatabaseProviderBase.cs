@@ -39,11 +39,11 @@ namespace Mindscape.SyroRia.Transformers.Base
 
 			// Only execute calls still in the trace count; if none are left, nothing is built and
 			// nothing is removed.
-			var ktoMethodsOnSameCommand =
+			var executeCallsOnSameCommand =
 				allMethods
 					.Where(c =>
 						c.MethodInfo.ClassName == commandClassName && 
-						!((ProfiledCall)c.Call).Removed &&
+						!c.Call.Removed &&
 						(c.MethodInfo.MethodName == "ExecuteReader" || 
 						 c.MethodInfo.MethodName == "ExecuteScalar" || 
 						 c.MethodInfo.MethodName == "ExecuteNonQuery" || 
@@ -52,7 +52,7 @@ namespace Mindscape.SyroRia.Transformers.Base
 						 c.MethodInfo.MethodName == "ExecuteNonQueryAsync"))
 					.ToList();
 
-			if (ktoMethodsOnSameCommand.Count == 0)
+			if (executeCallsOnSameCommand.Count == 0)
 			{
 				return;
 			}
@@ -86,7 +86,7 @@ namespace Mindscape.SyroRia.Transformers.Base
 			_extractConnString.ProcessConnectionString(allMethods, foundQueries, context,
 				commandClassName, connectionClassName);
 
-			foreach (var executionFrame in ktoMethodsOnSameCommand)
+			foreach (var executionFrame in executeCallsOnSameCommand)
 			{
 				// Ignore ExecuteDbDataReaders which are wrapped in calls to Execute***
 
@@ -125,7 +125,7 @@ namespace Mindscape.SyroRia.Transformers.Base
 			}
 
 			// Delete the original command invocations so they don't show up in the trace
-			ktoMethodsOnSameCommand.ForEach(f => context.Trace.Remove(f.Call));
+			executeCallsOnSameCommand.ForEach(f => context.Trace.Remove(f.Call));
 		}
 	}
 }

@@ -20,10 +20,7 @@ namespace Mindscape.SyroRia.Transformers.Base
 		internal const string ServiceStackClientFactoryClassName = "ServiceStack.Redis.RedisClientFactory";
 		internal const string ServiceStackClientFactoryMethodName = "CreateRedisClient";
 
-		/// <summary>
-		/// The constant name is spelled with three m's, and references must use that spelling.
-		/// </summary>
-		internal const string StackExchangeCommmandClassName = "StackExchange.Redis.RedisDatabase";
+		internal const string StackExchangeCommandClassName = "StackExchange.Redis.RedisDatabase";
 		internal const string StackExchangeConnectionClassName = "StackExchange.Redis.ConnectionMultiplexer";
 		internal const string StackExchangeGetDatabaseMethodName = "GetDatabase";
 

@@ -7,11 +7,11 @@ namespace Mindscape.SyroRia.Transformers.Cleaners
     /// </summary>
     public class CleanAspNetCoreViewRenderingCalls : ITraceTransformer
     {
-        const string BUFFER_READ_CLASS_NAME = "Microsoft.AspNetCore.Mvc.ViewFeatures.Buffers.PagedBufferedTextWriter";
+        const string PagedBufferedTextWriterClassName = "Microsoft.AspNetCore.Mvc.ViewFeatures.Buffers.PagedBufferedTextWriter";
 
         public bool Handles(MethodPair method)
         {
-            return method.MethodInfo.ClassName == BUFFER_READ_CLASS_NAME;
+            return method.MethodInfo.ClassName == PagedBufferedTextWriterClassName;
         }
 
         public void Transform(MethodPair method, TransformerContext context)

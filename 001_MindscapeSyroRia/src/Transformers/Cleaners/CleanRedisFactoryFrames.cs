@@ -14,7 +14,7 @@ namespace Mindscape.SyroRia.Transformers.Cleaners
             return method.MethodInfo.ClassName == ServiceStackClientFactoryClassName ||
                    method.MethodInfo.ClassName == ServiceStackCacheClientFactoryClassName ||
                    method.MethodInfo.ClassName == ServiceStackCommandClassName ||
-                   method.MethodInfo.ClassName == StackExchangeCommmandClassName ||
+                   method.MethodInfo.ClassName == StackExchangeCommandClassName ||
                    (method.MethodInfo.ClassName == StackExchangeConnectionClassName && method.MethodInfo.MethodName == StackExchangeGetDatabaseMethodName);
         }
 

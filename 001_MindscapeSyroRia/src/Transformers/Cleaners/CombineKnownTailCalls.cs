@@ -4,7 +4,7 @@ using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
 
 namespace Mindscape.SyroRia.Transformers.Cleaners
 {
-    public class CombineKnowTailCalls : ITraceTransformer
+    public class CombineKnownTailCalls : ITraceTransformer
     {
         /// <summary>
         /// Tail-call merge list used in post-processing, where Thread.Sleep is merged as well as
@@ -34,7 +34,7 @@ namespace Mindscape.SyroRia.Transformers.Cleaners
 
         private readonly HashSet<string> _knownActionableMethods;
 
-        public CombineKnowTailCalls(HashSet<string> knownActionableMethods)
+        public CombineKnownTailCalls(HashSet<string> knownActionableMethods)
         {
             _knownActionableMethods = knownActionableMethods;
         }

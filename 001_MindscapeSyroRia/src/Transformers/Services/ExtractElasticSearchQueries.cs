@@ -132,20 +132,20 @@ namespace Mindscape.SyroRia.Transformers.Services
                 else
                 {
                     // The method's siblings sit under its parent id, and its own children under
-                    // its id; the names here are the reverse of this.
-                    var parents = context.GetByParentId(method.Call.ParentId);
-                    var siblings = context.GetByParentId(method.Call.Id);
-                    if (parents == null || siblings == null)
+                    // its id.
+                    var siblings = context.GetByParentId(method.Call.ParentId);
+                    var children = context.GetByParentId(method.Call.Id);
+                    if (siblings == null || children == null)
                     {
                         // Leaves the placeholder query in place, and the finally block still
                         // removes the source call.
                         return;
                     }
 
-                    var requestData = parents.FirstOrDefault(p =>
+                    var requestData = siblings.FirstOrDefault(p =>
                         p.MethodInfo.ClassName == RequestDataClassName && p.MethodInfo.MethodName == ".ctor");
-                    var dataCreate = siblings.FirstOrDefault(p => p.MethodInfo.MethodName == "Create");
-                    var webResponse = parents.FirstOrDefault(p => p.MethodInfo.MethodName == "GetResponse");
+                    var dataCreate = children.FirstOrDefault(p => p.MethodInfo.MethodName == "Create");
+                    var webResponse = siblings.FirstOrDefault(p => p.MethodInfo.MethodName == "GetResponse");
                     var uri = string.Empty;
                     if (dataCreate != null && dataCreate.Call.Arguments is { Count: 1 } &&
                         dataCreate.Call.Arguments[0].Values.Count == 1)

@@ -48,12 +48,12 @@ namespace Mindscape.SyroRia.Transformers.Services
 
             // This assumes the creator's first argument holds a VariableInfo with at least one
             // value; otherwise First throws.
-            var urlString =
+            var urlArgument =
                 requestCreator.Call.Arguments.First().Values.OfType<VariableInfo>().First();
 
             var callDetails = new ProfiledExternalCallInfo
             {
-                Url = urlString.Values.First().ToString()
+                Url = urlArgument.Values.First().ToString()
             };
                 
             context.Trace.Add(callDetails);

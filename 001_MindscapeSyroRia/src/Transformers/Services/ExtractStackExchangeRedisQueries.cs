@@ -14,7 +14,7 @@ namespace Mindscape.SyroRia.Transformers.Services
 	{
 		public bool Handles(MethodPair method)
 		{
-			return method.MethodInfo.ClassName == StackExchangeCommmandClassName;
+			return method.MethodInfo.ClassName == StackExchangeCommandClassName;
 		}
 
 		public void Transform(MethodPair method, TransformerContext context)

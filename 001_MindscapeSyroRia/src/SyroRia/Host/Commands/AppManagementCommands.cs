@@ -89,7 +89,7 @@ internal static class ApplicationManagementCommandOutput
                 JsonOptions));
         else
             AnsiConsole.MarkupLine("[bold red]The SyroRia is unavailable. Check that its service is running.[/]");
-        return 10;
+        return (int)AgentCliExitCode.AgentUnavailable;
     }
 
     public static int WriteAccessDenied(bool json)

@@ -26,13 +26,13 @@ namespace Mindscape.SyroRia.Trace.Filters.Core
         {
             // The matches are copied with ToList first because removing from trace.Calls while
             // enumerating it directly would break the enumeration.
-            foreach (var parts in trace.Calls.OfType<ProfiledExceptionCall>().ToList() )
+            foreach (var exceptionCall in trace.Calls.OfType<ProfiledExceptionCall>().ToList() )
             {
                 // An ExceptionId of -1 marks an exception call with no details, so it would have
                 // nothing to show.
-                if(parts.ExceptionId == -1)
+                if(exceptionCall.ExceptionId == -1)
                 {
-                    trace.Remove(parts);
+                    trace.Remove(exceptionCall);
                 }
             }
 

@@ -108,18 +108,15 @@ namespace Mindscape.SyroRia.Trace.PostProcess.ThreadCorrelation
             ExtractThreadExitAndEntryPoints(correlationContext);
         }
 
-        /// <summary>
-        /// The loop variable in the first loop holds exit points despite its name.
-        /// </summary>
         protected void ExtractThreadExitAndEntryPoints(ThreadCorrelationContext correlationContext)
         {
             if (correlationContext.ThreadExitPoints.Count > 0)
             {
-                foreach (var entryPoint in correlationContext.ThreadExitPoints)
+                foreach (var exitPoint in correlationContext.ThreadExitPoints)
                 {
-                    if (!ExitPoints.ContainsKey(entryPoint.ThreadCorrelator))
+                    if (!ExitPoints.ContainsKey(exitPoint.ThreadCorrelator))
                     {
-                        ExitPoints.TryAdd(entryPoint.ThreadCorrelator, correlationContext);
+                        ExitPoints.TryAdd(exitPoint.ThreadCorrelator, correlationContext);
                     }
                 }
             }
@@ -165,10 +162,10 @@ namespace Mindscape.SyroRia.Trace.PostProcess.ThreadCorrelation
 
                                 // Snapshot taken before MergeInto, because the merge moves these
                                 // exit points to the target context.
-                                var entryPointCost = entryPointContext.ThreadExitPoints.Select(x => x.ThreadCorrelator).ToList();
+                                var movedExitCorrelators = entryPointContext.ThreadExitPoints.Select(x => x.ThreadCorrelator).ToList();
                                 entryPointContext.MergeInto(exitPointContext);
 
-                                entryPointCost.ForEach(x =>
+                                movedExitCorrelators.ForEach(x =>
                                 {
                                     ThreadCorrelationContext context;
                                     ExitPoints.TryRemove(x, out context);
@@ -513,11 +510,11 @@ namespace Mindscape.SyroRia.Trace.PostProcess.ThreadCorrelation
             var recordsToRemove = new List<string>();
             foreach (var kvp in EntryPoints.ToArray())
             {
-                foreach (var bundle in kvp.Value)
+                foreach (var context in kvp.Value)
                 {
                     // One expired context drops the whole key, including any newer contexts listed
                     // under it.
-                    if (bundle.IsPastMaximumTrackingTime())
+                    if (context.IsPastMaximumTrackingTime())
                     {
                         recordsToRemove.Add(kvp.Key);
                         break;

@@ -63,7 +63,7 @@ namespace Mindscape.SyroRia.Trace.PostProcess.TransformerProviders
                // Uses the thread-detection method set, distinct from the post-processing set used
                // by the same transformer in the first post-processing group.
                new ReparentEntryPointTailCalls(),
-               new CombineKnowTailCalls(CombineKnowTailCalls.ThreadDetectionKnownActionableMethods),
+               new CombineKnownTailCalls(CombineKnownTailCalls.ThreadDetectionKnownActionableMethods),
             },
             new List<ITraceTransformer>
             {
@@ -115,7 +115,7 @@ namespace Mindscape.SyroRia.Trace.PostProcess.TransformerProviders
                 {
                     // These must be defined before the custom markup is removed
                     // However, due to genericisation of the method names, they must happen on individual Bundles
-                    new CombineKnowTailCalls(CombineKnowTailCalls.PostProcessingKnownActionableMethods),
+                    new CombineKnownTailCalls(CombineKnownTailCalls.PostProcessingKnownActionableMethods),
                     new RemoveKnownOverloadedCalls(),
                 },
                 new List<ITraceTransformer>

@@ -101,7 +101,7 @@ namespace Mindscape.SyroRia.Transformers.Correlation.ThreadExit
       // is used.
       int position = siblings.IndexOf(method);
       // The end time of the exit call; gaps are measured from here.
-      long premature = method.Call.Timestamp + method.Call.Duration;
+      long exitCallEnd = method.Call.Timestamp + method.Call.Duration;
 
       // The neighbour is the next sibling by timestamp, or null when the method is the last
       // outbound call of its parent.
@@ -111,7 +111,7 @@ namespace Mindscape.SyroRia.Transformers.Correlation.ThreadExit
       // Example: exit call at 100 lasting 20 with next sibling at 150 gives
       // DurationToNextNeighbour 30; with no neighbour and parent at 0 lasting 200 it is 80; with
       // neither it is 0.
-      var t = new ProfiledThreadCall
+      var exitPoint = new ProfiledThreadCall
       {
         ParentId = method.Call.ParentId,
         Timestamp = method.Call.Timestamp,
@@ -122,8 +122,8 @@ namespace Mindscape.SyroRia.Transformers.Correlation.ThreadExit
         CompletedTaskId = completedTaskId,
         SourceMethod = parent == null ? null : parent.MethodInfo.ClassName + "." + parent.MethodInfo.MethodName,
         DurationToNextNeighbour = neighbour == null
-          ? parent?.Call.Timestamp + parent?.Call.Duration - premature ?? 0
-          : neighbour.Timestamp - premature,
+          ? parent?.Call.Timestamp + parent?.Call.Duration - exitCallEnd ?? 0
+          : neighbour.Timestamp - exitCallEnd,
         ThreadingStyle = style,
         OwningThread = context.Trace as TraceDetails,
         CorrelatesWithASingleThread = correlatesWithASingleThread
@@ -131,9 +131,9 @@ namespace Mindscape.SyroRia.Transformers.Correlation.ThreadExit
 
       // The placeholder must be added before the original call is removed so the slot in the trace
       // stays anchored.
-      context.Trace.Add(t);
+      context.Trace.Add(exitPoint);
       // Registered globally so a later thread entry point with the same correlator can consume it.
-      context.ProcessingContext.ThreadExitPoints.Add(t);
+      context.ProcessingContext.ThreadExitPoints.Add(exitPoint);
 
       context.Trace.Remove(method.Call,true);
     }
