@@ -1,7 +1,7 @@
 /*
  * Stand-in for the one Kernel32.dll export that Mindscape's TimeUtils calls, for machines that
  * have no Windows API. Built as a shared library named Kernel32.dll beside every program that
- * loads 004, so the project's own DllImport stays as written.
+ * loads Mindscape, so the project's own DllImport stays as written.
  * It reports the 100 ns counter unit (10 MHz) that Windows reports and the profiler's timestamps use.
  */
 #include <stdint.h>
