@@ -21,7 +21,7 @@ namespace Mindscape.SyroRia.Utils
         {
             if (!_processTypeMap.ContainsKey(processId))
             {
-                // An id whose process has exited is cached as NotWebApp, because the name lookup
+                // An id whose process has exited is cached as Standalone, because the name lookup
                 // returns null.
                 _processTypeMap[processId] = GetProcessTypeByIdRaw(processId);
             }
@@ -43,7 +43,7 @@ namespace Mindscape.SyroRia.Utils
                 // GetProcessById will through an ArgumentException if the process no longer exists
             }
             // Null means the process could not be found; callers compare the name, so null falls
-            // through to NotWebApp.
+            // through to Standalone.
             return null;
         }
 

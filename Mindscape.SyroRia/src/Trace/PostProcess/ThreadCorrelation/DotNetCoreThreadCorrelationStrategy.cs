@@ -21,7 +21,7 @@ namespace Mindscape.SyroRia.Trace.PostProcess.ThreadCorrelation
         }
 
         /// <summary>
-        /// Only CLRRequest bundles. All other process types fall through to other strategies.
+        /// Only .NET Core bundles. All other process types fall through to other strategies.
         /// </summary>
         public override bool Handles(DetailsBundle bundle)
         {
