@@ -277,8 +277,9 @@ sealed class AgentRun : IDisposable
         BitConverter.GetBytes(commands.Length + 1).CopyTo(stream, 279);
         BitConverter.GetBytes(1).CopyTo(stream, 283);
         var folder = Folder("staging/" + processId);
-        File.WriteAllBytes(Path.Combine(folder, "0001.stream"), stream);
-        var held = File.Open(Path.Combine(folder, "0001.stream"), FileMode.Open, FileAccess.Read, FileShare.None);
+        var file = Path.Combine(folder, "0001.stream");
+        File.WriteAllBytes(file, stream);
+        var held = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None);
         Directory.Move(folder, Path.Combine(Settings["ProfilerCommandStreamFilePath"], processId.ToString()));
         return held;
     }

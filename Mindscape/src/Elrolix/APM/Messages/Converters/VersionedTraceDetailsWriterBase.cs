@@ -73,10 +73,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
             {
                 // The length prefix is a short, so longer strings are cut to short.MaxValue chars
                 // and this header is the length of the string as written.
-                if (value.Length > short.MaxValue)
-                {
-                    value = value.Substring(0, short.MaxValue);
-                }
+                value = value.Substring(0, WrittenLength(value));
                 BitConverter.GetBytes((short)value.Length).CopyTo(payload, offset);
                 offset += 2;
 
