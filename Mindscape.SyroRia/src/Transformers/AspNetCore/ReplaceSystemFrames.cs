@@ -22,7 +22,7 @@ namespace Mindscape.SyroRia.Transformers.AspNetCore
         {
             var replacementMethodInfo = new ProfiledMethodInfo
             {
-                ClassName = string.Empty,
+                ClassName = AspNetRequestScopingClassName,
                 MethodName = AspNetCoreKestrelScopingMethodName,
             };
             context.Trace.Add(replacementMethodInfo);

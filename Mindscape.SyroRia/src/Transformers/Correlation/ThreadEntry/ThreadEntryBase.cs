@@ -65,9 +65,10 @@ namespace Mindscape.SyroRia.Transformers.Correlation.ThreadEntry
         MethodCall = root
       };
 
-      // An entry whose correlator matches a pending exit closes the pair, so the exit placeholder
-      // leaves both the list and its trace.
-      var exitPoint = context.ProcessingContext.ThreadExitPoints.FirstOrDefault(x => x.ThreadCorrelator == entryPoint.ThreadCorrelator);
+      // An entry whose correlator matches a pending exit of its own trace ran inline, so the exit
+      // placeholder leaves both the list and its trace. An exit of another trace in the bundle is
+      // left for the thread correlation to join.
+      var exitPoint = context.ProcessingContext.ThreadExitPoints.FirstOrDefault(x => x.ThreadCorrelator == entryPoint.ThreadCorrelator && x.OwningThread == entryPoint.Trace);
 
       if (exitPoint != null)
       {
@@ -76,8 +77,8 @@ namespace Mindscape.SyroRia.Transformers.Correlation.ThreadEntry
       }
       else
       {
-        // With no exit yet seen, the entry is kept so a later exit can match it; processing order
-        // between threads therefore does not matter.
+        // With no exit of its own trace, the entry is kept for the thread correlation to match with
+        // an exit of any thread; processing order between threads therefore does not matter.
         context.ProcessingContext.ThreadEntryPoints.Add(entryPoint);
       }
     }
