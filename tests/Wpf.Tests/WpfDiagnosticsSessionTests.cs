@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using Mindscape.SyroRia.Common.Cli;
 using Mindscape.SyroRia.Common.Diagnostics.Commands;
 using Mindscape.SyroRia.Common.Diagnostics.Log;
 using Mindscape.SyroRia.Model.WireProtocol;
@@ -54,7 +55,11 @@ public class WpfDiagnosticsSessionTests
         new LogCommand(manager, TimeSpan.FromMilliseconds(10), output).Execute();
         new DeleteSessionCommand(manager, "1", output).Execute();
         Assert.Empty(manager.ListSessions());
-        new DeleteSessionCommand(manager, "1", output).Execute();
+        var missing = new DeleteSessionCommand(manager, "1", output);
+        missing.Execute();
         Assert.EndsWith("Session not found." + Environment.NewLine, output.ToString());
+        var notUploaded = new UploadSessionCommand(manager, "1", output);
+        notUploaded.Execute();
+        Assert.Equal((ExitCode.InvalidParameter, ExitCode.InvalidParameter), (missing.ExitCode, notUploaded.ExitCode));
     }
 }

@@ -42,6 +42,7 @@ namespace Mindscape.SyroRia.Common.Diagnostics.Commands
             if (session == null)
             {
                 _outputLogger.WriteLine("Session not found.");
+                ExitCode = ExitCode.InvalidParameter;
                 return;
             }
 

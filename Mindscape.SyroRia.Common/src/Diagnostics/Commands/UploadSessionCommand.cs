@@ -51,7 +51,7 @@ namespace Mindscape.SyroRia.Common.Diagnostics.Commands
         /// <summary>
         /// Resolves the session, makes sure it has a package, uploads it and deletes it. If the
         /// session is missing or packaging fails, it writes a message and returns with ExitCode
-        /// still Success.
+        /// InvalidParameter or GeneralError.
         /// </summary>
         public override void Execute()
         {
@@ -60,6 +60,7 @@ namespace Mindscape.SyroRia.Common.Diagnostics.Commands
             if (session == null)
             {
                 _outputLogger.WriteLine("Session not found.");
+                ExitCode = ExitCode.InvalidParameter;
                 return;
             }
 
@@ -73,6 +74,7 @@ namespace Mindscape.SyroRia.Common.Diagnostics.Commands
                 if (session.SessionPackage == null || !session.SessionPackage.Exists)
                 {
                     _outputLogger.WriteLine("Failed to create the session package.");
+                    ExitCode = ExitCode.GeneralError;
                     return;
                 }
             }
