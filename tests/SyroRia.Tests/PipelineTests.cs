@@ -76,7 +76,7 @@ public class PipelineTests
         using var pipeline = new Pipeline();
         pipeline.Processes.Add(700, ProcessType.DotNetCore);
         const string Kestrel = "Microsoft.AspNetCore.Server.Kestrel.Core.Internal.Http.HttpProtocol", Feature = "Microsoft.AspNetCore.Http.Features.IHttpRequestFeature.";
-        const string Sql = "System.Data.SqlClient.Sql", Task = "System.Threading.Tasks.Task", Client = "System.Net.Http.HttpClient";
+        const string Sql = "System.Data.SqlClient.Sql", Task = "System.Threading.Tasks.Task", Client = "System.Net.Http.HttpClient", Oracle = "Oracle.DataAccess.Client.Oracle";
         var request = new TraceScript(700, 10, 0)
             .Enter("Microsoft.AspNetCore.Hosting.Internal.HostingApplication", "ProcessRequestAsync")
             .Enter(Kestrel, Feature + "get_Method").Exit("GET")
@@ -87,6 +87,9 @@ public class PipelineTests
             .Call(Sql + "Command", ".ctor", 500, "select * from orders")
             .Call(Sql + "Command", "set_Connection", 500, 600L)
             .Call(Sql + "Command", "ExecuteReader", 500)
+            .Call(Oracle + "Connection", ".ctor", 610, "Data Source=(DESCRIPTION=(ADDRESS=(HOST=ora1)) (CONNECT_DATA=(SERVICE_NAME=sales)))")
+            .Call(Oracle + "Command", ".ctor", 510, "select * from stock").Call(Oracle + "Command", "set_Connection", 510, 610UL)
+            .Call(Oracle + "Command", "ExecuteReader", 510)
             .Call("StackExchange.Redis.RedisDatabase", "StringGet", 800, TraceScript.Object(VariableType.VT_STRUCT, "user:1"))
             .Enter("Elasticsearch.Net.Connection.HttpConnection", "GetSync")
             .Call("Elasticsearch.Net.Connection.HttpConnection", "Create", 0, TraceScript.Object(VariableType.VT_ARRAY, "http://es1:9200/shop/_search")).Exit()
@@ -106,7 +109,7 @@ public class PipelineTests
         Assert.Equal(("GET", "/orders/7", 404, 10), (http.Verb, http.Url, http.StatusCode, http.ThreadId));
         Assert.Equal(ThreadingStyle.Task, Assert.Single(bundle.ThreadTraces, t => t.ThreadId == 11).ThreadingStyle);
         Assert.Equal(11, Assert.Single(http.Calls.OfType<ProfiledThreadCall>()).ThreadId);
-        Assert.Equal(new[] { "sqlserver select * from orders db1 shop", "redis GET user:1 Unknown 0", "elasticsearch GET /shop/_search es1 _search" },
+        Assert.Equal(new[] { "sqlserver select * from orders db1 shop", "oracle select * from stock ora1 sales", "redis GET user:1 Unknown 0", "elasticsearch GET /shop/_search es1 _search" },
             http.Queries.Select(q => $"{q.Provider} {q.CommandText} {q.Host} {q.Database}"));
         Assert.Equal("http://stock.local/api/7", Assert.Single(http.ExternalCalls).Url);
         Assert.Empty(pipeline.Logger.Exceptions);

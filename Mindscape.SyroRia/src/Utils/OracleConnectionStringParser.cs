@@ -89,6 +89,13 @@ namespace Mindscape.SyroRia.Utils
                 {
                     if (text[i] == '(')
                     {
+                        // A group opened outside any other starts the frame just inside its "(",
+                        // so whitespace between groups is skipped.
+                        if (parenDepth == 0)
+                        {
+                            frame = i + 1;
+                        }
+
                         parenDepth++;
                     }
                     else if (text[i] == ')')
@@ -96,8 +103,8 @@ namespace Mindscape.SyroRia.Utils
                         parenDepth--;
                     }
 
-                    // Outside of any nested parentheses
-                    if (parenDepth == 0)
+                    // At the ")" that closes a group outside of any nested parentheses
+                    if (parenDepth == 0 && text[i] == ')')
                     {
                         // Recurse with just the characters from the frame to the current point,
                         // exclusive of the wrapping parentheses
@@ -106,13 +113,10 @@ namespace Mindscape.SyroRia.Utils
                         // If found, return it. 
                         if (found != null)
                         {
-                            // For "(A=1)(B=2)", the first group "A=1" is searched with frame 1,
-                            // then frame jumps to 5, past ")(", for "B=2".
+                            // For "(A=1) (B=2)", the first group "A=1" is searched with frame 1,
+                            // then frame moves to 7, just inside the next "(", for "B=2".
                             return found;
                         }
-                        
-                        // Otherwise, move the start frame past the current parentheses and continue on
-                        frame = i + 2;
                     }
                 }
 
