@@ -64,7 +64,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 			var bytes = new byte[length+2];
 			var ms = new MemoryStream(bytes);
 
-			var lengthBytes = BitConverter.GetBytes(length);
+			var lengthBytes = BitConverter.GetBytes((Int16)length);
 			ms.Write(lengthBytes, 0, 2);
 			ms.WriteByte((byte)Type);
 			if(!String.IsNullOrEmpty(Name))
@@ -231,13 +231,13 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 		}
 
 		/// <summary>
-		/// The total is Int16, so one serialized value, including its children, must stay under
-		/// 32768 bytes.
+		/// The total is counted as an int, so a large string sizes its buffer in full; only the
+		/// two-byte length prefix that ToBytes writes is cut to Int16.
 		/// </summary>
-		internal Int16 GetByteLength()
+		internal int GetByteLength()
 		{
 			// Example: an Int32 named "id" takes 1 + (1 + 2) + 4 = 8 bytes, so ToBytes returns 10.
-			Int16 bytes = 1; //type
+			int bytes = 1; //type
 			bytes += (Int16)(1 + (String.IsNullOrEmpty(Name) ? 0 : Math.Min(200, Name.Length)));
 
 			if(_values.Count > 0 || Type == VariableType.VT_NULLOBJECT || Type == VariableType.VT_OBJECT || Type == VariableType.VT_STRUCT || Type == VariableType.VT_ARRAY)
@@ -266,7 +266,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 						bytes += (Int16)(((string)_values[0]).Length * 2 + 2);
 						break;
 					case VariableType.VT_LARGESTRING:
-						bytes += (Int16)(((string)_values[0]).Length * 2 + 4);
+						bytes += ((string)_values[0]).Length * 2 + 4;
 						break;
 					case VariableType.VT_OBJECT:
 					case VariableType.VT_STRUCT:
@@ -276,7 +276,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 						for(int i = 0; i < _values.Count; i++)
 						{
 							VariableInfo vi = (VariableInfo)_values[i];
-							bytes += (Int16)(vi.GetByteLength() + 2);
+							bytes += vi.GetByteLength() + 2;
 						}
 						break;
 					case VariableType.VT_NULLOBJECT:
@@ -308,7 +308,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 								for(int i = 0; i < _values.Count; i++)
 								{
 									VariableInfo vi = (VariableInfo)_values[i];
-									bytes += (Int16)(vi.GetByteLength() + 2);
+									bytes += vi.GetByteLength() + 2;
 								}
 								break;
 						}
